@@ -1,0 +1,61 @@
+using AddInCoreAPI.ICoreAPI;
+using log4net;
+using System;
+using System.IO;
+using System.Security.AccessControl;
+
+namespace AddInCoreAPI.BusinessLogic
+{
+    /// <summary>
+    /// Wraps one FileStream opened with shared read and write, so other handles to the same file
+    /// are not refused while this one is open.
+    /// </summary>
+    public class FileHandler : IFileHandler
+    {
+        public FileHandler(String path, FileMode fileMode, FileAccess fileAccess)
+        {
+            String directoryPath = Path.GetDirectoryName(path);
+            // Creates any missing folders on the path, so a new file can be opened in a folder
+            // that does not exist yet; an existing folder is left as is.
+            Directory.CreateDirectory(directoryPath);
+            DirectorySecurity directorySecurity = Directory.GetAccessControl(directoryPath);
+            FileSystemAccessRule rule = new FileSystemAccessRule(Environment.UserDomainName + @"\" + Environment.UserName, FileSystemRights.FullControl,AccessControlType.Allow);
+            directorySecurity.AddAccessRule(rule);
+            // FileShare.ReadWrite lets other readers and writers open the same file at the same
+            // time.
+            Stream = new FileStream(path, fileMode, fileAccess,FileShare.ReadWrite);
+        }
+
+        #region IFileHandler Members
+
+        public FileStream Stream { get; set; }
+
+        public void Read(byte[] plainData, int offset, int count)
+        {
+            // Starts an asynchronous read and then blocks until it ends, so the call returns only
+            // once the read is done; the byte count read is not returned.
+            Stream.BeginRead(plainData,offset,count,null,null).AsyncWaitHandle.WaitOne();
+        }
+
+        public void Write(byte[] data, int offset, int count)
+        {
+            // Blocks the caller until the asynchronous write has finished.
+            Stream.BeginWrite(data,offset,count,null,null).AsyncWaitHandle.WaitOne();
+        }
+
+        #endregion
+
+        #region IDisposable Members
+
+        public void Dispose()
+        {
+            // Stream is a public setter, so it can be null here.
+            if (Stream != null)
+            {
+                Stream.Dispose();
+            }
+        }
+
+        #endregion
+    }
+}

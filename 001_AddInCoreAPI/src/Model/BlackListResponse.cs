@@ -1,0 +1,7 @@
+namespace AddInCoreAPI.Model
+{
+    public class BlackListResponse : BaseResponse
+    {
+        public BlackList BlackListData { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace AddInCoreAPI.Model
+{
+    public class UploadRevisionContent
+    {
+        public string Status { get; set; }
+        public string StatusDescription { get; set; }
+    }
+}

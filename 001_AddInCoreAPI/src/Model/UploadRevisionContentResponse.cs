@@ -1,0 +1,7 @@
+namespace AddInCoreAPI.Model
+{
+    public class UploadRevisionContentResponse : BaseResponse
+    {
+        public UploadRevisionContent UploadRevisionModel { get; set; }
+	}
+}
