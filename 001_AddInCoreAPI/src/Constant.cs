@@ -180,7 +180,7 @@ namespace AddInCoreAPI
         #region Define Constant value for AES
 
         public const string KeyForAES = "YOUR_AES_KEY";
-        public const string InitialVectorAESForApp = "YOUR_APP_AES_IV";
+        public const string InitialVectorAESForApp = "YOUR_APP_AES_IV_";
         public const string KeyAESForApp = "YOUR_APP_AES_KEY";
         /// <summary>
         /// 128 bits is a 16-byte key. AES always uses a 16-byte block, so the IV is 16 bytes too.

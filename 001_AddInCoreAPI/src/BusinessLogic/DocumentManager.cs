@@ -308,7 +308,7 @@ namespace AddInCoreAPI.BusinessLogic
 
         private bool CheckOwnerIdDocument(string OwnerId)
         {
-            if (ReadWriteSettingsXML.Instance.ListLogoHoGoInfor != null && ReadWriteSettingsXML.Instance.ListLogoHoGoInfor.Exists(t => t._ownerId.Equals(OwnerId)))
+            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor != null && ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor.Exists(t => t._ownerId.Equals(OwnerId)))
             { return true; }
             return false;
         }
@@ -447,7 +447,7 @@ namespace AddInCoreAPI.BusinessLogic
             // waiting dialog's logo is updated in every case.
             ReadWriteSettingsXML.Instance.ReadCurrentLogoSettingsXML(document.MetaData.OwnerId);
             bool isOwnerExisted = CheckOwnerIdDocument(document.MetaData.OwnerId);
-            if (ReadWriteSettingsXML.Instance.ListLogoHoGoInfor == null || !isOwnerExisted)
+            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor == null || !isOwnerExisted)
             {
                 if (WriteLogoBase64InXML(document))
                 {
@@ -1652,8 +1652,8 @@ namespace AddInCoreAPI.BusinessLogic
             setup.PrivateBinPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
 
             Evidence appAdminEvidence = new Evidence(AppDomain.CurrentDomain.Evidence);
-            appAdminEvidence.AddAssemblyEvidence(new ApplicationDirectory(Assembly.GetExecutingAssembly().FullName));
-            appAdminEvidence.AddHostEvidence(new Zone(System.Security.SecurityZone.MyComputer));
+            appAdminEvidence.AddAssembly(new ApplicationDirectory(Assembly.GetExecutingAssembly().FullName));
+            appAdminEvidence.AddHost(new Zone(System.Security.SecurityZone.MyComputer));
 
             appWordDomain = AppDomain.CreateDomain("AddInCoreAPI.Model.WordProcessing", appAdminEvidence, setup);
             appExcelDomain = AppDomain.CreateDomain("AddInCoreAPI.Model.SpreadsheetProcessing", appAdminEvidence, setup);
@@ -2831,8 +2831,8 @@ namespace AddInCoreAPI.BusinessLogic
 
             //Decrypt string
             EncryptService.AESEncryptor aesEncryptor = new EncryptService.AESEncryptor();
-            aesEncryptor.InitialVector = "<settings-aes-iv>";
-            aesEncryptor.Key = "<settings-aes-key>";
+            aesEncryptor.InitialVector = "YOUR_AES_IV_HERE";
+            aesEncryptor.Key = "YOUR_AESKEY_HERE";
 
             byte[] encyptedDatas = Convert.FromBase64String(licenseString);
             byte[] desruptedData = aesEncryptor.Decrypt(encyptedDatas);
@@ -2878,8 +2878,8 @@ namespace AddInCoreAPI.BusinessLogic
             userInfo.UserId = userId;
             //convert list to string
             EncryptService.AESEncryptor aesEncryptor = new EncryptService.AESEncryptor();
-            aesEncryptor.InitialVector = "<settings-aes-iv>";
-            aesEncryptor.Key = "<settings-aes-key>";
+            aesEncryptor.InitialVector = "YOUR_AES_IV_HERE";
+            aesEncryptor.Key = "YOUR_AESKEY_HERE";
             string serializeString = Util.Serialize(userInfo);
             //Encript string
             string ecryptString = EncryptSettingInfo(serializeString);
@@ -2899,8 +2899,8 @@ namespace AddInCoreAPI.BusinessLogic
         public string EncryptSettingInfo(string planTextSetting)
         {
             AddInCoreAPI.EncryptService.AESEncryptor aesEncryptor = new AddInCoreAPI.EncryptService.AESEncryptor();
-            aesEncryptor.InitialVector = "<settings-aes-iv>";
-            aesEncryptor.Key = "<settings-aes-key>";
+            aesEncryptor.InitialVector = "YOUR_AES_IV_HERE";
+            aesEncryptor.Key = "YOUR_AESKEY_HERE";
 
             byte[] plainDatas = System.Text.Encoding.UTF8.GetBytes(planTextSetting);
             return Convert.ToBase64String(aesEncryptor.Encrypt(plainDatas));
@@ -2914,8 +2914,8 @@ namespace AddInCoreAPI.BusinessLogic
         public string DecryptSettingInfo(string encryptString)
         {
             AddInCoreAPI.EncryptService.AESEncryptor aesEncryptor = new AddInCoreAPI.EncryptService.AESEncryptor();
-            aesEncryptor.InitialVector = "<settings-aes-iv>";
-            aesEncryptor.Key = "<settings-aes-key>";
+            aesEncryptor.InitialVector = "YOUR_AES_IV_HERE";
+            aesEncryptor.Key = "YOUR_AESKEY_HERE";
 
             byte[] encyptedDatas = Convert.FromBase64String(encryptString);
             byte[] desruptedData = aesEncryptor.Decrypt(encyptedDatas);

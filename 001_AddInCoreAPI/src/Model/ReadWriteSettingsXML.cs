@@ -20,7 +20,7 @@ namespace AddInCoreAPI.Model
 
         public string _ownerIdCurrent { get; set; }
 
-        public List<LogoCaldeLiaInfor> ListLogoCaldeLiaInfor { get; set; }
+        public List<LogoHoGoInfor> ListLogoCaldeLiaInfor { get; set; }
 
         public static ReadWriteSettingsXML Instance
         {
@@ -85,7 +85,7 @@ namespace AddInCoreAPI.Model
 
             AESEncryptor aesEncryptor = new AESEncryptor();
             aesEncryptor.InitialVector = "YOUR_AES_IV_HERE";
-            aesEncryptor.Key = "YOUR_AES_KEY_HERE";
+            aesEncryptor.Key = "YOUR_AESKEY_HERE";
             var inputB = Encoding.UTF8.GetBytes(update);
             return Convert.ToBase64String(aesEncryptor.Encrypt(inputB));
         }
@@ -113,12 +113,12 @@ namespace AddInCoreAPI.Model
                 }
                 else
                 {
-                    ListLogoCaldeLiaInfor = new List<LogoCaldeLiaInfor>();
+                    ListLogoCaldeLiaInfor = new List<LogoHoGoInfor>();
                 }
 
                 if (!isExist)
                 {
-                    LogoCaldeLiaInfor logoCaldeLiaInfor = new LogoCaldeLiaInfor();
+                    LogoHoGoInfor logoCaldeLiaInfor = new LogoHoGoInfor();
 
                     #region Write logo to settings.xml file
                     if (logoBase64 != null)

@@ -1,14 +1,7 @@
 using AddInCoreAPI.ICoreAPI;
 using RestSharp;
-using AESCipherAPI;
-using TranslateAPI.Service;
-using TranslateAPI;
-using AddInCoreAPI.IOManager;
-using ContentsManagementWebserviceAPI;
-using TranslateAPI.Model;
 using AddInCoreAPI.Model;
 using AddInCoreAPI.NetworkService;
-using LoggerAPI.Service;
 
 namespace AddInCoreAPI.NetworkService
 {

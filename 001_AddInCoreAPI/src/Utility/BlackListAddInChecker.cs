@@ -6,7 +6,6 @@ using System.Timers;
 using AddInCoreAPI.Model;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.NetworkService;
-using AddInCoreAPI.Utilities;
 
 namespace AddInCoreAPI.Utility
 {

@@ -309,8 +309,8 @@ namespace AddInCoreAPI.Utility
             {
                 Logging.Instance.Info("MSOP ReadInfo SetCaptureBlockStatus" + status);
                 TCPPort tCPPort = ReadInfo();
-                // ReadInfo returns null both when the file is missing and when the lock is busy,
-                // so this retries every 1 ms until the file exists or shutdown is requested.
+                // ReadInfo returns null when the lock is busy, so this retries every 1 ms until
+                // the lock is free or shutdown is requested.
                 while (tCPPort == null && !RequestShutDownApp)
                 {
                     Thread.Sleep(1);
@@ -424,8 +424,8 @@ namespace AddInCoreAPI.Utility
         }
 
         /// <summary>
-        /// Returns null when the lock is busy, the file is missing, or the XML cannot be parsed.
-        /// Callers cannot tell these cases apart.
+        /// Returns null when the lock is busy or the XML cannot be parsed, and a fresh record when
+        /// the file is missing.
         /// </summary>
         public TCPPort ReadInfo()
         {
@@ -443,6 +443,8 @@ namespace AddInCoreAPI.Utility
                         return value;
                     }
                     fileLock.ReleaseLock();
+                    // No file yet: no service has been started, so port 0 and no capture block.
+                    return new TCPPort();
                 }
             }
             catch (Exception ex)

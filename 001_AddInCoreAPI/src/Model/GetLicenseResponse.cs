@@ -1,0 +1,7 @@
+namespace AddInCoreAPI.Model
+{
+    public class GetLicenseResponse : BaseResponse
+    {
+        public GetLicensePPDF LicenseModel { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace AddInCoreAPI.NetworkService
+{
+    public interface IUploadManager
+    {
+    }
+}

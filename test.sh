@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Installs what is missing (Debian packages), builds every project and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+packages="mono-devel xvfb xauth libgdiplus libx11-dev gcc make openssl ca-certificates ca-certificates-mono"
+missing=""
+for p in $packages; do
+  dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
+done
+if [ -n "$missing" ]; then
+  apt-get update
+  DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing
+fi
+export MONO_IOMAP=all
+dotnet build Security.sln
+xvfb-run -a dotnet test Security.sln --no-build
