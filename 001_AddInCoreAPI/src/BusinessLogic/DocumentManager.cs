@@ -1406,6 +1406,7 @@ namespace AddInCoreAPI.BusinessLogic
                     // BookendMetadataID is the custom property the metadata part is found by. It
                     // has to point at the id just written.
                     orgDocumentProcessing.UpdateCustomProperty("BookendMetadataID", metaId, DocumentPropertyType.StringType);
+                    document.MetaData.MetaDataId = metaId;
                     //Save document
                     orgDocumentProcessing.SaveDocument();
                        
@@ -2645,7 +2646,7 @@ namespace AddInCoreAPI.BusinessLogic
             List<string> txtBrowserFile = _saveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
             if (txtBrowserFile.Count > 0)
             {
-                var fileName = "\\" + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2653,7 +2654,7 @@ namespace AddInCoreAPI.BusinessLogic
                     if (dlg.SelectedPath.Split(Path.DirectorySeparatorChar).Count() == 2
                         && dlg.SelectedPath.Split(Path.DirectorySeparatorChar)[1] == string.Empty)
                     {
-                        _saveConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace("\\", "");
+                        _saveConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace(Path.DirectorySeparatorChar.ToString(), "");
                     }
                     else
                     {
@@ -2670,7 +2671,7 @@ namespace AddInCoreAPI.BusinessLogic
             List<string> txtBrowserFile = _dontSaveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
             if (txtBrowserFile.Count > 0)
             {
-                var fileName = "\\" + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2678,7 +2679,7 @@ namespace AddInCoreAPI.BusinessLogic
                     if (dlg.SelectedPath.Split(Path.DirectorySeparatorChar).Count() == 2
                         && dlg.SelectedPath.Split(Path.DirectorySeparatorChar)[1] == string.Empty)
                     {
-                        _dontSaveConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace("\\", "");
+                        _dontSaveConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace(Path.DirectorySeparatorChar.ToString(), "");
                     }
                     else
                     {
@@ -2697,7 +2698,7 @@ namespace AddInCoreAPI.BusinessLogic
             List<string> txtBrowserFile = _unlockConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
             if (txtBrowserFile.Count > 0)
             {
-                var fileName = "\\" + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2705,7 +2706,7 @@ namespace AddInCoreAPI.BusinessLogic
                     if (dlg.SelectedPath.Split(Path.DirectorySeparatorChar).Count() == 2
                         && dlg.SelectedPath.Split(Path.DirectorySeparatorChar)[1] == string.Empty)
                     {
-                        _unlockConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace("\\", "");
+                        _unlockConfirmingDialog.txtBrowserFile.Text = dlg.SelectedPath + fileName.Replace(Path.DirectorySeparatorChar.ToString(), "");
                     }
                     else
                     {
@@ -3144,6 +3145,11 @@ namespace AddInCoreAPI.BusinessLogic
                 return false;
             }
 
+            // This platform's rooted paths ("/folder/file"): every part after the root holds a name.
+            if (Path.DirectorySeparatorChar == '/' && newSavePath.StartsWith("/"))
+            {
+                return !newSavePath.Substring(1).Split('/').Any(part => part.Trim() == string.Empty);
+            }
             string[] pathParts = newSavePath.Split('\\');
             string trimmedPart = string.Empty;
             string normalizedPath = string.Empty;
