@@ -376,7 +376,6 @@ namespace AddInCoreAPI.NetworkService
                 if (documentType == DocumentType.PowerPoint)
                     cTyFile = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
 
-                request.AddHeader("Content-Type", contentType);
 
                 foreach (KeyValuePair<string, byte[]> fileData in dataFilesRequest)
                 {
