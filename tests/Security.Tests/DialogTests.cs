@@ -1,0 +1,52 @@
+using System;
+using System.Windows.Forms;
+using HoGoForm;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class DialogTests
+    {
+        /// <summary>
+        /// Clicks one button of a shown dialog. The confirming dialogs must answer the DialogResult
+        /// DocumentManager maps to a SaveType or UnlockType; Browse, Register and Submit must leave
+        /// the form open (None), since DocumentManager's own handlers decide when it hides.
+        /// </summary>
+        [Theory]
+        [InlineData(typeof(SaveConfirmingDialog), "SaveForShareBtn", DialogResult.OK)]
+        [InlineData(typeof(SaveConfirmingDialog), "SaveBtn", DialogResult.Yes)]
+        [InlineData(typeof(SaveConfirmingDialog), "CancelBtn", DialogResult.Cancel)]
+        [InlineData(typeof(SaveConfirmingDialog), "BrowserBtn", DialogResult.None)]
+        [InlineData(typeof(DontSaveConfirmingDialog), "SaveForShareBtn", DialogResult.OK)]
+        [InlineData(typeof(DontSaveConfirmingDialog), "SaveBtn", DialogResult.Yes)]
+        [InlineData(typeof(DontSaveConfirmingDialog), "DontSaveBtn", DialogResult.No)]
+        [InlineData(typeof(DontSaveConfirmingDialog), "CancelBtn", DialogResult.Cancel)]
+        [InlineData(typeof(DontSaveConfirmingDialog), "BrowserBtn", DialogResult.None)]
+        [InlineData(typeof(UnlockConfirmingDialog), "CopyBtn", DialogResult.Yes)]
+        [InlineData(typeof(UnlockConfirmingDialog), "CancelBtn", DialogResult.Cancel)]
+        [InlineData(typeof(UnlockConfirmingDialog), "BrowserBtn", DialogResult.None)]
+        [InlineData(typeof(RegisterForm), "RegisterBtn", DialogResult.None)]
+        [InlineData(typeof(SubmitPinForm), "SubmitBtn", DialogResult.None)]
+        public void ButtonGivesTheResultDocumentManagerMaps(Type dialogType, string buttonName, DialogResult expected)
+        {
+            using (var dialog = (Form)Activator.CreateInstance(dialogType))
+            {
+                var button = (Button)dialogType.GetField(buttonName).GetValue(dialog);
+                var clicked = DialogResult.Abort;
+                dialog.Shown += (sender, e) =>
+                {
+                    button.PerformClick();
+                    clicked = dialog.DialogResult;
+                    if (clicked == DialogResult.None)
+                    {
+                        dialog.Close();
+                    }
+                };
+                var shown = dialog.ShowDialog();
+
+                Assert.Equal(expected, clicked);
+                Assert.Equal(expected == DialogResult.None ? DialogResult.Cancel : expected, shown);
+            }
+        }
+    }
+}
