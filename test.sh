@@ -2,7 +2,7 @@
 # Installs what is missing (Debian packages), builds every project and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-devel xvfb xauth libgdiplus libx11-dev gcc make openssl ca-certificates ca-certificates-mono"
+packages="mono-devel xvfb xauth libgdiplus gcc make libc6-dev libx11-dev libxres-dev openssl ca-certificates ca-certificates-mono"
 missing=""
 for p in $packages; do
   dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"

@@ -1,5 +1,6 @@
 using AddInCoreAPI.Model;
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace AddInCoreAPI.Utility
@@ -141,6 +142,29 @@ namespace AddInCoreAPI.Utility
 
         }
 
+
+        /// <summary>
+        /// Printer names the native library blocks; an empty list when it cannot be read.
+        /// </summary>
+        public unsafe static List<string> GetPrinterBlackList()
+        {
+            List<string> listPrinter = new List<string>();
+            try
+            {
+                PrinterInfo* info = null;
+                int count = GetPrinterBlackList(&info);
+                for (int i = 0; i < count; i++)
+                {
+                    listPrinter.Add(new string(info[i].DriverName));
+                }
+                FreeMemory((IntPtr)info);
+            }
+            catch (Exception ex)
+            {
+                Logging.Instance.Error("GetPrinterBlackList Error: " + ex);
+            }
+            return listPrinter;
+        }
 
     }
 }
