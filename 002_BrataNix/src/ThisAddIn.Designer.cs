@@ -4,6 +4,11 @@ namespace BrataNix
     [System.Security.Permissions.PermissionSetAttribute(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase
     {
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+        internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
+        private object missing;
+        internal Microsoft.Office.Interop.Excel.Application Application;
+
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
         public ThisAddIn(Microsoft.Office.Tools.Excel.ApplicationFactory factory, System.IServiceProvider serviceProvider) :

@@ -15,6 +15,7 @@ using AddInCoreAPI.BusinessLogic;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Model;
 using AddInCoreAPI.Utility;
+using FenveNor;
 
 using System.Threading;
 using System.Runtime.CompilerServices;
@@ -28,6 +29,19 @@ namespace BrataNix
 {
     public partial class ThisAddIn : IBookEndOffice
     {
+        private IDocumentManager _docManager;
+        private BookendRibbon _caldeliaControls;
+        private string Office2007Version;
+        private object _lockSaveContent;
+        private object _lockResatrtApp;
+        private bool isStartcheckingInsertScreenShot;
+        private bool isStopcheckingInsertScreenShot;
+        private bool isCheckingInsertScreenShot;
+
+        public bool isChangeContent { get; set; }
+
+        public bool isClosedocumentEvent { get; set; }
+
         public IDocumentManager DocManager
         {
             get
@@ -483,7 +497,7 @@ namespace BrataNix
                     string unlockFile = fullPathOriginal.Replace(fileName, unlockFileName);
 
                     UnlockType unlockType = DocManager.ShowUnlockComfirmingDialog(ref unlockFile);
-                    if (unlockType == UnlockType.None)
+                    if (unlockType == UnlockType.Cancel)
                     {
                         return;
                     }
@@ -502,7 +516,7 @@ namespace BrataNix
         {
             try
             {
-                return AddInCoreAPI.LanguageManager.Instance()["tabCaldeLiaHelp"];
+                return AddInCoreAPI.LanguageManager.Instance()["tabHoGoHelp"];
             }
             catch (Exception ex)
             {
@@ -859,8 +873,8 @@ namespace BrataNix
                         if (isConfirmSave == true)
                         {
                             SaveType selectSave = DocManager.ConfirmSavingType(fullPath, true);
-                            // IGNORE is the only choice that lets the close go ahead.
-                            if (selectSave == SaveType.IGNORE)
+                            // DontSave is the only choice that lets the close go ahead.
+                            if (selectSave == SaveType.DontSave)
                             {
                                 DocManager.CloseDocument(fullPath);
                                 DocManager.RemoveOpeningDocument(fullPath);
@@ -869,7 +883,7 @@ namespace BrataNix
                                 return;
                             }
 
-                            else if (selectSave == SaveType.CANCEL)
+                            else if (selectSave == SaveType.Cancel)
                             {
                                 cancel = true;
                             }
@@ -884,7 +898,7 @@ namespace BrataNix
                             }
 
                         }
-                        // On every path through status 1 that is not IGNORE, the close is
+                        // On every path through status 1 that is not DontSave, the close is
                         // cancelled, including when no confirmation is needed.
                         cancel = true;
                         DocManager.StopBlockCapture();
@@ -900,8 +914,8 @@ namespace BrataNix
                     int numberOfDocumentOpening = GetListOpenDocument();
                     string tempPath = Util.GetTempFolderPath();
                     // This must match the folder that clearnupTempFile empties,
-                    // "{temp}\CaldeLiaAddIn.2.02\Excel".
-                    string tempOfAddIn = string.Format("{0}\\CaldeLiaAddIn.2.02\\{1}", tempPath, "Excel");
+                    // "{temp}\HoGoAddIn.2.02\Excel".
+                    string tempOfAddIn = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel");
                     // When the last open window is a file from the add-in's temp folder, Excel
                     // quits after capture blocking is stopped and F12 is restored.
                     if (fullPath.Contains(tempOfAddIn) && numberOfDocumentOpening == 1)
@@ -1060,7 +1074,7 @@ namespace BrataNix
                     {
                         saveAsUI = false;
                         SaveType eSelect = DocManager.ConfirmSavingType(wb.FullName, false);
-                        if (eSelect == SaveType.CANCEL)
+                        if (eSelect == SaveType.Cancel)
                         {
                             cancel = true;
                         }
@@ -1142,6 +1156,22 @@ namespace BrataNix
             }
         }
 
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            this.Application.WorkbookActivate += new Excel.AppEvents_WorkbookActivateEventHandler(WorkbookActivateHandler);
+            this.Application.WorkbookBeforeClose += new Excel.AppEvents_WorkbookBeforeCloseEventHandler(HandleWorkbookBeforeClose);
+            this.Application.WorkbookBeforeSave += new Excel.AppEvents_WorkbookBeforeSaveEventHandler(Application_WorkbookBeforeSave);
+            this.Application.WorkbookAfterSave += new Excel.AppEvents_WorkbookAfterSaveEventHandler(Application_WorkbookAfterSave);
+            this.Application.WorkbookBeforePrint += new Excel.AppEvents_WorkbookBeforePrintEventHandler(Application_WorkbookBeforePrint);
+            this.Application.WorkbookDeactivate += new Excel.AppEvents_WorkbookDeactivateEventHandler(Application_WorkbookDeactivate);
+            this.Application.SheetSelectionChange += new Excel.AppEvents_SheetSelectionChangeEventHandler(Application_SheetSelectionChange);
+            this.Application.WorkbookOpen += new Excel.AppEvents_WorkbookOpenEventHandler(Application_WorkbookOpen);
+            this.Application.SheetChange += new Excel.AppEvents_SheetChangeEventHandler(Application_SheetChange);
+            BlackListAddInChecker.Instance().RestartApplication += new BlackListAddInChecker.RestartApplicationDelegate(RestartApplication);
+            BlackListAddInChecker.Instance().DisableDragandDrop += new BlackListAddInChecker.DisableDragandDropDelegate(DisableDragandDrop);
+            BlackListAddInChecker.Instance().DocType = DocumentType.Excel;
+        }
+
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
             try
@@ -1175,7 +1205,7 @@ namespace BrataNix
         private void clearnupTempFile()
         {
             string tempPath = Util.GetTempFolderPath();
-            DirectoryInfo dir = new DirectoryInfo(string.Format("{0}\\CaldeLiaAddIn.2.02\\{1}", tempPath, "Excel"));
+            DirectoryInfo dir = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel"));
             if (dir.Exists == true)
             {
                 foreach (FileInfo file in dir.GetFiles())

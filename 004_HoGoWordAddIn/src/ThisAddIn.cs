@@ -15,6 +15,8 @@ using AddInCoreAPI;
 using AddInCoreAPI.Model;
 using AddInCoreAPI.BusinessLogic;
 using AddInCoreAPI.Utility;
+using FenveNor;
+using ICoreAPI = AddInCoreAPI.ICoreAPI;
 
 namespace HoGoWordAddIn
 {
@@ -23,8 +25,8 @@ namespace HoGoWordAddIn
     {
         private ICoreAPI.IDocumentManager _docManager;
         private BookendRibbon _hogoControls;
-        private bool isClosedocumentEvent;
-        private bool isChangeContent;
+        public bool isClosedocumentEvent { get; set; }
+        public bool isChangeContent { get; set; }
         private bool isStopcheckingInsertScreenShot;
         private bool isCheckingInsertScreenShot;
         private string Office2007Version = "12.0";
@@ -407,16 +409,16 @@ namespace HoGoWordAddIn
             // _hogoControls must already exist, which CreateRibbonExtensibilityObject ensures.
             if (_hogoControls.isVersion2007)
             {
-                return DocManager.GetEnabled2007(controlId, DocumentType.WordDocument);
+                return DocManager.GetEnabled2007(controlId, DocumentType.Word);
             }
-            return DocManager.GetEnabled(controlId, DocumentType.WordDocument);
+            return DocManager.GetEnabled(controlId, DocumentType.Word);
         }
 
         public bool GetEnabledDefault(string controlId)
         {
             try
             {
-                return DocManager.GetEnabledDefault(controlId, DocumentType.WordDocument);
+                return DocManager.GetEnabledDefault(controlId, DocumentType.Word);
             }
             catch (Exception ex)
             {
@@ -581,7 +583,7 @@ namespace HoGoWordAddIn
                     // meanwhile, it sets the flag and starts its own after-save thread, and the
                     // check below then skips a second one.
                     SaveType saveType = DocManager.ConfirmSavingType(doc.FullName, false);
-                    if (saveType == SaveType.CancelSaved)
+                    if (saveType == SaveType.Cancel)
                     {
                         cancel = true;
                     }
@@ -705,7 +707,7 @@ namespace HoGoWordAddIn
                                 if (docObj == null)
                                 {
                                     string title = Application.ActiveDocument.Name;
-                                    DocManager.OpenDocument(docMetaData, title, fullPath, true, DocumentType.WordDocument);
+                                    DocManager.OpenDocument(docMetaData, title, fullPath, true, DocumentType.Word);
                                 }
                                 else
                                 {
@@ -802,14 +804,14 @@ namespace HoGoWordAddIn
                                 if (isConfirmSaving)
                                 {
                                     SaveType saveType = DocManager.ConfirmSavingType(doc.FullName, true);
-                                    if (saveType == SaveType.Saved)
+                                    if (saveType == SaveType.DontSave)
                                     {
                                         DocManager.CloseDocument(fullPath);
                                         DocManager.RemoveOpeningDocument(fullPath);
                                         DocManager.StopBlockCapture();
                                         return;
                                     }
-                                    if (saveType == SaveType.CancelSaved)
+                                    if (saveType == SaveType.Cancel)
                                     {
                                         cancel = true;
                                     }
@@ -827,7 +829,7 @@ namespace HoGoWordAddIn
                                     }
                                 }
                                 // In this branch the close is always cancelled, so the document
-                                // stays open. Only the Saved outcome above closes it, and it
+                                // stays open. Only the DontSave outcome above closes it, and it
                                 // returns before reaching here.
                                 cancel = true;
                                 DocManager.StopBlockCapture();
@@ -974,6 +976,20 @@ namespace HoGoWordAddIn
             }
         }
 
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            this.Application.DocumentChange += new Word.ApplicationEvents4_DocumentChangeEventHandler(DocumentChangeHandler);
+            this.Application.DocumentBeforeClose += new Word.ApplicationEvents4_DocumentBeforeCloseEventHandler(DocumentCloseHandler);
+            this.Application.DocumentBeforeSave += new Word.ApplicationEvents4_DocumentBeforeSaveEventHandler(Application_DocumentBeforeSave);
+            this.Application.DocumentBeforePrint += new Word.ApplicationEvents4_DocumentBeforePrintEventHandler(Application_DocumentBeforePrint);
+            this.Application.WindowActivate += new Word.ApplicationEvents4_WindowActivateEventHandler(Application_WindowActivate);
+            this.Application.WindowDeactivate += new Word.ApplicationEvents4_WindowDeactivateEventHandler(Application_WindowDeactivate);
+            this.Application.WindowSelectionChange += new Word.ApplicationEvents4_WindowSelectionChangeEventHandler(Document_ContentChange);
+            BlackListAddInChecker.Instance().RestartApplication += new BlackListAddInChecker.RestartApplicationDelegate(RestartApplication);
+            BlackListAddInChecker.Instance().DisableDragandDrop += () => Application.Options.AllowDragAndDrop = false;
+            BlackListAddInChecker.Instance().DocType = DocumentType.Word;
+        }
+
         private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
         {
             try
@@ -983,7 +999,7 @@ namespace HoGoWordAddIn
                 isStopcheckingInsertScreenShot = true;
                 BlackListAddInChecker.isOpenMessageBox = false;
                 DocManager.CloseBookendDocument();
-                DocManager.Shutdown(DocumentType.WordDocument);
+                DocManager.Shutdown(DocumentType.Word);
                 BlackListAddInChecker.Instance().Shutdown();
                 string tempport = Util.GetTempFolderPath();
                 var di = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempport, "Word"));
@@ -1077,7 +1093,7 @@ namespace HoGoWordAddIn
                             {
                                 BlackListAddInChecker.isOpenMessageBox = false;
                                 BlackListAddInChecker.isRestartApplication = false;
-                                BlackListAddInChecker.Instance().UpdateRegistryBadAddIn(DocumentType.WordDocument);
+                                BlackListAddInChecker.Instance().UpdateRegistryBadAddIn(DocumentType.Word);
                                 Application.Quit(false, Type.Missing, Type.Missing);
                                 return;
                             }
@@ -1149,7 +1165,7 @@ namespace HoGoWordAddIn
 
         public DocumentType GetDocumentType()
         {
-            return DocumentType.WordDocument;
+            return DocumentType.Word;
         }
 
         private void DisableInsertScreenShot()

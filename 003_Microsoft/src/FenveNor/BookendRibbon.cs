@@ -26,6 +26,12 @@ namespace FenveNor
         public UnlockControlDelegate UnlockDelegateFunction;
         public GetLabelPrinterControlDelegate GetLabelPrinterDelegateFunction;
         public PrinterControlDelegate PrinterDelegateFunction;
+        public EnableControlDelegateScreenshot EnableScreenShotDelegateFunction;
+        /// <summary>
+        /// True when the ribbon runs under Office 2007 (12.0), which has other built-in ids and no
+        /// Protected View; false for later versions.
+        /// </summary>
+        public bool isVersion2007;
 
         #region IRibbonExtensibility Members
 
@@ -56,6 +62,10 @@ namespace FenveNor
         /// </summary>
         public bool GetEnabled(IRibbonControl control)
         {
+            if (EnableScreenShotDelegateFunction != null && !EnableScreenShotDelegateFunction(control.Id))
+            {
+                return false;
+            }
             if (EnableDelegateFunction != null)
             {
                 return EnableDelegateFunction(control.Id);
@@ -68,6 +78,15 @@ namespace FenveNor
         public void SetEnableDelegate(EnableControlDelegate EnableFunction)
         {
             EnableDelegateFunction = EnableFunction;
+        }
+
+        /// <summary>
+        /// A control this delegate refuses (the screenshot gallery) stays disabled whatever the
+        /// enable delegate says.
+        /// </summary>
+        public void SetEnabledScreenShot(EnableControlDelegateScreenshot EnableFunction)
+        {
+            EnableScreenShotDelegateFunction = EnableFunction;
         }
 
         /// <summary>

@@ -5,6 +5,8 @@ namespace FenveNor
     /// </summary>
     public delegate bool EnableControlDelegate(string controlId);
 
+    public delegate bool EnableControlDelegateScreenshot(string controlId);
+
     public delegate string GetLabelHelpControlDelegate(string controlId);
 
     public delegate string GetLabelNetworkControlDelegate(string controlId);

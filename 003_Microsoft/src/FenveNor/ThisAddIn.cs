@@ -15,7 +15,6 @@ namespace FenveNor {
     using AddInCoreAPI.BusinessLogic;
     using AddInCoreAPI.ICoreAPI;
     using AddInCoreAPI.Model;
-    using AddInCoreAPI.Properties;
     using AddInCoreAPI.Utility;
     using DocumentFormat.OpenXml.Packaging;
     using DocumentFormat.OpenXml.Validation;
@@ -30,6 +29,13 @@ namespace FenveNor {
     [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase, IBookEndOffice {
+        private IDocumentManager _docManager;
+        private BookendRibbon _caldeliaControls;
+
+        public bool isClosedocumentEvent { get; set; }
+
+        public bool isChangeContent { get; set; }
+
         public IDocumentManager DocManager {
             get {
                 // Created on first read. A value assigned through the setter is kept and returned
@@ -578,7 +584,7 @@ namespace FenveNor {
         /// </summary>
         public string GetLabelTab(string controlId) {
             try {
-                return LanguageManager.Instance()["tabCaldeLiaHelp"];
+                return LanguageManager.Instance()["tabHoGoHelp"];
             } catch (Exception ex) {
                 Logging.Instance.Error(ex);
                 return string.Empty;
@@ -776,9 +782,9 @@ namespace FenveNor {
                                 if (isSave) {
                                     var typeSave = this.DocManager.ConfirmSavingType(pres.FullName, true);
 
-                                    // Discard is the only answer that returns before cancel is
+                                    // DontSave is the only answer that returns before cancel is
                                     // set, so it is the only one that lets this close go through.
-                                    if (typeSave == AddInCoreAPI.SaveType.Discard) {
+                                    if (typeSave == AddInCoreAPI.SaveType.DontSave) {
                                         this.DocManager.CloseDocument(fullName);
                                         this.DocManager.RemoveOpeningDocument(fullName);
                                         this.DocManager.StopBlockCapture();
@@ -803,7 +809,7 @@ namespace FenveNor {
                         // A presentation from the add-in's PowerPoint temp folder that is the last
                         // one open shuts down the services and the PowerPoint processes.
                         var tempFolderPath = Util.GetTempFolderPath();
-                        var localTempPPTPath = string.Format(@"{0}\CaldeLiaAddIn.2.02\{1}", tempFolderPath, "PowerPoint");
+                        var localTempPPTPath = string.Format(@"{0}\HoGoAddIn.2.02\{1}", tempFolderPath, "PowerPoint");
                         if (fullName.Contains(localTempPPTPath)) {
                             if (this.GetListOpenDocument() == 1) {
                                 this.DocManager.StopBlockCapture();
@@ -914,7 +920,7 @@ namespace FenveNor {
                         // temp folder ends up with the default ribbon enabling and a stopped
                         // checker.
                         var localTempPptPath = Util.GetTempFolderPath();
-                        var localTempFolder = string.Format(@"{0}\CaldeLiaAddIn.2.02\{1}", localTempPptPath, "PowerPoint");
+                        var localTempFolder = string.Format(@"{0}\HoGoAddIn.2.02\{1}", localTempPptPath, "PowerPoint");
                         if (!fullPath.Contains(localTempFolder)) {
                             BlackListAddInChecker.Instance().Stop();
                             this._caldeliaControls.SetEnableDelegate(this.GetEnabledDefault);
@@ -997,6 +1003,19 @@ namespace FenveNor {
         /// state at shutdown. PowerPoint processes are killed only when drag and drop had been
         /// started.
         /// </summary>
+        private void ThisAddIn_Startup(object sender, EventArgs e) {
+            this.Application.WindowActivate += new PowerPoint.EApplication_WindowActivateEventHandler(this.Application_WindowActivate);
+            this.Application.WindowDeactivate += new PowerPoint.EApplication_WindowDeactivateEventHandler(this.Application_WindowDeactivate);
+            this.Application.PresentationBeforeSave += new PowerPoint.EApplication_PresentationBeforeSaveEventHandler(this.Application_PresentationBeforeSave);
+            this.Application.PresentationBeforeClose += new PowerPoint.EApplication_PresentationBeforeCloseEventHandler(this.Application_PresentationBeforeClose);
+            this.Application.PresentationClose += new PowerPoint.EApplication_PresentationCloseEventHandler(this.Application_PresentationClose);
+            this.Application.PresentationCloseFinal += new PowerPoint.EApplication_PresentationCloseFinalEventHandler(this.Application_PresentationCloseFinal);
+            this.Application.WindowSelectionChange += new PowerPoint.EApplication_WindowSelectionChangeEventHandler(this.Application_WindowSelectionChange);
+            this.Application.WindowBeforeDoubleClick += new PowerPoint.EApplication_WindowBeforeDoubleClickEventHandler(this.WindowBeforeDoubleClick);
+            BlackListAddInChecker.Instance().RestartApplication += new BlackListAddInChecker.RestartApplicationDelegate(this.RestartApplication);
+            BlackListAddInChecker.Instance().DocType = DocumentType.PowerPoint;
+        }
+
         private void ThisAddIn_Shutdown(object sender, EventArgs e) {
             try {
                 this.ClearTempFile();
@@ -1028,7 +1047,7 @@ namespace FenveNor {
         private void ClearTempFile() {
             try {
                 var tempFolderPath = Util.GetTempFolderPath();
-                var folderPath = string.Format(@"{0}\CaldeLiaAddIn.2.02\{1}", tempFolderPath, "PowerPoint");
+                var folderPath = string.Format(@"{0}\HoGoAddIn.2.02\{1}", tempFolderPath, "PowerPoint");
                 var directoryInfo = new DirectoryInfo(folderPath);
                 if (directoryInfo.Exists) {
                     var files = directoryInfo.GetFiles();

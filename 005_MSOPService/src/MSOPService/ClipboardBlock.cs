@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Threading;
+using AddInCoreAPI.Utility;
 
 namespace MSOPService
 {

@@ -3,6 +3,7 @@ using System.ServiceModel;
 using System.Threading;
 using System.ServiceModel.Description;
 using System.ServiceModel.Channels;
+using AddInCoreAPI.Utility;
 
 namespace MSOPService
 {
@@ -70,9 +71,8 @@ namespace MSOPService
                     // BackgroundService is created per call by WCF, so its state lives in statics
                     // and singletons, not in instance fields.
                     svh = new ServiceHost(typeof(BackgroundService));
-                    // The mex TCP binding is used as a plain net.tcp binding for the service
-                    // contract.
-                    Binding binding = MetadataExchangeBindings.CreateMexTcpBinding();
+                    // A plain net.tcp binding without security, the same as the client's.
+                    Binding binding = new NetTcpBinding(SecurityMode.None);
                     // Replaces the placeholder in the shared static template. After the first run
                     // it no longer holds {1}, so a later port change would be ignored.
                     serviceEndpoint = serviceEndpoint.Replace("{1}", servicePort.ToString());

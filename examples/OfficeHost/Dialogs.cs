@@ -1,0 +1,127 @@
+namespace OfficeHost
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// The add-in's windows as a user sees them: reports each form (dialog, message box) when it
+    /// shows and hides, and lets the user press its buttons and type into its fields.
+    /// </summary>
+    public class Dialogs
+    {
+        private readonly TextWriter _output;
+        private readonly HashSet<Form> _shown = new HashSet<Form>();
+        private readonly System.Threading.Timer _timer;
+
+        public Dialogs(TextWriter output)
+        {
+            _output = output;
+            _timer = new System.Threading.Timer(state => Watch(), null, 0, 25);
+        }
+
+        public void List()
+        {
+            foreach (Form form in VisibleForms())
+            {
+                Say("dialog {0}", Describe(form));
+            }
+        }
+
+        /// <summary>
+        /// Clicks the button with that text or name on a visible form. The click runs on the form's
+        /// thread and is not waited for: it may open the next dialog.
+        /// </summary>
+        public void Press(string button)
+        {
+            Button target = VisibleForms().SelectMany(f => Controls(f).OfType<Button>())
+                .FirstOrDefault(b => Matches(b, button) && b.Enabled && b.Visible);
+            if (target == null)
+            {
+                Say("no button {0}", button);
+                return;
+            }
+            Say("pressed {0}", button);
+            target.BeginInvoke((MethodInvoker)target.PerformClick);
+        }
+
+        public void Type(string field, string text)
+        {
+            TextBox target = VisibleForms().SelectMany(f => Controls(f).OfType<TextBox>()).FirstOrDefault(t => Matches(t, field));
+            if (target == null)
+            {
+                Say("no field {0}", field);
+                return;
+            }
+            target.Invoke((MethodInvoker)(() => target.Text = text));
+            Say("typed into {0}", field);
+        }
+
+        private void Watch()
+        {
+            try
+            {
+                List<Form> visible = VisibleForms();
+                lock (_shown)
+                {
+                    foreach (Form form in visible.Where(f => !_shown.Contains(f)))
+                    {
+                        _shown.Add(form);
+                        Say("dialog shown: {0}", Describe(form));
+                    }
+                    foreach (Form form in _shown.Where(f => !visible.Contains(f)).ToList())
+                    {
+                        _shown.Remove(form);
+                        Say("dialog hidden: {0}", form.Name);
+                    }
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // The form list changed while it was read; the next round reads it again.
+            }
+        }
+
+        private List<Form> VisibleForms()
+        {
+            return System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+        }
+
+        private static string Describe(Form form)
+        {
+            IEnumerable<string> texts = Controls(form).Where(c => (c is Label || c is TextBox) && c.Text.Length > 0).Select(c => "\"" + c.Text + "\"");
+            IEnumerable<string> buttons = Controls(form).OfType<Button>().Where(b => b.Visible).Select(b => "[" + b.Text + "]");
+            return string.Format("{0} \"{1}\" {2} {3}", form.Name, form.Text, string.Join(" ", texts), string.Join(" ", buttons));
+        }
+
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control control in parent.Controls.Cast<Control>().ToList())
+            {
+                yield return control;
+                foreach (Control child in Controls(control))
+                {
+                    yield return child;
+                }
+            }
+        }
+
+        private static bool Matches(Control control, string name)
+        {
+            return string.Equals(control.Name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(control.Text.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private void Say(string format, params object[] args)
+        {
+            lock (_output)
+            {
+                _output.WriteLine(format, args);
+                _output.Flush();
+            }
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using AddInCoreAPI;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The Excel add-in as the host example loads it into the Office stand-in.
+    /// </summary>
+    public class ExcelAddInTests : IClassFixture<BookendServerFixture>
+    {
+        private readonly BookendServerFixture _server;
+
+        public ExcelAddInTests(BookendServerFixture server)
+        {
+            _server = server;
+            using (Bitmap logo = new Bitmap(2, 2))
+            {
+                logo.Save(Path.Combine(server.DataFolder, "owners", BookendServerFixture.OwnerId, "logo.png"), ImageFormat.Png);
+            }
+        }
+
+        [Fact]
+        public void PlainWorkbookOpensWithTheRibbonInTheOfficeLanguage()
+        {
+            string path = Path.Combine(TestDocuments.NewFolder(), "plain.xlsx");
+            TestDocuments.CreateWorkbook(path, "plain");
+            LanguageManager japanese = new LanguageManager();
+            japanese.DetectLanguage += () => "ja-jp";
+            japanese.Initializelanguage();
+
+            using (OfficeHostProcess office = new OfficeHostProcess("excel", "ja_JP.UTF-8", path))
+            {
+                office.WaitFor("opened plain.xlsx");
+                office.Send("enabled FileSaveAs");
+                office.WaitFor("FileSaveAs enabled=True");
+                office.Send("ribbon");
+                office.WaitFor("tab tabHoGoHelp \"" + japanese["tabHoGoHelp"] + "\"");
+                office.WaitFor("button btnHelp \"" + japanese["btnHelp"] + "\"");
+                office.Send("quit");
+                office.WaitFor("add-in shut down");
+                Assert.Equal(0, office.WaitForExit());
+            }
+        }
+
+        [Fact]
+        public void ProtectedWorkbookAsksForTheEmailAndCancelEndsTheOpenWithNothingDecrypted()
+        {
+            string folder = TestDocuments.NewFolder();
+            string content = Path.Combine(folder, "content.xlsx");
+            string path = Path.Combine(folder, "protected.xlsx");
+            TestDocuments.CreateWorkbook(content, "secret");
+            TestDocuments.CreateWorkbook(path, "cover");
+            TestDocuments.Protect(path, File.ReadAllBytes(content), new System.Uri(_server.Host).Authority, BookendServerFixture.OwnerId,
+                "F0E0D0C0B0A090807060504030201000", "000102030405060708090A0B0C0D0E0F");
+
+            using (OfficeHostProcess office = new OfficeHostProcess("excel", "en_US.UTF-8", path))
+            {
+                office.WaitFor("dialog shown: WaitingDialog");
+                office.WaitFor("dialog shown: RegisterForm");
+                office.Send("press Cancel");
+                office.WaitFor("protected.xlsx is not open");
+                office.WaitFor("add-in shut down");
+                Assert.Equal(0, office.WaitForExit());
+                Assert.False(Directory.Exists(Path.Combine(office.Home, ".config", "HoGoAddIn.2.02", "Excel")));
+                Assert.Contains("ThisAddIn_Shutdown complete", File.ReadAllText(Path.Combine(office.Home, ".config", "HoGoAddIn.2.02", "Logs", "HoGoAddIn.log")));
+            }
+        }
+    }
+}
