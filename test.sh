@@ -2,7 +2,7 @@
 # Installs what is missing (Debian packages), builds every project and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")"
-packages="mono-devel xvfb xauth libgdiplus gcc make libc6-dev libx11-dev libxres-dev openssl ca-certificates ca-certificates-mono"
+packages="mono-devel xvfb xauth libgdiplus gcc make libc6-dev libx11-dev libxres-dev openssl ca-certificates ca-certificates-mono cups-daemon cups-client"
 missing=""
 for p in $packages; do
   dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
@@ -13,4 +13,7 @@ if [ -n "$missing" ]; then
 fi
 export MONO_IOMAP=all
 dotnet build Security.sln
+# Printers come from CUPS; the help and network buttons reach the programs of stubs/Shell.
+pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
+bash stubs/Shell/register.sh
 xvfb-run -a dotnet test Security.sln --no-build

@@ -51,6 +51,25 @@ namespace OfficeHost
         public void Type(string field, string text)
         {
             TextBox target = VisibleForms().SelectMany(f => Controls(f).OfType<TextBox>()).FirstOrDefault(t => Matches(t, field));
+            Control choice = target != null ? null : VisibleForms().SelectMany(f => Controls(f))
+                .FirstOrDefault(c => (c is ComboBox || c is NumericUpDown || c is CheckBox || c is RadioButton) && Matches(c, field));
+            if (choice != null)
+            {
+                // A list takes the item with that text, a number its value, a box or button true/false.
+                choice.Invoke((MethodInvoker)(() =>
+                {
+                    if (choice is ComboBox)
+                        ((ComboBox)choice).SelectedIndex = ((ComboBox)choice).FindStringExact(text);
+                    else if (choice is NumericUpDown)
+                        ((NumericUpDown)choice).Value = decimal.Parse(text);
+                    else if (choice is CheckBox)
+                        ((CheckBox)choice).Checked = bool.Parse(text);
+                    else
+                        ((RadioButton)choice).Checked = bool.Parse(text);
+                }));
+                Say("set {0} to {1}", field, text);
+                return;
+            }
             if (target == null)
             {
                 Say("no field {0}", field);
@@ -93,6 +112,10 @@ namespace OfficeHost
         private static string Describe(Form form)
         {
             IEnumerable<string> texts = Controls(form).Where(c => (c is Label || c is TextBox) && c.Text.Length > 0).Select(c => "\"" + c.Text + "\"");
+            // A message box draws its text itself (Mono keeps it in msgbox_text); a picture box with
+            // an image shows as <its name>.
+            object message = form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(form);
+            texts = (message != null ? new[] { "\"" + message + "\"" } : texts).Concat(Controls(form).OfType<PictureBox>().Where(p => p.Image != null).Select(p => "<" + p.Name + ">"));
             IEnumerable<string> buttons = Controls(form).OfType<Button>().Where(b => b.Visible).Select(b => "[" + b.Text + "]");
             return string.Format("{0} \"{1}\" {2} {3}", form.Name, form.Text, string.Join(" ", texts), string.Join(" ", buttons));
         }

@@ -383,7 +383,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         {
             _application.Call(() =>
             {
-                Selection selection = new Selection(Window);
+                Selection selection = new Selection();
                 if (_application.OnWindowBeforeDoubleClick(selection))
                 {
                     return;
@@ -496,14 +496,11 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
+    /// <summary>
+    /// What the user selected in a window; the add-in's handlers read nothing of it.
+    /// </summary>
     public class Selection
     {
-        internal Selection(DocumentWindow window)
-        {
-            Parent = window;
-        }
-
-        public DocumentWindow Parent { get; private set; }
     }
 
     /// <summary>

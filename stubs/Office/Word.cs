@@ -178,7 +178,8 @@ namespace Microsoft.Office.Interop.Word
             {
                 DocumentChange();
             }
-            if (doc != null && WindowActivate != null)
+            // A DocumentChange handler may have closed the document or activated another.
+            if (doc != null && _activeDocument == doc && WindowActivate != null)
             {
                 WindowActivate(doc, doc.Window);
             }

@@ -42,6 +42,41 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// A Word document with one paragraph holding the text.
+        /// </summary>
+        public static void CreateDocument(string path, string text)
+        {
+            using (WordprocessingDocument document = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+            {
+                document.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+                    new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text(text)))));
+            }
+        }
+
+        /// <summary>
+        /// A presentation with that many empty slides.
+        /// </summary>
+        public static void CreatePresentation(string path, int slides)
+        {
+            using (PresentationDocument document = PresentationDocument.Create(path, PresentationDocumentType.Presentation))
+            {
+                PresentationPart presentationPart = document.AddPresentationPart();
+                DocumentFormat.OpenXml.Presentation.SlideIdList slideIds = new DocumentFormat.OpenXml.Presentation.SlideIdList();
+                for (int i = 0; i < slides; i++)
+                {
+                    SlidePart slidePart = presentationPart.AddNewPart<SlidePart>();
+                    slidePart.Slide = new DocumentFormat.OpenXml.Presentation.Slide(new DocumentFormat.OpenXml.Presentation.CommonSlideData(new DocumentFormat.OpenXml.Presentation.ShapeTree(
+                        new DocumentFormat.OpenXml.Presentation.NonVisualGroupShapeProperties(new DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties { Id = 1U, Name = string.Empty },
+                            new DocumentFormat.OpenXml.Presentation.NonVisualGroupShapeDrawingProperties(), new DocumentFormat.OpenXml.Presentation.ApplicationNonVisualDrawingProperties()),
+                        new DocumentFormat.OpenXml.Presentation.GroupShapeProperties())));
+                    slideIds.Append(new DocumentFormat.OpenXml.Presentation.SlideId { Id = (uint)(256 + i), RelationshipId = presentationPart.GetIdOfPart(slidePart) });
+                }
+                presentationPart.Presentation = new DocumentFormat.OpenXml.Presentation.Presentation(slideIds,
+                    new DocumentFormat.OpenXml.Presentation.SlideSize { Cx = 9144000, Cy = 6858000 }, new DocumentFormat.OpenXml.Presentation.NotesSize { Cx = 6858000, Cy = 9144000 });
+            }
+        }
+
+        /// <summary>
         /// Turns the Office file at path into a protected document of the owner on the server
         /// (host:port), holding the content encrypted with the key and IV (Base16); returns its
         /// metadata.

@@ -1104,6 +1104,7 @@ namespace AddInCoreAPI.BusinessLogic
         private bool GetLicense(GetLicenseResponse licenseResponse, string contentId)
         {
             bool result = false;
+            bool isWaiting = _waitingDialog.IsVisible;
             if (licenseResponse.StatusCode == HttpStatusCode.OK)
             {
                 string status = licenseResponse.LicenseModel.Status;
@@ -1146,7 +1147,7 @@ namespace AddInCoreAPI.BusinessLogic
                         ShowWaitingDialog(false);
                         MessageBox.Show(LanguageManager.Instance()["SystemErrorMessage"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
-                        ShowWaitingDialog(true);
+                        ShowWaitingDialog(isWaiting);
                         break;
                 }
             }

@@ -998,11 +998,6 @@ namespace FenveNor {
             }
         }
 
-        /// <summary>
-        /// The drag-and-drop state is read before StopMonitoringDragAndDrop, so it reflects the
-        /// state at shutdown. PowerPoint processes are killed only when drag and drop had been
-        /// started.
-        /// </summary>
         private void ThisAddIn_Startup(object sender, EventArgs e) {
             this.Application.WindowActivate += new PowerPoint.EApplication_WindowActivateEventHandler(this.Application_WindowActivate);
             this.Application.WindowDeactivate += new PowerPoint.EApplication_WindowDeactivateEventHandler(this.Application_WindowDeactivate);
@@ -1016,6 +1011,11 @@ namespace FenveNor {
             BlackListAddInChecker.Instance().DocType = DocumentType.PowerPoint;
         }
 
+        /// <summary>
+        /// The drag-and-drop state is read before StopMonitoringDragAndDrop, so it reflects the
+        /// state at shutdown. PowerPoint processes are killed only when drag and drop had been
+        /// started.
+        /// </summary>
         private void ThisAddIn_Shutdown(object sender, EventArgs e) {
             try {
                 this.ClearTempFile();

@@ -1,0 +1,301 @@
+// Starts behind the licence check: the Excel add-in (BrataNix) in this process, loaded into the
+// Office stand-in by OfficeHost's own classes, with a protected document handed to its
+// DocumentManager where RegisterUserAndLicense would have handed it (licence and key set, document
+// tracked and queued for opening); no stored licence, setting or server answer is involved.
+//
+// Use (tests of one class share nothing; put them in the collection, which runs alone):
+//   [Collection(BehindLicence.Collection)]
+//   using (BehindLicence excel = new BehindLicence())
+//   {
+//       IDocumentModel document = excel.Open(path, BehindLicence.License(keyBase16));  // returns once the decrypted copy is open
+//       Task save = excel.Start(office => office.Save());       // an Office command; it may wait on a dialog
+//       excel.Click(excel.Dialog("_saveConfirmingDialog"), "SaveBtn");
+//       save.Wait();
+//       BehindLicence.WaitUntil(() => !excel.Manager.IsSavingOrUploadBackground(), "the save");
+//   }
+// Office: the host's ExcelOffice (Open, Activate, Edit, Save, Print, Close); Excel: the stand-in
+// Application; AddIn: the add-in (DocumentManager's OfficeInstance); Manager: its DocumentManager;
+// Enabled(id): a ribbon control's state as Office asks it; Field<T>(name): DocumentManager's private
+// field; Dialog(field): that DocumentManager form once shown; WaitForForm(match): any shown form (a
+// message box); Text(form): its message; Click(form, button): presses a button by name or text.
+// ReadMetaData(path) and Decrypt(path, key) read a protected file as the add-in does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using AddInCoreAPI;
+using AddInCoreAPI.BusinessLogic;
+using AddInCoreAPI.EncryptService;
+using AddInCoreAPI.ICoreAPI;
+using AddInCoreAPI.Model;
+using DocumentFormat.OpenXml.CustomProperties;
+using DocumentFormat.OpenXml.Packaging;
+using Microsoft.Office.Tools;
+using OfficeHost;
+using Xunit;
+using Xunit.Sdk;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace Security.Tests
+{
+    public sealed class BehindLicence : IDisposable
+    {
+        public const string Collection = "BehindLicence";
+
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
+        private readonly StringWriter _output = new StringWriter();
+        private readonly Thread _thread;
+        private Control _mainThread;
+
+        /// <summary>
+        /// Excel with the add-in loaded as OfficeHost loads it (constructor, Initialize, data
+        /// bindings, Startup, ribbon and its onLoad), on an Office main thread of its own.
+        /// </summary>
+        public BehindLicence()
+        {
+            Exception failure = null;
+            ManualResetEventSlim ready = new ManualResetEventSlim();
+            _thread = new Thread(() =>
+            {
+                try
+                {
+                    _mainThread = new Control();
+                    _mainThread.CreateControl();
+                    Office = new ExcelOffice(_output);
+                    EntryPoint addIn = Office.CreateAddIn();
+                    addIn.Initialize(Office);
+                    addIn.InitializeDataBindings();
+                    addIn.FinishInitialization();
+                    AddIn = (BrataNix.ThisAddIn)addIn;
+                    Ribbon = new Ribbon(addIn, Office.RibbonId, _output);
+                    Manager = (DocumentManager)AddIn.DocManager;
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+                ready.Set();
+                if (failure == null)
+                {
+                    System.Windows.Forms.Application.Run();
+                }
+            }) { IsBackground = true };
+            _thread.SetApartmentState(ApartmentState.STA);
+            _thread.Start();
+            ready.Wait();
+            if (failure != null)
+            {
+                throw new XunitException("the add-in did not start: " + failure);
+            }
+        }
+
+        public ExcelOffice Office { get; private set; }
+
+        public Excel.Application Excel
+        {
+            get { return (Excel.Application)Office.Application; }
+        }
+
+        public BrataNix.ThisAddIn AddIn { get; private set; }
+
+        public DocumentManager Manager { get; private set; }
+
+        public Ribbon Ribbon { get; private set; }
+
+        /// <summary>
+        /// What the host printed (Office events, ribbon answers).
+        /// </summary>
+        public string Output
+        {
+            get
+            {
+                lock (_output)
+                {
+                    return _output.ToString();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A licence as the server would grant it, with the content key (Base16) and its rights.
+        /// </summary>
+        public static DocumentLicense License(string keyBase16, bool editable = true, bool printable = true, bool unlockable = true)
+        {
+            return new DocumentLicense { Key = keyBase16, Editable = editable, Printable = printable, DecryptFileAllow = unlockable.ToString(), UserID = "user1", ExpiryDate = DateTime.Now.AddDays(1) };
+        }
+
+        /// <summary>
+        /// Opens the protected file behind the licence check: the document is tracked as
+        /// OpenDocument tracks it, Office opens the original (the add-in's WorkbookActivate starts
+        /// the worker and the blocking), and the document goes to the open queue with the licence
+        /// and its key, as RegisterUserAndLicense would send it. Returns once the decrypted copy is
+        /// open.
+        /// </summary>
+        public IDocumentModel Open(string path, DocumentLicense license)
+        {
+            DocumentMetaData metaData = ReadMetaData(path);
+            metaData.AESKeyForDecrypt = license.Key;
+            license.ContentId = metaData.ContentId;
+            IDocumentModel document = new DocumentModel
+            {
+                Name = Path.GetFileName(path),
+                FullPath = path,
+                IsActive = true,
+                Status = StatusDocument.Waiting,
+                Type = DocumentType.Excel,
+                MetaData = metaData,
+                License = license
+            };
+            lock (Field<object>("_lock"))
+            {
+                Field<List<IDocumentModel>>("_openingDocumentList").ForEach(doc => doc.IsActive = false);
+                Field<List<IDocumentModel>>("_openingDocumentList").Add(document);
+            }
+            Office.Open(path);
+            lock (Field<object>("_lock"))
+            {
+                Field<Queue<IDocumentModel>>("_openQueue").Enqueue(document);
+            }
+            WaitUntil(() => document.Status == StatusDocument.Opening, "the decrypted copy of " + path + " to open");
+            return document;
+        }
+
+        /// <summary>
+        /// Runs an Office command as the user does it; the stand-in carries it to Office's main
+        /// thread. The task ends when the command has returned.
+        /// </summary>
+        public Task Start(Action<ExcelOffice> command)
+        {
+            return Task.Factory.StartNew(() => command(Office), TaskCreationOptions.LongRunning);
+        }
+
+        /// <summary>
+        /// The state Office gives the ribbon control (the add-in's getEnabled), asked on Office's
+        /// main thread.
+        /// </summary>
+        public bool Enabled(string controlId)
+        {
+            _mainThread.Invoke((MethodInvoker)(() => Ribbon.Enabled(controlId)));
+            string line = Output.Split('\n').Last(l => l.StartsWith(controlId + " enabled="));
+            return line.Trim().EndsWith("True");
+        }
+
+        public T Field<T>(string name)
+        {
+            return (T)typeof(DocumentManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Manager);
+        }
+
+        /// <summary>
+        /// The DocumentManager form held in that field, once it is shown.
+        /// </summary>
+        public Form Dialog(string field)
+        {
+            Form form = Field<Form>(field);
+            WaitUntil(() => form.Visible, field + " to show");
+            return form;
+        }
+
+        public static Form WaitForForm(Func<Form, bool> match)
+        {
+            Form found = null;
+            WaitUntil(() => (found = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Visible && match(f))) != null, "a form to show");
+            return found;
+        }
+
+        /// <summary>
+        /// The form's message: its labels, or what a message box says.
+        /// </summary>
+        public static string Text(Form form)
+        {
+            FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            return message != null ? (string)message.GetValue(form) : string.Join("\n", form.Controls.OfType<Label>().Select(l => l.Text));
+        }
+
+        /// <summary>
+        /// Presses the button (by name or text) on the form's own thread, as a user's click.
+        /// </summary>
+        public static void Click(Form form, string button)
+        {
+            Button target = form.Controls.OfType<Button>().First(b => b.Name == button || b.Text.Replace("&", "") == button);
+            target.Invoke((MethodInvoker)target.PerformClick);
+        }
+
+        public static void WaitUntil(Func<bool> condition, string what)
+        {
+            DateTime end = DateTime.UtcNow + Timeout;
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    throw new XunitException("waited in vain for " + what);
+                }
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>
+        /// The metadata as the add-in reads it: the part named by BookendMetadataID.
+        /// </summary>
+        public static DocumentMetaData ReadMetaData(string path)
+        {
+            using (SpreadsheetDocument file = SpreadsheetDocument.Open(path, false))
+            {
+                string id = file.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>().First(p => p.Name == "BookendMetadataID").InnerText;
+                return new DocumentMetaData(ReadPart(file, id)) { MetaDataId = id };
+            }
+        }
+
+        /// <summary>
+        /// The content of the protected file, decrypted with the key (Base16) and the metadata's IV.
+        /// </summary>
+        public static byte[] Decrypt(string path, string keyBase16)
+        {
+            DocumentMetaData metaData = ReadMetaData(path);
+            metaData.AESKeyForDecrypt = keyBase16;
+            using (SpreadsheetDocument file = SpreadsheetDocument.Open(path, false))
+            {
+                AESEncryptor encryptor = new AESEncryptor { KeyInByte = metaData.AESKeyInBytesForDecrypt, InitialVectorInByte = metaData.AESIVInBytesForDecrypt };
+                return encryptor.Decrypt(Convert.FromBase64String(ReadPart(file, metaData.DataId)));
+            }
+        }
+
+        /// <summary>
+        /// Ends as Office does on quit: waits for a running save, closes the open workbooks
+        /// (unchanged, so without asking), shuts the add-in down and ends Office's thread.
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                WaitUntil(() => !Manager.IsSavingOrUploadBackground(), "the background save to end");
+                AddIn.isChangeContent = false;
+                Start(office => office.Quit()).Wait(Timeout);
+                _mainThread.Invoke((MethodInvoker)(() => ((EntryPoint)AddIn).OnShutdown()));
+            }
+            finally
+            {
+                _mainThread.BeginInvoke((MethodInvoker)System.Windows.Forms.Application.ExitThread);
+                _thread.Join(Timeout);
+            }
+        }
+
+        private static string ReadPart(SpreadsheetDocument file, string id)
+        {
+            CustomXmlPart part = file.WorkbookPart.CustomXmlParts.First(p => p.CustomXmlPropertiesPart.DataStoreItem.ItemId == id);
+            using (Stream stream = part.GetStream())
+            {
+                return XDocument.Load(stream).Root.Element("data").Value;
+            }
+        }
+    }
+
+    [CollectionDefinition(BehindLicence.Collection, DisableParallelization = true)]
+    public class BehindLicenceCollection
+    {
+    }
+}
