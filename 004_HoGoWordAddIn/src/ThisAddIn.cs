@@ -986,7 +986,6 @@ namespace HoGoWordAddIn
             this.Application.WindowDeactivate += new Word.ApplicationEvents4_WindowDeactivateEventHandler(Application_WindowDeactivate);
             this.Application.WindowSelectionChange += new Word.ApplicationEvents4_WindowSelectionChangeEventHandler(Document_ContentChange);
             BlackListAddInChecker.Instance().RestartApplication += new BlackListAddInChecker.RestartApplicationDelegate(RestartApplication);
-            BlackListAddInChecker.Instance().DisableDragandDrop += () => Application.Options.AllowDragAndDrop = false;
             BlackListAddInChecker.Instance().DocType = DocumentType.Word;
         }
 

@@ -15,8 +15,8 @@
 //   }
 // Office: the host's ExcelOffice (Open, Activate, Edit, Save, Print, Close); Excel: the stand-in
 // Application; AddIn: the add-in (DocumentManager's OfficeInstance); Manager: its DocumentManager;
-// Enabled(id): a ribbon control's state as Office asks it; Field<T>(name): DocumentManager's private
-// field; Dialog(field): that DocumentManager form once shown; WaitForForm(match): any shown form (a
+// Enabled(id): a ribbon control's state as Office asks it; Field<T>(name) / SetField(name, value):
+// DocumentManager's private field; Dialog(field): that DocumentManager form once shown; WaitForForm(match): any shown form (a
 // message box); Text(form): its message; Click(form, button): presses a button by name or text.
 // ReadMetaData(path) and Decrypt(path, key) read a protected file as the add-in does.
 using System;
@@ -67,6 +67,12 @@ namespace Security.Tests
                     _mainThread = new Control();
                     _mainThread.CreateControl();
                     Office = new ExcelOffice(_output);
+                    // Office loads each add-in into an AppDomain of its own; here they share one,
+                    // so the add-in's VSTO Globals (set once per AppDomain) start empty again.
+                    foreach (FieldInfo global in typeof(BrataNix.ThisAddIn).Assembly.GetType("BrataNix.Globals").GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                    {
+                        global.SetValue(null, null);
+                    }
                     EntryPoint addIn = Office.CreateAddIn();
                     addIn.Initialize(Office);
                     addIn.InitializeDataBindings();
@@ -175,6 +181,15 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Clicks the add-in's ribbon control on Office's main thread, as Office does; the task ends
+        /// when the click has returned (it may wait on a dialog).
+        /// </summary>
+        public Task ClickRibbon(string controlId)
+        {
+            return Start(office => _mainThread.Invoke((MethodInvoker)(() => Ribbon.Click(controlId))));
+        }
+
+        /// <summary>
         /// The state Office gives the ribbon control (the add-in's getEnabled), asked on Office's
         /// main thread.
         /// </summary>
@@ -188,6 +203,11 @@ namespace Security.Tests
         public T Field<T>(string name)
         {
             return (T)typeof(DocumentManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Manager);
+        }
+
+        public void SetField(string name, object value)
+        {
+            typeof(DocumentManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Manager, value);
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using AddInCoreAPI;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Utility;
 using DocumentFormat.OpenXml.Packaging;
@@ -38,6 +40,41 @@ namespace Security.Tests
                 Assert.False(excel.Excel.IsKeyEnabled("{F12}"));
                 Assert.False(excel.Enabled("FileSaveAs"));
             }
+        }
+
+        [Fact]
+        public void SaveWritesTheEditedCopyIntoTheOriginalAndTheNextSaveUpdatesTheSameMetadataPart()
+        {
+            string path = NewProtectedWorkbook("secret", "127.0.0.1:1");
+            IDocumentModel document;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                document = excel.Open(path, BehindLicence.License(Key));
+                Save(excel, document, "first edit", "SaveBtn");
+                Save(excel, document, "second edit", "SaveBtn");
+            }
+
+            Assert.Equal("second edit", CellA1(BehindLicence.Decrypt(path, Key)));
+            Assert.Equal(document.MetaData.MetaDataId, BehindLicence.ReadMetaData(path).MetaDataId);
+            using (SpreadsheetDocument original = SpreadsheetDocument.Open(path, false))
+            {
+                Assert.Equal(2, original.WorkbookPart.CustomXmlParts.Count());
+            }
+        }
+
+        /// <summary>
+        /// Edits A1 of the decrypted copy, saves it in Office, answers the add-in's save dialog with
+        /// the button and waits until the encrypted content is written back.
+        /// </summary>
+        private static void Save(BehindLicence excel, IDocumentModel document, string text, string button)
+        {
+            string metaDataId = document.MetaData.MetaDataId;
+            excel.Start(office => office.Edit("A1", text)).Wait();
+            Task save = excel.Start(office => office.Save());
+            BehindLicence.Click(excel.Dialog("_saveConfirmingDialog"), button);
+            save.Wait();
+            BehindLicence.WaitUntil(() => document.MetaData.MetaDataId != metaDataId && document.Status == StatusDocument.Opening
+                && !excel.Manager.IsSavingOrUploadBackground(), "the save to end");
         }
 
         private static string NewProtectedWorkbook(string text, string serverHost)

@@ -589,8 +589,8 @@ namespace AddInCoreAPI.BusinessLogic
                         {
                             // The ref parameter is reassigned to the active document. The caller's
                             // variable then refers to that document, not necessarily the one it
-                            // passed in.
-                            document = _openingDocumentList.Find(doc => doc.IsActive);
+                            // passed in; with none active (Cancel removes it) it keeps the one passed in.
+                            document = _openingDocumentList.Find(doc => doc.IsActive) ?? document;
                             if (document != null && document.Status == StatusDocument.Cancel)
                             {
                                 isBackSubmitPinCode = false;
@@ -2533,6 +2533,7 @@ namespace AddInCoreAPI.BusinessLogic
         {
             _registerEmailForm.EmailAddressTxt.Text = string.Empty;
             _submitPinCodeForm.PinCodeTxt.Text = string.Empty;
+            _submitPinCodeForm.IsBack = false;
 
             ShowSubmitPinCodeForm(false, string.Empty, string.Empty);
             IDocumentModel document = _openingDocumentList.Find(doc => doc.IsActive);
@@ -3157,7 +3158,8 @@ namespace AddInCoreAPI.BusinessLogic
             foreach (string part in pathParts)
             {
                 trimmedPart = part.Trim();
-                if (trimmedPart == string.Empty)
+                // A UNC path ("\\server\share\...") starts with two empty parts.
+                if (trimmedPart == string.Empty && !(newSavePath.StartsWith("\\\\") && normalizedPath.Length < 2))
                 {
                     return false;
                 }

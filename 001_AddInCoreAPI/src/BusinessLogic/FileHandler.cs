@@ -18,9 +18,16 @@ namespace AddInCoreAPI.BusinessLogic
             // Creates any missing folders on the path, so a new file can be opened in a folder
             // that does not exist yet; an existing folder is left as is.
             Directory.CreateDirectory(directoryPath);
-            DirectorySecurity directorySecurity = Directory.GetAccessControl(directoryPath);
-            FileSystemAccessRule rule = new FileSystemAccessRule(Environment.UserDomainName + @"\" + Environment.UserName, FileSystemRights.FullControl,AccessControlType.Allow);
-            directorySecurity.AddAccessRule(rule);
+            try
+            {
+                DirectorySecurity directorySecurity = Directory.GetAccessControl(directoryPath);
+                FileSystemAccessRule rule = new FileSystemAccessRule(Environment.UserDomainName + @"\" + Environment.UserName, FileSystemRights.FullControl,AccessControlType.Allow);
+                directorySecurity.AddAccessRule(rule);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono keeps no access control lists; the file is opened all the same.
+            }
             // FileShare.ReadWrite lets other readers and writers open the same file at the same
             // time.
             Stream = new FileStream(path, fileMode, fileAccess,FileShare.ReadWrite);
@@ -32,15 +39,15 @@ namespace AddInCoreAPI.BusinessLogic
 
         public void Read(byte[] plainData, int offset, int count)
         {
-            // Starts an asynchronous read and then blocks until it ends, so the call returns only
-            // once the read is done; the byte count read is not returned.
-            Stream.BeginRead(plainData,offset,count,null,null).AsyncWaitHandle.WaitOne();
+            // Reads on the caller's thread, not on a pool thread (DocumentManager's timer ticks
+            // waiting on its lock can hold every pool thread); the byte count read is not returned.
+            Stream.Read(plainData,offset,count);
         }
 
         public void Write(byte[] data, int offset, int count)
         {
-            // Blocks the caller until the asynchronous write has finished.
-            Stream.BeginWrite(data,offset,count,null,null).AsyncWaitHandle.WaitOne();
+            // Writes on the caller's thread, as Read does.
+            Stream.Write(data,offset,count);
         }
 
         #endregion

@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AddInCoreAPI;
+using AddInCoreAPI.BusinessLogic;
+using AddInCoreAPI.ICoreAPI;
+using AddInCoreAPI.Model;
+using HoGoForm;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Behind the licence check, through the Excel add-in: unlock copy, print, copy blocking; and
+    /// the rules they rest on.
+    /// </summary>
+    [Collection(BehindLicence.Collection)]
+    public class BehindLicenceUnlockPrintTests
+    {
+        private const string Key = "F0E0D0C0B0A090807060504030201000";
+        private const string Iv = "000102030405060708090A0B0C0D0E0F";
+
+        [Fact]
+        public void UnlockWritesTheDecryptedDocumentToThePathGivenAndReportsIt()
+        {
+            string content;
+            string path = NewProtectedWorkbook(out content);
+            string copy = Path.Combine(Path.GetDirectoryName(path), "copies", "open.xlsx");
+            using (BehindLicence excel = new BehindLicence())
+            {
+                excel.Open(path, BehindLicence.License(Key));
+                Task click = excel.ClickRibbon("btUnlock");
+                UnlockConfirmingDialog dialog = (UnlockConfirmingDialog)excel.Dialog("_unlockConfirmingDialog");
+                Assert.Equal(Path.Combine(Path.GetDirectoryName(path), "unlock_protected.xlsx"), dialog.txtBrowserFile.Text);
+                dialog.Invoke((MethodInvoker)(() => dialog.txtBrowserFile.Text = copy));
+                BehindLicence.Click(dialog, "CopyBtn");
+                Assert.True(click.Wait(TimeSpan.FromSeconds(60)));
+
+                Assert.Equal(LanguageManager.Instance()["UnlockSuccessful"] + copy, CloseMessageBox());
+                Assert.Equal(File.ReadAllBytes(content), File.ReadAllBytes(copy));
+            }
+        }
+
+        /// <summary>
+        /// The unlock target is refused, with the core's message, when it is the original, is not
+        /// a rooted path naming a file, has no file name, or has another extension than the type.
+        /// </summary>
+        [Theory]
+        [InlineData("{0}/protected.xlsx", DocumentType.Excel, "FileNameOpened")]
+        [InlineData("copies/open.xlsx", DocumentType.Excel, "WrongFormatPath")]
+        [InlineData("{0}/copies/", DocumentType.Excel, "WrongFormatPath")]
+        [InlineData("{0}/open", DocumentType.Excel, "FileNameBlank")]
+        [InlineData("{0}/.xlsx", DocumentType.Excel, "FileNameBlank")]
+        [InlineData("{0}/open.docx", DocumentType.Excel, "MessageExtentionExcel")]
+        [InlineData("{0}/open.xlsx", DocumentType.Word, "MessageExtentionWord")]
+        [InlineData("{0}/open.docx", DocumentType.PowerPoint, "MessageExtentionPPTX")]
+        public void UnlockTargetIsRefusedWithTheCoresMessage(string target, DocumentType type, string message)
+        {
+            string folder = TestDocuments.NewFolder();
+            string unlockPath = string.Format(target, folder);
+            DocumentManager manager = new DocumentManager(null);
+            IDocumentModel document = new DocumentModel { Name = "protected.xlsx", Type = type };
+            if (!LanguageManager.Instance().isReady)
+            {
+                // As the add-in does on its first activation (here with the default language).
+                LanguageManager.Instance().Initializelanguage();
+            }
+
+            Task unlock = Task.Run(() => manager.OpenUnlockDocument(document, Path.Combine(folder, "protected.xlsx"), unlockPath));
+
+            Assert.Equal(LanguageManager.Instance()[message], CloseMessageBox());
+            Assert.True(unlock.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Empty(Field<Queue<IDocumentModel>>(manager, "_openQueue"));
+        }
+
+        /// <summary>
+        /// The path check takes this platform's rooted paths, drive-letter and UNC paths (trimming
+        /// each part).
+        /// </summary>
+        [Theory]
+        [InlineData("/tmp/copies/open.xlsx", "/tmp/copies/open.xlsx")]
+        [InlineData("C:\\ copies \\open.xlsx", "C:\\copies\\open.xlsx")]
+        [InlineData("\\\\server\\share\\open.xlsx", "\\\\server\\share\\open.xlsx")]
+        public void PathCheckTakesRootedDriveLetterAndUncPaths(string path, string normalized)
+        {
+            object[] arguments = { path };
+            bool isValid = (bool)typeof(DocumentManager).GetMethod("IsValidFilename", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(new DocumentManager(null), arguments);
+
+            Assert.True(isValid);
+            Assert.Equal(normalized, arguments[0]);
+        }
+
+        /// <summary>
+        /// Printing is cancelled for a licence that does not allow it, and refused with the core's
+        /// message for a PDF, XPS or black-listed printer; another printer prints.
+        /// </summary>
+        [Theory]
+        [InlineData("Printer on Ne00:", true, true, false)]
+        [InlineData("Printer on Ne00:", false, false, false)]
+        [InlineData("Save as pdf on Ne01:", true, false, true)]
+        [InlineData("Microsoft XPS Document Writer on Ne02:", true, false, true)]
+        [InlineData("Blocked Printer on Ne03:", true, false, true)]
+        public void PrintGoesOnlyToAnAllowedPrinterWhenTheLicenceAllowsIt(string printer, bool printable, bool printed, bool refusedWithMessage)
+        {
+            string content;
+            string path = NewProtectedWorkbook(out content);
+            string blackList = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinterBlackList.txt");
+            File.WriteAllText(blackList, "Blocked Printer\n");
+            try
+            {
+                using (BehindLicence excel = new BehindLicence())
+                {
+                    excel.Open(path, BehindLicence.License(Key, printable: printable));
+                    excel.Excel.ActivePrinter = printer;
+                    Task<bool> print = Task.Run(() => excel.Excel.ActiveWorkbook.PrintOut());
+
+                    if (refusedWithMessage)
+                    {
+                        Assert.Equal(LanguageManager.Instance()["PrinterBlackListMessage"], CloseMessageBox());
+                    }
+                    Assert.True(print.Wait(TimeSpan.FromSeconds(60)));
+                    Assert.Equal(printed, print.Result);
+                }
+            }
+            finally
+            {
+                File.Delete(blackList);
+            }
+        }
+
+        /// <summary>
+        /// Activating the decrypted copy takes a clipboard snapshot; deactivating it clears the
+        /// clipboard only when it changed since, closing it always clears it.
+        /// </summary>
+        [Fact]
+        public void ClipboardIsClearedWhenTheProtectedCopyDeactivatesAfterACopyAndWhenItCloses()
+        {
+            string content;
+            string path = NewProtectedWorkbook(out content);
+            string plain = Path.Combine(Path.GetDirectoryName(path), "plain.xlsx");
+            TestDocuments.CreateWorkbook(plain, "plain");
+            Clipboard.SetText("before");
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                Clipboard.SetText("secret");
+                excel.Office.Open(plain);
+                Assert.False(Clipboard.ContainsText());
+
+                Clipboard.SetText("outside");
+                excel.Office.Activate(document.ContentPath);
+                excel.Office.Activate("plain.xlsx");
+                Assert.Equal("outside", Clipboard.GetText());
+
+                excel.Office.Activate(document.ContentPath);
+                excel.Office.Close();
+                Assert.False(Clipboard.ContainsText());
+            }
+        }
+
+        /// <summary>
+        /// The ribbon rules for the active protected document (by its licence; a plain document
+        /// tracks none): Office 2010 and later, Office 2007, and the default for plain documents.
+        /// </summary>
+        [Theory]
+        [InlineData("GetEnabled", "FileSaveAs", "full", false)]
+        [InlineData("GetEnabled", "FileSave", "full", true)]
+        [InlineData("GetEnabled", "FileSave", "read-only", false)]
+        [InlineData("GetEnabled", "FilePrintQuick", "no print", false)]
+        [InlineData("GetEnabled", "btUnlock", "no unlock", false)]
+        [InlineData("GetEnabled", "FileSave", "plain", false)]
+        [InlineData("GetEnabled2007", "FileSaveAsMenu", "full", false)]
+        [InlineData("GetEnabled2007", "FilePrint", "no print", false)]
+        [InlineData("GetEnabled2007", "FilePrint", "full", true)]
+        [InlineData("GetEnabledDefault", "ScreenshotInsertGallery", "full", false)]
+        [InlineData("GetEnabledDefault", "FileSaveAs", "full", true)]
+        [InlineData("GetEnabledDefault", "ScreenshotInsertGallery", "plain", true)]
+        public void RibbonControlIsEnabledByTheActiveDocumentsLicence(string rule, string controlId, string licence, bool enabled)
+        {
+            DocumentManager manager = new DocumentManager(null);
+            if (licence != "plain")
+            {
+                Field<List<IDocumentModel>>(manager, "_openingDocumentList").Add(new DocumentModel
+                {
+                    IsActive = true,
+                    Type = DocumentType.Excel,
+                    License = BehindLicence.License(Key, licence != "read-only", licence != "no print", licence != "no unlock")
+                });
+            }
+
+            Assert.Equal(enabled, typeof(DocumentManager).GetMethod(rule).Invoke(manager, new object[] { controlId, DocumentType.Excel }));
+        }
+
+        private static string NewProtectedWorkbook(out string content)
+        {
+            string folder = TestDocuments.NewFolder();
+            string path = Path.Combine(folder, "protected.xlsx");
+            content = Path.Combine(folder, "content.xlsx");
+            TestDocuments.CreateWorkbook(content, "secret");
+            TestDocuments.CreateWorkbook(path, "cover");
+            TestDocuments.Protect(path, File.ReadAllBytes(content), "127.0.0.1:1", BookendServerFixture.OwnerId, Key, Iv);
+            return path;
+        }
+
+        /// <summary>
+        /// The message of the message box that shows next, once its OK is pressed.
+        /// </summary>
+        private static string CloseMessageBox()
+        {
+            Form messageBox = BehindLicence.WaitForForm(form => form.GetType().Name == "MessageBoxForm");
+            string text = BehindLicence.Text(messageBox);
+            BehindLicence.Click(messageBox, "OK");
+            return text;
+        }
+
+        private static T Field<T>(DocumentManager manager, string name)
+        {
+            return (T)typeof(DocumentManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+        }
+    }
+}

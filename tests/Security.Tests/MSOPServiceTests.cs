@@ -1,0 +1,113 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
+using AddInCoreAPI;
+using AddInCoreAPI.Utility;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The MSOPService helper the build installed under the user's application data, started and
+    /// commanded by the add-ins' client, and the msoptcp.xml file the add-ins share it through.
+    /// The helper is found by its process name, so these run alone.
+    /// </summary>
+    [Collection(MSOPServiceTests.Collection)]
+    public class MSOPServiceTests
+    {
+        public const string Collection = "MSOPService";
+
+        private static readonly string TcpFile = Path.Combine(Util.GetTempFolderPath(), "HoGoAddIn.2.02", "SettingCaldeliaAddIn", "msoptcp.xml");
+
+        [Fact]
+        public void ClientStartsTheHelperSendsItsCommandsAndStopsIt()
+        {
+            MSOPServiceClient client = MSOPServiceClient.Instance();
+            client.StopUpMSOPService(DocumentType.Excel);
+
+            client.StartUpMSOPService(DocumentType.Excel);
+            WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0);
+            int port = TCPPortInfo.Instance().GetTCpPort();
+            string pong = null;
+            WaitUntil(() => (pong = Ping(port)) != null);
+            Assert.Equal("SERVER - Processing Ping => OK", pong);
+            client.StartMonitoringClipboard("xlsx");
+            WaitUntil(() => client.IsStartMonitoringClipboardExcel);
+            client.StopMonitoringClipboard("xlsx");
+            WaitUntil(() => !client.IsStartMonitoringClipboardExcel);
+            client.StopUpMSOPService(DocumentType.Excel);
+
+            WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0);
+            Assert.Equal(0, TCPPortInfo.Instance().GetTCpPort());
+        }
+
+        [Fact]
+        public void MsoptcpFileStartsWithNoServiceAndCountsCaptureBlocksBesideThePort()
+        {
+            string saved = File.Exists(TcpFile) ? File.ReadAllText(TcpFile) : null;
+            TCPPortInfo info = TCPPortInfo.Instance();
+            try
+            {
+                File.Delete(TcpFile);
+                Task<int> port = Task.Run(() => info.GetTCpPort());
+                Assert.True(port.Wait(10000), "GetTCpPort waits for a file that nothing writes before the helper starts");
+                Assert.Equal(0, port.Result);
+                Assert.True(info.SetCaptureBlockStatus(true));
+                Assert.Equal(1, info.GetCaptureBlockStatus());
+
+                Assert.True(info.WriteInfo(new TCPPort { Port = 4321, NumberOfStartCaptureBlock = 1 }));
+                info.SetCaptureBlockStatus(true);
+                info.SetCaptureBlockStatus(false);
+                info.SetCaptureBlockStatus(false);
+                info.SetCaptureBlockStatus(false);
+                Assert.Equal(0, info.GetCaptureBlockStatus());
+                Assert.Equal(4321, info.GetTCpPort());
+            }
+            finally
+            {
+                if (saved != null)
+                {
+                    File.WriteAllText(TcpFile, saved);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The helper's answer to Ping on the port, or null while nothing answers there.
+        /// </summary>
+        private static string Ping(int port)
+        {
+            ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(
+                new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://127.0.0.1:" + port + "/BackgroundService/mex"));
+            try
+            {
+                IBackgroundService service = factory.CreateChannel();
+                string pong = service.Ping();
+                ((ICommunicationObject)service).Close();
+                return pong;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    [CollectionDefinition(MSOPServiceTests.Collection, DisableParallelization = true)]
+    public class MSOPServiceCollection
+    {
+    }
+}
