@@ -89,6 +89,10 @@ namespace OfficeHost
                     foreach (Form form in visible.Where(f => !_shown.Contains(f)))
                     {
                         _shown.Add(form);
+                        // Mono makes a dialog shown without an owner the active form's own and
+                        // finalizes the forms as the process ends, once GDI+ is gone: detaching
+                        // owned forms then throws and the process ends with 255. Office's does not.
+                        GC.SuppressFinalize(form);
                         Say("dialog shown: {0}", Describe(form));
                     }
                     foreach (Form form in _shown.Where(f => !visible.Contains(f)).ToList())

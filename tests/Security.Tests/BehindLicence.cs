@@ -3,22 +3,24 @@
 // DocumentManager where RegisterUserAndLicense would have handed it (licence and key set, document
 // tracked and queued for opening); no stored licence, setting or server answer is involved.
 //
-// Use (tests of one class share nothing; put them in the collection, which runs alone):
+// Use (each instance is a fresh Office with the add-in; tests go in the collection, which runs alone):
 //   [Collection(BehindLicence.Collection)]
 //   using (BehindLicence excel = new BehindLicence())
 //   {
 //       IDocumentModel document = excel.Open(path, BehindLicence.License(keyBase16));  // returns once the decrypted copy is open
-//       Task save = excel.Start(office => office.Save());       // an Office command; it may wait on a dialog
-//       excel.Click(excel.Dialog("_saveConfirmingDialog"), "SaveBtn");
+//       Task save = excel.Start(office => office.Save());      // an Office command; it may wait on a dialog
+//       BehindLicence.Click(excel.Dialog("_saveConfirmingDialog"), "SaveBtn");
 //       save.Wait();
-//       BehindLicence.WaitUntil(() => !excel.Manager.IsSavingOrUploadBackground(), "the save");
 //   }
-// Office: the host's ExcelOffice (Open, Activate, Edit, Save, Print, Close); Excel: the stand-in
-// Application; AddIn: the add-in (DocumentManager's OfficeInstance); Manager: its DocumentManager;
-// Enabled(id): a ribbon control's state as Office asks it; Field<T>(name) / SetField(name, value):
-// DocumentManager's private field; Dialog(field): that DocumentManager form once shown; WaitForForm(match): any shown form (a
-// message box); Text(form): its message; Click(form, button): presses a button by name or text.
-// ReadMetaData(path) and Decrypt(path, key) read a protected file as the add-in does.
+// Members: Office (the host's ExcelOffice: Open, Activate, Edit, Save, Print, Close), Start(command)
+// (an Office command on its own task), OnOfficeThread(call) (a call on Office's main thread), Excel (the
+// stand-in Application), AddIn (the add-in, DocumentManager's OfficeInstance), Manager (its
+// DocumentManager), Output (what the host printed), Enabled(id) (a ribbon control's state as Office
+// asks it), Field<T>(name) / SetField(name, value) (DocumentManager's private fields),
+// Dialog(field) (that DocumentManager form, once shown), WaitForForm(match) (any shown form, e.g. a
+// message box), Text(form) (its message), Click(form, button) (a button by name or text),
+// WaitUntil(condition, what), IsCaptureBlocked, ReadMetaData(path) and Decrypt(path, key) (a
+// protected file read as the add-in reads it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,6 +35,7 @@ using AddInCoreAPI.BusinessLogic;
 using AddInCoreAPI.EncryptService;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Model;
+using AddInCoreAPI.Utility;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Tools;
@@ -190,6 +193,15 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Calls into the add-in on Office's main thread, as Office's own events do. The task ends
+        /// when the call has returned.
+        /// </summary>
+        public Task<T> OnOfficeThread<T>(Func<T> call)
+        {
+            return Task.Factory.StartNew(() => (T)_mainThread.Invoke(call), TaskCreationOptions.LongRunning);
+        }
+
+        /// <summary>
         /// The state Office gives the ribbon control (the add-in's getEnabled), asked on Office's
         /// main thread.
         /// </summary>
@@ -198,6 +210,15 @@ namespace Security.Tests
             _mainThread.Invoke((MethodInvoker)(() => Ribbon.Enabled(controlId)));
             string line = Output.Split('\n').Last(l => l.StartsWith(controlId + " enabled="));
             return line.Trim().EndsWith("True");
+        }
+
+        /// <summary>
+        /// Whether the core's capture block is on (CaptureBlock's own flag; the count it keeps in
+        /// msoptcp.xml is reset whenever a ping finds no helper running).
+        /// </summary>
+        public static bool IsCaptureBlocked
+        {
+            get { return (bool)typeof(CaptureBlock).GetField("isStartCaptureBlock", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
         }
 
         public T Field<T>(string name)
@@ -216,14 +237,14 @@ namespace Security.Tests
         public Form Dialog(string field)
         {
             Form form = Field<Form>(field);
-            WaitUntil(() => form.Visible, field + " to show");
+            WaitUntil(() => form.Visible && form.IsHandleCreated, field + " to show");
             return form;
         }
 
         public static Form WaitForForm(Func<Form, bool> match)
         {
             Form found = null;
-            WaitUntil(() => (found = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Visible && match(f))) != null, "a form to show");
+            WaitUntil(() => (found = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Visible && f.IsHandleCreated && match(f))) != null, "a form to show");
             return found;
         }
 
@@ -242,7 +263,7 @@ namespace Security.Tests
         public static void Click(Form form, string button)
         {
             Button target = form.Controls.OfType<Button>().First(b => b.Name == button || b.Text.Replace("&", "") == button);
-            target.Invoke((MethodInvoker)target.PerformClick);
+            form.Invoke((MethodInvoker)target.PerformClick);
         }
 
         public static void WaitUntil(Func<bool> condition, string what)
@@ -286,7 +307,9 @@ namespace Security.Tests
 
         /// <summary>
         /// Ends as Office does on quit: waits for a running save, closes the open workbooks
-        /// (unchanged, so without asking), shuts the add-in down and ends Office's thread.
+        /// (unchanged, so without asking) and shuts the DocumentManager down as the add-in's
+        /// shutdown does (CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's
+        /// shutdown is left out: it ends Office's process and kills every EXCEL process there is.
         /// </summary>
         public void Dispose()
         {
@@ -295,11 +318,16 @@ namespace Security.Tests
                 WaitUntil(() => !Manager.IsSavingOrUploadBackground(), "the background save to end");
                 AddIn.isChangeContent = false;
                 Start(office => office.Quit()).Wait(Timeout);
-                _mainThread.Invoke((MethodInvoker)(() => ((EntryPoint)AddIn).OnShutdown()));
+                _mainThread.Invoke((MethodInvoker)(() =>
+                {
+                    Manager.CloseBookendDocument();
+                    Manager.StopWorker();
+                    Manager.Shutdown(DocumentType.Excel);
+                }));
             }
             finally
             {
-                _mainThread.BeginInvoke((MethodInvoker)System.Windows.Forms.Application.ExitThread);
+                _mainThread.Invoke((MethodInvoker)System.Windows.Forms.Application.ExitThread);
                 _thread.Join(Timeout);
             }
         }

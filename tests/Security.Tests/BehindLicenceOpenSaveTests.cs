@@ -16,15 +16,21 @@ namespace Security.Tests
     /// save and share, close.
     /// </summary>
     [Collection(BehindLicence.Collection)]
-    public class BehindLicenceOpenSaveTests
+    public class BehindLicenceOpenSaveTests : IClassFixture<BookendServerFixture>
     {
         private const string Key = "F0E0D0C0B0A090807060504030201000";
         private const string Iv = "000102030405060708090A0B0C0D0E0F";
+        private readonly BookendServerFixture _server;
+
+        public BehindLicenceOpenSaveTests(BookendServerFixture server)
+        {
+            _server = server;
+        }
 
         [Fact]
         public void DecryptedCopyOpensInOfficeInsteadOfTheOriginal()
         {
-            string path = NewProtectedWorkbook("secret", "127.0.0.1:1");
+            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             using (BehindLicence excel = new BehindLicence())
             {
                 IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
@@ -36,7 +42,7 @@ namespace Security.Tests
                 Assert.Equal(document.GeneratePassword(), copy.Password);
                 Assert.Equal("Content_KRMSOP_protected.xlsx", copy.Window.Caption);
                 Assert.True(copy.Window.Visible);
-                Assert.True(TCPPortInfo.Instance().GetCaptureBlockStatus() > 0);
+                Assert.True(BehindLicence.IsCaptureBlocked);
                 Assert.False(excel.Excel.IsKeyEnabled("{F12}"));
                 Assert.False(excel.Enabled("FileSaveAs"));
             }
@@ -45,7 +51,7 @@ namespace Security.Tests
         [Fact]
         public void SaveWritesTheEditedCopyIntoTheOriginalAndTheNextSaveUpdatesTheSameMetadataPart()
         {
-            string path = NewProtectedWorkbook("secret", "127.0.0.1:1");
+            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             IDocumentModel document;
             using (BehindLicence excel = new BehindLicence())
             {
@@ -60,6 +66,115 @@ namespace Security.Tests
             {
                 Assert.Equal(2, original.WorkbookPart.CustomXmlParts.Count());
             }
+        }
+
+        [Fact]
+        public void SaveAndShareUploadsTheWholeFileAndTheDocumentTakesTheNewRevision()
+        {
+            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string contentId = BehindLicence.ReadMetaData(path).ContentId;
+            Directory.CreateDirectory(Path.Combine(_server.DataFolder, "contents", contentId));
+            IDocumentModel document;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                document = excel.Open(path, BehindLicence.License(Key));
+                Save(excel, document, "shared edit", "SaveForShareBtn");
+            }
+
+            string revision = Path.Combine(_server.DataFolder, "contents", document.MetaData.ContentId);
+            Assert.Equal("OldContentsID=" + contentId, File.ReadAllLines(Path.Combine(revision, "revision.txt"))[0]);
+            Assert.Equal(File.ReadAllText(Path.Combine(revision, "key.txt")), document.MetaData.AESKeyForDecrypt);
+            Assert.True(File.Exists(Path.Combine(revision, "distribution.txt")));
+            foreach (string file in new[] { path, Path.Combine(revision, "upload", "protected.xlsx") })
+            {
+                Assert.Equal(document.MetaData.ContentId, BehindLicence.ReadMetaData(file).ContentId);
+                Assert.Equal("shared edit", CellA1(BehindLicence.Decrypt(file, document.MetaData.AESKeyForDecrypt)));
+            }
+        }
+
+        [Fact]
+        public void CancelKeepsTheEditedCopyOpenAndDontSaveClosesItWithoutWriting()
+        {
+            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string metaDataId = BehindLicence.ReadMetaData(path).MetaDataId;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                excel.Start(office => office.Edit("A1", "unsaved")).Wait();
+
+                Close(excel, "CancelBtn");
+                Assert.Equal(1, excel.Excel.Workbooks.Count);
+                Assert.Same(document, excel.Manager.GetDocumentByPath(document.ContentPath));
+
+                Close(excel, "DontSaveBtn");
+                Assert.Equal(0, excel.Excel.Workbooks.Count);
+                Assert.Null(excel.Manager.GetDocumentByPath(document.ContentPath));
+                Assert.Equal("secret", CellA1(File.ReadAllBytes(document.ContentPath)));
+            }
+            Assert.Equal(metaDataId, BehindLicence.ReadMetaData(path).MetaDataId);
+            Assert.Equal("secret", CellA1(BehindLicence.Decrypt(path, Key)));
+        }
+
+        [Fact]
+        public void RunningBackgroundSaveBlocksTheClose()
+        {
+            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                excel.SetField("_isSavingBackground", true);
+
+                excel.Start(office => office.Close()).Wait();
+                Assert.Equal(1, excel.Excel.Workbooks.Count);
+                Assert.Same(document, excel.Manager.GetDocumentByPath(document.ContentPath));
+                excel.SetField("_isSavingBackground", false);
+            }
+        }
+
+        [Fact]
+        public void CloseRulesFollowTheLicenceAndTheSaveState()
+        {
+            string host = new Uri(_server.Host).Authority;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel editable = excel.Open(NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(Key));
+                IDocumentModel readOnly = excel.Open(NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(Key, editable: false));
+
+                Assert.Equal(1, excel.Manager.CanCloseDocumentWordExcel(editable.ContentPath));
+                Assert.Equal(0, excel.Manager.CanCloseDocumentWordExcel(readOnly.ContentPath));
+                Assert.Equal(-1, excel.Manager.CanCloseDocumentWordExcel(editable.FullPath));
+                Assert.True(excel.Manager.CanCloseDocument(editable.ContentPath));
+                editable.Status = StatusDocument.DocunmentSaving;
+                Assert.False(excel.Manager.CanCloseDocument(editable.ContentPath));
+                editable.Status = StatusDocument.Opening;
+            }
+        }
+
+        [Fact]
+        public void ConfirmSavingTypeAsksOnlyForAnEditableCopyAndKeepsTheAnswer()
+        {
+            string host = new Uri(_server.Host).Authority;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel readOnly = excel.Open(NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(Key, editable: false));
+                IDocumentModel editable = excel.Open(NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(Key));
+
+                Assert.Equal(SaveType.Cancel, excel.OnOfficeThread(() => excel.Manager.ConfirmSavingType(readOnly.ContentPath, true)).Result);
+                Task<SaveType> answer = excel.OnOfficeThread(() => excel.Manager.ConfirmSavingType(editable.ContentPath, true));
+                BehindLicence.Click(excel.Dialog("_dontSaveConfirmingDialog"), "DontSaveBtn");
+                Assert.Equal(SaveType.DontSave, answer.Result);
+                Assert.Equal(SaveType.DontSave, editable.SaveTypeDocument);
+            }
+        }
+
+        /// <summary>
+        /// Closes the copy in Office and answers the add-in's close dialog with the button.
+        /// </summary>
+        private static void Close(BehindLicence excel, string button)
+        {
+            Task close = excel.Start(office => office.Close());
+            BehindLicence.Click(excel.Dialog("_dontSaveConfirmingDialog"), button);
+            close.Wait();
         }
 
         /// <summary>
@@ -77,11 +192,11 @@ namespace Security.Tests
                 && !excel.Manager.IsSavingOrUploadBackground(), "the save to end");
         }
 
-        private static string NewProtectedWorkbook(string text, string serverHost)
+        private static string NewProtectedWorkbook(string text, string serverHost, string name = "protected.xlsx")
         {
             string folder = TestDocuments.NewFolder();
             string content = Path.Combine(folder, "content.xlsx");
-            string path = Path.Combine(folder, "protected.xlsx");
+            string path = Path.Combine(folder, name);
             TestDocuments.CreateWorkbook(content, text);
             TestDocuments.CreateWorkbook(path, "cover");
             TestDocuments.Protect(path, File.ReadAllBytes(content), serverHost, BookendServerFixture.OwnerId, Key, Iv);

@@ -95,16 +95,11 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Printing is cancelled for a licence that does not allow it, and refused with the core's
-        /// message for a PDF, XPS or black-listed printer; another printer prints.
+        /// Printing is refused with the core's message on a PDF, XPS or black-listed printer, goes
+        /// to another printer, and is cancelled for a licence that does not allow it.
         /// </summary>
-        [Theory]
-        [InlineData("Printer on Ne00:", true, true, false)]
-        [InlineData("Printer on Ne00:", false, false, false)]
-        [InlineData("Save as pdf on Ne01:", true, false, true)]
-        [InlineData("Microsoft XPS Document Writer on Ne02:", true, false, true)]
-        [InlineData("Blocked Printer on Ne03:", true, false, true)]
-        public void PrintGoesOnlyToAnAllowedPrinterWhenTheLicenceAllowsIt(string printer, bool printable, bool printed, bool refusedWithMessage)
+        [Fact]
+        public void PrintGoesOnlyToAnAllowedPrinterWhenTheLicenceAllowsIt()
         {
             string content;
             string path = NewProtectedWorkbook(out content);
@@ -114,16 +109,18 @@ namespace Security.Tests
             {
                 using (BehindLicence excel = new BehindLicence())
                 {
-                    excel.Open(path, BehindLicence.License(Key, printable: printable));
-                    excel.Excel.ActivePrinter = printer;
-                    Task<bool> print = Task.Run(() => excel.Excel.ActiveWorkbook.PrintOut());
-
-                    if (refusedWithMessage)
+                    DocumentLicense licence = BehindLicence.License(Key);
+                    excel.Open(path, licence);
+                    foreach (string refused in new[] { "Save as pdf on Ne01:", "Microsoft XPS Document Writer on Ne02:", "Blocked Printer on Ne03:" })
                     {
+                        Task<bool> print = Print(excel, refused);
                         Assert.Equal(LanguageManager.Instance()["PrinterBlackListMessage"], CloseMessageBox());
+                        Assert.False(Result(print), refused);
                     }
-                    Assert.True(print.Wait(TimeSpan.FromSeconds(60)));
-                    Assert.Equal(printed, print.Result);
+                    Assert.True(Result(Print(excel, "Printer on Ne00:")));
+
+                    licence.Printable = false;
+                    Assert.False(Result(Print(excel, "Printer on Ne00:")));
                 }
             }
             finally
@@ -204,6 +201,22 @@ namespace Security.Tests
             TestDocuments.CreateWorkbook(path, "cover");
             TestDocuments.Protect(path, File.ReadAllBytes(content), "127.0.0.1:1", BookendServerFixture.OwnerId, Key, Iv);
             return path;
+        }
+
+        /// <summary>
+        /// Prints the active workbook on that printer as the user does (on a thread of its own:
+        /// a refusal waits on a message box); the result tells whether it went to the printer.
+        /// </summary>
+        private static Task<bool> Print(BehindLicence excel, string printer)
+        {
+            excel.Excel.ActivePrinter = printer;
+            return Task.Run(() => excel.Excel.ActiveWorkbook.PrintOut());
+        }
+
+        private static bool Result(Task<bool> print)
+        {
+            Assert.True(print.Wait(TimeSpan.FromSeconds(60)), "printing did not return");
+            return print.Result;
         }
 
         /// <summary>

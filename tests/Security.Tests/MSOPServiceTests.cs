@@ -29,18 +29,18 @@ namespace Security.Tests
             client.StopUpMSOPService(DocumentType.Excel);
 
             client.StartUpMSOPService(DocumentType.Excel);
-            WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0);
+            WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
             int port = TCPPortInfo.Instance().GetTCpPort();
             string pong = null;
-            WaitUntil(() => (pong = Ping(port)) != null);
+            WaitUntil(() => (pong = Ping(port)) != null, "an answer on port " + port);
             Assert.Equal("SERVER - Processing Ping => OK", pong);
             client.StartMonitoringClipboard("xlsx");
-            WaitUntil(() => client.IsStartMonitoringClipboardExcel);
+            WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
             client.StopMonitoringClipboard("xlsx");
-            WaitUntil(() => !client.IsStartMonitoringClipboardExcel);
+            WaitUntil(() => !client.IsStartMonitoringClipboardExcel, "StopClipboardBlock");
             client.StopUpMSOPService(DocumentType.Excel);
 
-            WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0);
+            WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the helper to end");
             Assert.Equal(0, TCPPortInfo.Instance().GetTCpPort());
         }
 
@@ -95,12 +95,12 @@ namespace Security.Tests
             }
         }
 
-        private static void WaitUntil(Func<bool> condition)
+        private static void WaitUntil(Func<bool> condition, string what)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(60);
             while (!condition())
             {
-                Assert.True(DateTime.UtcNow < end, "timed out");
+                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
                 Thread.Sleep(100);
             }
         }

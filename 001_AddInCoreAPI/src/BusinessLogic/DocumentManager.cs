@@ -39,8 +39,8 @@ namespace AddInCoreAPI.BusinessLogic
         private bool isStartWorker = false;
         double timeElapsed = 100;
         /// <summary>
-        /// Both timers fire every 100 ms. With AutoReset left at its default, a tick can arrive
-        /// while the previous one is still waiting on _lock.
+        /// Both timers fire every 100 ms. A tick that arrives while _lock is held is dropped, so
+        /// waiting ticks do not take up the pool threads the job holding the lock may need.
         /// </summary>
         private void WorkerInitialize()
         {
@@ -52,6 +52,10 @@ namespace AddInCoreAPI.BusinessLogic
 
 		private void DoSaveDocumentJob(object sender, ElapsedEventArgs e)
         {
+            if (!Monitor.TryEnter(_lock))
+            {
+                return;
+            }
         	try
             {
                 SaveDocumentDowork();
@@ -60,10 +64,18 @@ namespace AddInCoreAPI.BusinessLogic
             {
                 Logging.Instance.Error("DocumentWorker_DoWork Exception ", ex);
             }
+            finally
+            {
+                Monitor.Exit(_lock);
+            }
         }
 
 		private void DoOpenDocumentJob(object sender, ElapsedEventArgs e)
         {
+            if (!Monitor.TryEnter(_lock))
+            {
+                return;
+            }
 			try
             {
                 OpenDocumentDowork();
@@ -71,6 +83,10 @@ namespace AddInCoreAPI.BusinessLogic
             catch (Exception ex)
             {
                 Logging.Instance.Error("DocumentWorker_DoWork Exception ", ex);
+            }
+            finally
+            {
+                Monitor.Exit(_lock);
             }
         }
 

@@ -39,15 +39,15 @@ namespace AddInCoreAPI.BusinessLogic
 
         public void Read(byte[] plainData, int offset, int count)
         {
-            // Reads on the caller's thread, not on a pool thread (DocumentManager's timer ticks
-            // waiting on its lock can hold every pool thread); the byte count read is not returned.
-            Stream.Read(plainData,offset,count);
+            // Starts an asynchronous read and then blocks until it ends, so the call returns only
+            // once the read is done; the byte count read is not returned.
+            Stream.BeginRead(plainData,offset,count,null,null).AsyncWaitHandle.WaitOne();
         }
 
         public void Write(byte[] data, int offset, int count)
         {
-            // Writes on the caller's thread, as Read does.
-            Stream.Write(data,offset,count);
+            // Blocks the caller until the asynchronous write has finished.
+            Stream.BeginWrite(data,offset,count,null,null).AsyncWaitHandle.WaitOne();
         }
 
         #endregion

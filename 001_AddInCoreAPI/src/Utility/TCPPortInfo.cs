@@ -250,9 +250,10 @@ namespace AddInCoreAPI.Utility
             {
                 owner = new NativeWindow();
                 // Wraps the host process's main window so the message box is modal to it. The
-                // handle is released in finally so the NativeWindow does not keep it.
+                // handle is released in finally so the NativeWindow does not keep it. A process
+                // without a main window (handle 0) gives the box no owner.
                 owner.AssignHandle(Process.GetCurrentProcess().MainWindowHandle);
-                return MessageBox.Show(owner, message, LanguageManager.Instance()["TitleWarning"]);
+                return MessageBox.Show(owner.Handle == IntPtr.Zero ? null : owner, message, LanguageManager.Instance()["TitleWarning"]);
             }
             finally
             {
