@@ -14,8 +14,11 @@ TRUSTED=/usr/local/share/ca-certificates/bookend-server-127.0.0.1.crt
 SUDO=""
 [ "$(id -u)" -eq 0 ] || SUDO=sudo
 
+# Servers started at the same time make and trust one certificate, one after another.
+mkdir -p "$CERTDIR"
+exec 9>"$CERTDIR/.lock"
+flock 9
 if [ ! -f "$CERTDIR/server.pfx" ]; then
-    mkdir -p "$CERTDIR"
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1" \
         -addext "subjectAltName=IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
         -keyout "$CERTDIR/server.key" -out "$CERTDIR/server.crt" 2>/dev/null
@@ -29,6 +32,8 @@ if ! cmp -s "$CERTDIR/server.crt" "$TRUSTED"; then
     $SUDO update-ca-certificates >/dev/null
     $SUDO cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi
+flock -u 9
+exec 9>&-
 
 EXE="$DIR/bin/Debug/net48/BookendServer.exe"
 [ -f "$EXE" ] || [ ! -f "$DIR/bin/Release/net48/BookendServer.exe" ] || EXE="$DIR/bin/Release/net48/BookendServer.exe"
