@@ -13,14 +13,14 @@
 //       save.Wait();
 //   }
 // Members: Office (the host's ExcelOffice: Open, Activate, Edit, Save, Print, Close), Start(command)
-// (an Office command on its own task), OnOfficeThread(call) (a call on Office's main thread), Excel (the
-// stand-in Application), AddIn (the add-in, DocumentManager's OfficeInstance), Manager (its
-// DocumentManager), Output (what the host printed), Enabled(id) (a ribbon control's state as Office
-// asks it), Field<T>(name) / SetField(name, value) (DocumentManager's private fields),
-// Dialog(field) (that DocumentManager form, once shown), WaitForForm(match) (any shown form, e.g. a
-// message box), Text(form) (its message), Click(form, button) (a button by name or text),
-// WaitUntil(condition, what), IsCaptureBlocked, ReadMetaData(path) and Decrypt(path, key) (a
-// protected file read as the add-in reads it).
+// (an Office command on its own task), ClickRibbon(id) (a ribbon click), OnOfficeThread(call) (a
+// call on Office's main thread), Excel (the stand-in Application), AddIn (the add-in,
+// DocumentManager's OfficeInstance), Manager (its DocumentManager), Output (what the host printed),
+// Enabled(id) (a ribbon control's state as Office asks it), Field<T>(name) / SetField(name, value)
+// (DocumentManager's private fields), Dialog(field) (that DocumentManager form, once shown),
+// WaitForForm(match) (any shown form, e.g. a message box), Text(form) (its message),
+// Click(form, button) (a button by name or text), WaitUntil(condition, what), IsCaptureBlocked,
+// ReadMetaData(path) and Decrypt(path, key) (a protected file read as the add-in reads it).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -54,6 +54,7 @@ namespace Security.Tests
         private readonly StringWriter _output = new StringWriter();
         private readonly Thread _thread;
         private Control _mainThread;
+        private volatile bool _isEnded;
 
         /// <summary>
         /// Excel with the add-in loaded as OfficeHost loads it (constructor, Initialize, data
@@ -89,9 +90,12 @@ namespace Security.Tests
                     failure = ex;
                 }
                 ready.Set();
-                if (failure == null)
+                // Office's message loop, until Dispose ends it (under Mono, Application.ExitThread
+                // ends only the first thread's Application.Run).
+                while (failure == null && !_isEnded)
                 {
-                    System.Windows.Forms.Application.Run();
+                    System.Windows.Forms.Application.DoEvents();
+                    Thread.Sleep(5);
                 }
             }) { IsBackground = true };
             _thread.SetApartmentState(ApartmentState.STA);
@@ -307,9 +311,10 @@ namespace Security.Tests
 
         /// <summary>
         /// Ends as Office does on quit: waits for a running save, closes the open workbooks
-        /// (unchanged, so without asking) and shuts the DocumentManager down as the add-in's
-        /// shutdown does (CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's
-        /// shutdown is left out: it ends Office's process and kills every EXCEL process there is.
+        /// (unchanged, so without asking), stops the add-in's screenshot check and shuts the
+        /// DocumentManager down as the add-in's shutdown does (CloseBookendDocument, StopWorker,
+        /// Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
+        /// kills every EXCEL process there is.
         /// </summary>
         public void Dispose()
         {
@@ -318,16 +323,18 @@ namespace Security.Tests
                 WaitUntil(() => !Manager.IsSavingOrUploadBackground(), "the background save to end");
                 AddIn.isChangeContent = false;
                 Start(office => office.Quit()).Wait(Timeout);
-                _mainThread.Invoke((MethodInvoker)(() =>
+                OnOfficeThread(() =>
                 {
+                    typeof(BrataNix.ThisAddIn).GetField("isStopcheckingInsertScreenShot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(AddIn, true);
                     Manager.CloseBookendDocument();
                     Manager.StopWorker();
                     Manager.Shutdown(DocumentType.Excel);
-                }));
+                    return true;
+                }).Wait(Timeout);
             }
             finally
             {
-                _mainThread.Invoke((MethodInvoker)System.Windows.Forms.Application.ExitThread);
+                _isEnded = true;
                 _thread.Join(Timeout);
             }
         }

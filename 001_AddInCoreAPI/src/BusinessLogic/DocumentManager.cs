@@ -2310,6 +2310,12 @@ namespace AddInCoreAPI.BusinessLogic
                     {
                         lock (_invokelockHideDialog)
 						{	
+							// A hide right after another finds the dialog hidden already; its
+							// thread is leaving ShowDialog and would never run this Invoke.
+							if (!_waitingDialog.IsVisible)
+							{
+								return;
+							}
 							_waitingDialog.Invoke((MethodInvoker)delegate
 							{
 								 lock (_lockHideDialog)
