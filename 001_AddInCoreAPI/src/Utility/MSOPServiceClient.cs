@@ -22,10 +22,11 @@ namespace AddInCoreAPI.Utility
         public bool IsStartMonitoringClipboardExcel = false;
         private static readonly object _lock = new object();
         /// <summary>
-        /// The "{1}" placeholder is replaced with tcpPort in place, the first time a channel or
-        /// ping is made.
+        /// Made from serviceEndpointFormat, its "{1}" placeholder replaced with tcpPort, each time a
+        /// channel or ping is made.
         /// </summary>
         private static string serviceEndpoint = "net.tcp://127.0.0.1:{1}/BackgroundService/mex";
+        private static readonly string serviceEndpointFormat = serviceEndpoint;
         /// <summary>
         /// Default only. StartUpMSOPService overwrites it with the port stored in the settings file
         /// or with a freshly chosen free port.
@@ -608,7 +609,7 @@ namespace AddInCoreAPI.Utility
             string result = "";
             if (PortInUse(tcpPort))
             {
-                serviceEndpoint = serviceEndpoint.Replace("{1}", tcpPort.ToString());
+                serviceEndpoint = serviceEndpointFormat.Replace("{1}", tcpPort.ToString());
                 try
                 {
                     NetTcpBinding tcpBinding = new NetTcpBinding();
@@ -636,13 +637,15 @@ namespace AddInCoreAPI.Utility
         {
             try
             {
+                // The add-in that started the service (maybe in another process) stored its port.
+                tcpPort = TCPPortInfo.Instance().GetTCpPort();
                 if (PortInUse(tcpPort))
                 {
                     NetTcpBinding tcpBinding = new NetTcpBinding();
                     tcpBinding.Security.Mode = SecurityMode.None;
                     tcpBinding.SendTimeout = new TimeSpan(0, 5, 0);
                     tcpBinding.ReceiveTimeout = new TimeSpan(0, 5, 0);
-                    serviceEndpoint = serviceEndpoint.Replace("{1}", tcpPort.ToString());
+                    serviceEndpoint = serviceEndpointFormat.Replace("{1}", tcpPort.ToString());
                     EndpointAddress endpointAddress = new EndpointAddress(serviceEndpoint);
                     ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(tcpBinding, endpointAddress);
                     IBackgroundService backgroundService = factory.CreateChannel();

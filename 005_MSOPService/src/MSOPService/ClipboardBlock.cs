@@ -115,6 +115,7 @@ namespace MSOPService
                         IntPtr hwnd = GetForegroundWindow();
                         uint id = 0;
                         GetWindowThreadProcessId(hwnd, out id);
+                        if (id == 0) continue; // no window holds the focus; pid 0 names no process under Mono
                         System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById((int)id);
 
                         // Contains with an empty lastProcessName is always true, so the first pass

@@ -1,0 +1,181 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceModel;
+using System.Threading;
+using System.Windows.Forms;
+using AddInCoreAPI;
+using AddInCoreAPI.Utility;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The started MSOPService helper's clipboard block and drag-and-drop dialog, and the add-in's
+    /// watchdog over that dialog. Office's windows are the OfficeWindow program bundled under
+    /// Office's process names.
+    /// </summary>
+    [Collection(MSOPServiceTests.Collection)]
+    public class ClipboardAndWatchdogTests
+    {
+        [Fact]
+        public void ClipboardIsClearedWhenTheFocusMovesFromExcelToWordOnly()
+        {
+            MSOPServiceClient client = StartHelper();
+            client.StartMonitoringClipboard("xlsx");
+            WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
+            RunOnSta(() => Clipboard.SetText("protected cells"));
+            try
+            {
+                // No window holds the focus for the polling thread's first samples, which come
+                // every 3 s until a window has it.
+                Thread.Sleep(3500);
+                using (OfficeWindow("WINWORD", "Document1 - Word"))
+                {
+                    Thread.Sleep(3500);
+                    using (OfficeWindow("EXCEL", "Content_KRMSOP_1.xlsx - Excel"))
+                    {
+                        Thread.Sleep(1000);
+                        Assert.Equal("protected cells", ClipboardText());
+                        using (OfficeWindow("WINWORD", "Document2 - Word"))
+                        {
+                            WaitUntil(() => ClipboardText() == "", "the clipboard to be cleared");
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                client.StopMonitoringClipboard("xlsx");
+                WaitUntil(() => !client.IsStartMonitoringClipboardExcel, "StopClipboardBlock");
+                client.StopUpMSOPService(DocumentType.Excel);
+            }
+        }
+
+        [Fact]
+        public void WatchdogKeepsTheHelperWhileTheDragAndDropDialogIsOpenAndStopsItWhenItCloses()
+        {
+            MSOPServiceClient client = StartHelper();
+            try
+            {
+                // The first start holds its call until the dialog closes; the second finds the
+                // dialog open and returns, as each activation of a protected presentation does.
+                client.StartMonitoringDragAndDrop(false);
+                WaitUntil(() => Util.FindWindow(null, "DragAndDropDialog") != 0, "the dialog");
+                client.StartMonitoringDragAndDrop(false);
+                WaitUntil(() => client.IsStartDragAndDrop, "the second start to return");
+                client.PingDragAndDropForm();
+                Thread.Sleep(3000);
+                Assert.NotEmpty(Process.GetProcessesByName("MSOPService"));
+
+                Assert.True(Call(service => service.StopMonitoringDragAndDrop()));
+                WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the watchdog to stop the helper");
+            }
+            finally
+            {
+                client.IsStartDragAndDrop = false;
+                client.StopUpMSOPService(DocumentType.PowerPoint);
+            }
+        }
+
+        private static MSOPServiceClient StartHelper()
+        {
+            MSOPServiceClient client = MSOPServiceClient.Instance();
+            // The client's ping loop of an earlier start pings once more up to 2 s after its stop,
+            // and on no answer writes port 0 over a new start's port.
+            Thread.Sleep(3000);
+            client.StartUpMSOPService(DocumentType.Excel);
+            WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
+            WaitUntil(() => Call(service => service.Ping()), "the helper to answer");
+            return client;
+        }
+
+        /// <summary>
+        /// Calls the helper on the port in msoptcp.xml; false while nothing answers there.
+        /// </summary>
+        private static bool Call(Action<IBackgroundService> call)
+        {
+            ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress("net.tcp://127.0.0.1:" + TCPPortInfo.Instance().GetTCpPort() + "/BackgroundService/mex"));
+            try
+            {
+                IBackgroundService service = factory.CreateChannel();
+                call(service);
+                ((ICommunicationObject)service).Close();
+                return true;
+            }
+            catch (Exception)
+            {
+                factory.Abort();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A window with that title in a process with that name (OfficeWindow bundled under it),
+        /// shown on top; disposing ends the process.
+        /// </summary>
+        private static IDisposable OfficeWindow(string processName, string title)
+        {
+            string program = Path.Combine(BundleFolder.Value, processName + ".exe");
+            Process process = Process.Start(new ProcessStartInfo(program, "\"" + title + "\"") { UseShellExecute = false });
+            WaitUntil(() => Util.FindWindow(null, title) != 0, "the window " + title);
+            return new Ended(process);
+        }
+
+        private static readonly Lazy<string> BundleFolder = new Lazy<string>(() =>
+        {
+            string folder = TestDocuments.NewFolder();
+            string excel = Path.Combine(folder, "EXCEL.exe");
+            Process bundle = Process.Start(new ProcessStartInfo("mkbundle",
+                "--simple --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config -o \"" + excel + "\" OfficeWindow.exe")
+            { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            bundle.StandardOutput.ReadToEnd();
+            bundle.WaitForExit();
+            Assert.Equal(0, bundle.ExitCode);
+            File.Copy(excel, Path.Combine(folder, "WINWORD.exe"));
+            return folder;
+        });
+
+        private sealed class Ended : IDisposable
+        {
+            private readonly Process _process;
+
+            public Ended(Process process)
+            {
+                _process = process;
+            }
+
+            public void Dispose()
+            {
+                _process.Kill();
+                _process.WaitForExit();
+            }
+        }
+
+        private static string ClipboardText()
+        {
+            string text = null;
+            RunOnSta(() => text = Clipboard.GetText());
+            return text;
+        }
+
+        private static void RunOnSta(Action action)
+        {
+            Thread thread = new Thread(() => action());
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+        }
+
+        private static void WaitUntil(Func<bool> condition, string what)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
+                Thread.Sleep(100);
+            }
+        }
+    }
+}
