@@ -20,9 +20,22 @@ namespace Security.Tests
         public const string ContentId = "content1";
         public const string OwnerId = "owner1";
         public const string HelpUrl = "https://help.example/owner1";
-        public static readonly byte[] Logo = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+        public static readonly byte[] Logo = CreateLogo();
 
         private readonly Process _server;
+
+        /// <summary>
+        /// A real PNG image: the dialogs show the owner's logo, and other bytes stop the open.
+        /// </summary>
+        private static byte[] CreateLogo()
+        {
+            using (var logo = new System.Drawing.Bitmap(2, 2))
+            using (var stream = new MemoryStream())
+            {
+                logo.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return stream.ToArray();
+            }
+        }
 
         public BookendServerFixture()
         {

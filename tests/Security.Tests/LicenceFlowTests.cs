@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
 using AddInCoreAPI;
@@ -20,10 +18,6 @@ namespace Security.Tests
         public LicenceFlowTests(BookendServerFixture server)
         {
             _server = server;
-            using (Bitmap logo = new Bitmap(2, 2))
-            {
-                logo.Save(Path.Combine(server.DataFolder, "owners", BookendServerFixture.OwnerId, "logo.png"), ImageFormat.Png);
-            }
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,10 +26,6 @@ namespace Security.Tests
         public PowerPointAddInTests(BookendServerFixture server)
         {
             _server = server;
-            using (Bitmap logo = new Bitmap(2, 2))
-            {
-                logo.Save(Path.Combine(server.DataFolder, "owners", BookendServerFixture.OwnerId, "logo.png"), ImageFormat.Png);
-            }
         }
 
         [Fact]

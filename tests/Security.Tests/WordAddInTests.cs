@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using AddInCoreAPI;
 using Xunit;
@@ -16,10 +14,6 @@ namespace Security.Tests
         public WordAddInTests(BookendServerFixture server)
         {
             _server = server;
-            using (Bitmap logo = new Bitmap(2, 2))
-            {
-                logo.Save(Path.Combine(server.DataFolder, "owners", BookendServerFixture.OwnerId, "logo.png"), ImageFormat.Png);
-            }
         }
 
         [Fact]
