@@ -77,6 +77,10 @@ namespace Security.Tests
                     {
                         global.SetValue(null, null);
                     }
+                    // So do the black-list checker the add-in attaches to and its shared flags.
+                    typeof(BlackListAddInChecker).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                    BlackListAddInChecker.isOpenMessageBox = false;
+                    BlackListAddInChecker.isRestartApplication = true;
                     EntryPoint addIn = Office.CreateAddIn();
                     addIn.Initialize(Office);
                     addIn.InitializeDataBindings();

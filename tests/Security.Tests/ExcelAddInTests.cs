@@ -40,6 +40,26 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void QuitRemovesExcelsDocumentRecoveryKeys()
+        {
+            string path = Path.Combine(TestDocuments.NewFolder(), "plain.xlsx");
+            TestDocuments.CreateWorkbook(path, "plain");
+
+            using (OfficeHostProcess office = new OfficeHostProcess("excel", "en_US.UTF-8", path))
+            {
+                office.WaitFor("opened plain.xlsx");
+                // A key Excel kept for a workbook to recover, in the process's own Mono registry
+                // (one folder a key, named in lower case).
+                string recovery = Path.Combine(office.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "office", "16.0", "excel", "resiliency", "documentrecovery");
+                Directory.CreateDirectory(Path.Combine(recovery, "4f1c2e"));
+                office.Send("quit");
+                office.WaitFor("add-in shut down");
+                Assert.Equal(0, office.WaitForExit());
+                Assert.Empty(Directory.GetDirectories(recovery));
+            }
+        }
+
+        [Fact]
         public void ProtectedWorkbookAsksForTheEmailAndCancelEndsTheOpenWithNothingDecrypted()
         {
             string folder = TestDocuments.NewFolder();

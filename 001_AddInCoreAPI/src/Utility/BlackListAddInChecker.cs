@@ -537,7 +537,7 @@ namespace AddInCoreAPI.Utility
                 if (type == DocumentType.Word)
                 {
                     destinationTempFolder = string.Format(
-                    "{0}\\CaldeLiaAddIn.2.02\\{1}\\{2}",
+                    "{0}\\HoGoAddIn.2.02\\{1}\\{2}",
                     tempFolderPath,
                     "Word",
                     "");
@@ -545,7 +545,7 @@ namespace AddInCoreAPI.Utility
                 else if (type == DocumentType.Excel)
                 {
                     destinationTempFolder = string.Format(
-                    "{0}\\CaldeLiaAddIn.2.02\\{1}\\{2}",
+                    "{0}\\HoGoAddIn.2.02\\{1}\\{2}",
                     tempFolderPath,
                     "Excel",
                     "");
@@ -553,7 +553,7 @@ namespace AddInCoreAPI.Utility
                 else if (type == DocumentType.PowerPoint)
                 {
                     destinationTempFolder = string.Format(
-                    "{0}\\CaldeLiaAddIn.2.02\\{1}\\{2}",
+                    "{0}\\HoGoAddIn.2.02\\{1}\\{2}",
                     tempFolderPath,
                     "PowerPoint",
                     "");
