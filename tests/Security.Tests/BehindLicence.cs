@@ -50,6 +50,12 @@ namespace Security.Tests
     {
         public const string Collection = "BehindLicence";
 
+        /// <summary>
+        /// The content key (Base16) the protected workbooks of these tests are made with.
+        /// </summary>
+        public const string Key = "F0E0D0C0B0A090807060504030201000";
+        private const string Iv = "000102030405060708090A0B0C0D0E0F";
+
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
         private readonly StringWriter _output = new StringWriter();
         private readonly Thread _thread;
@@ -341,6 +347,21 @@ namespace Security.Tests
                 _isEnded = true;
                 _thread.Join(Timeout);
             }
+        }
+
+        /// <summary>
+        /// A protected workbook (its cover says "cover") in a new folder, beside its plain content
+        /// content.xlsx whose A1 holds the text, encrypted with Key.
+        /// </summary>
+        public static string NewProtectedWorkbook(string text, string serverHost, string name = "protected.xlsx")
+        {
+            string folder = TestDocuments.NewFolder();
+            string content = Path.Combine(folder, "content.xlsx");
+            string path = Path.Combine(folder, name);
+            TestDocuments.CreateWorkbook(content, text);
+            TestDocuments.CreateWorkbook(path, "cover");
+            TestDocuments.Protect(path, File.ReadAllBytes(content), serverHost, BookendServerFixture.OwnerId, Key, Iv);
+            return path;
         }
 
         private static string ReadPart(SpreadsheetDocument file, string id)

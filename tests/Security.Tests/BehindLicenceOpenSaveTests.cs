@@ -18,8 +18,6 @@ namespace Security.Tests
     [Collection(BehindLicence.Collection)]
     public class BehindLicenceOpenSaveTests : IClassFixture<BookendServerFixture>
     {
-        private const string Key = "F0E0D0C0B0A090807060504030201000";
-        private const string Iv = "000102030405060708090A0B0C0D0E0F";
         private readonly BookendServerFixture _server;
 
         public BehindLicenceOpenSaveTests(BookendServerFixture server)
@@ -30,10 +28,10 @@ namespace Security.Tests
         [Fact]
         public void DecryptedCopyOpensInOfficeInsteadOfTheOriginal()
         {
-            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                IDocumentModel document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
 
                 Assert.StartsWith(Util.GetTempFolderPath() + "\\HoGoAddIn.2.02\\Excel\\" + document.MetaData.ContentId + "_", document.ContentPath);
                 Assert.Equal("secret", CellA1(File.ReadAllBytes(document.ContentPath)));
@@ -51,16 +49,16 @@ namespace Security.Tests
         [Fact]
         public void SaveWritesTheEditedCopyIntoTheOriginalAndTheNextSaveUpdatesTheSameMetadataPart()
         {
-            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             IDocumentModel document;
             using (BehindLicence excel = new BehindLicence())
             {
-                document = excel.Open(path, BehindLicence.License(Key));
+                document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 Save(excel, document, "first edit", "SaveBtn");
                 Save(excel, document, "second edit", "SaveBtn");
             }
 
-            Assert.Equal("second edit", CellA1(BehindLicence.Decrypt(path, Key)));
+            Assert.Equal("second edit", CellA1(BehindLicence.Decrypt(path, BehindLicence.Key)));
             Assert.Equal(document.MetaData.MetaDataId, BehindLicence.ReadMetaData(path).MetaDataId);
             using (SpreadsheetDocument original = SpreadsheetDocument.Open(path, false))
             {
@@ -71,13 +69,13 @@ namespace Security.Tests
         [Fact]
         public void SaveAndShareUploadsTheWholeFileAndTheDocumentTakesTheNewRevision()
         {
-            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             string contentId = BehindLicence.ReadMetaData(path).ContentId;
             Directory.CreateDirectory(Path.Combine(_server.DataFolder, "contents", contentId));
             IDocumentModel document;
             using (BehindLicence excel = new BehindLicence())
             {
-                document = excel.Open(path, BehindLicence.License(Key));
+                document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 Save(excel, document, "shared edit", "SaveForShareBtn");
             }
 
@@ -95,11 +93,11 @@ namespace Security.Tests
         [Fact]
         public void CancelKeepsTheEditedCopyOpenAndDontSaveClosesItWithoutWriting()
         {
-            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             string metaDataId = BehindLicence.ReadMetaData(path).MetaDataId;
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                IDocumentModel document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 excel.Start(office => office.Edit("A1", "unsaved")).Wait();
 
                 Close(excel, "CancelBtn");
@@ -112,16 +110,16 @@ namespace Security.Tests
                 Assert.Equal("secret", CellA1(File.ReadAllBytes(document.ContentPath)));
             }
             Assert.Equal(metaDataId, BehindLicence.ReadMetaData(path).MetaDataId);
-            Assert.Equal("secret", CellA1(BehindLicence.Decrypt(path, Key)));
+            Assert.Equal("secret", CellA1(BehindLicence.Decrypt(path, BehindLicence.Key)));
         }
 
         [Fact]
         public void RunningBackgroundSaveBlocksTheClose()
         {
-            string path = NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                IDocumentModel document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 excel.SetField("_isSavingBackground", true);
 
                 excel.Start(office => office.Close()).Wait();
@@ -137,8 +135,8 @@ namespace Security.Tests
             string host = new Uri(_server.Host).Authority;
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel editable = excel.Open(NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(Key));
-                IDocumentModel readOnly = excel.Open(NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(Key, editable: false));
+                IDocumentModel editable = excel.Open(BehindLicence.NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(BehindLicence.Key));
+                IDocumentModel readOnly = excel.Open(BehindLicence.NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(BehindLicence.Key, editable: false));
 
                 Assert.Equal(1, excel.Manager.CanCloseDocumentWordExcel(editable.ContentPath));
                 Assert.Equal(0, excel.Manager.CanCloseDocumentWordExcel(readOnly.ContentPath));
@@ -156,8 +154,8 @@ namespace Security.Tests
             string host = new Uri(_server.Host).Authority;
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel readOnly = excel.Open(NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(Key, editable: false));
-                IDocumentModel editable = excel.Open(NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(Key));
+                IDocumentModel readOnly = excel.Open(BehindLicence.NewProtectedWorkbook("secret", host, "readonly.xlsx"), BehindLicence.License(BehindLicence.Key, editable: false));
+                IDocumentModel editable = excel.Open(BehindLicence.NewProtectedWorkbook("secret", host, "editable.xlsx"), BehindLicence.License(BehindLicence.Key));
 
                 Assert.Equal(SaveType.Cancel, excel.OnOfficeThread(() => excel.Manager.ConfirmSavingType(readOnly.ContentPath, true)).Result);
                 Task<SaveType> answer = excel.OnOfficeThread(() => excel.Manager.ConfirmSavingType(editable.ContentPath, true));
@@ -190,17 +188,6 @@ namespace Security.Tests
             save.Wait();
             BehindLicence.WaitUntil(() => document.MetaData.MetaDataId != metaDataId && document.Status == StatusDocument.Opening
                 && !excel.Manager.IsSavingOrUploadBackground(), "the save to end");
-        }
-
-        private static string NewProtectedWorkbook(string text, string serverHost, string name = "protected.xlsx")
-        {
-            string folder = TestDocuments.NewFolder();
-            string content = Path.Combine(folder, "content.xlsx");
-            string path = Path.Combine(folder, name);
-            TestDocuments.CreateWorkbook(content, text);
-            TestDocuments.CreateWorkbook(path, "cover");
-            TestDocuments.Protect(path, File.ReadAllBytes(content), serverHost, BookendServerFixture.OwnerId, Key, Iv);
-            return path;
         }
 
         private static string CellA1(byte[] workbook)

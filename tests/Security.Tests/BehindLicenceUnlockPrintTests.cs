@@ -20,18 +20,16 @@ namespace Security.Tests
     [Collection(BehindLicence.Collection)]
     public class BehindLicenceUnlockPrintTests
     {
-        private const string Key = "F0E0D0C0B0A090807060504030201000";
-        private const string Iv = "000102030405060708090A0B0C0D0E0F";
 
         [Fact]
         public void UnlockWritesTheDecryptedDocumentToThePathGivenAndReportsIt()
         {
-            string content;
-            string path = NewProtectedWorkbook(out content);
+            string path = BehindLicence.NewProtectedWorkbook("secret", "127.0.0.1:1");
+            string content = Path.Combine(Path.GetDirectoryName(path), "content.xlsx");
             string copy = Path.Combine(Path.GetDirectoryName(path), "copies", "open.xlsx");
             using (BehindLicence excel = new BehindLicence())
             {
-                excel.Open(path, BehindLicence.License(Key));
+                excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 Task click = excel.ClickRibbon("btUnlock");
                 UnlockConfirmingDialog dialog = (UnlockConfirmingDialog)excel.Dialog("_unlockConfirmingDialog");
                 Assert.Equal(Path.Combine(Path.GetDirectoryName(path), "unlock_protected.xlsx"), dialog.txtBrowserFile.Text);
@@ -101,15 +99,14 @@ namespace Security.Tests
         [Fact]
         public void PrintGoesOnlyToAnAllowedPrinterWhenTheLicenceAllowsIt()
         {
-            string content;
-            string path = NewProtectedWorkbook(out content);
+            string path = BehindLicence.NewProtectedWorkbook("secret", "127.0.0.1:1");
             string blackList = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinterBlackList.txt");
             File.WriteAllText(blackList, "Blocked Printer\n");
             try
             {
                 using (BehindLicence excel = new BehindLicence())
                 {
-                    DocumentLicense licence = BehindLicence.License(Key);
+                    DocumentLicense licence = BehindLicence.License(BehindLicence.Key);
                     excel.Open(path, licence);
                     foreach (string refused in new[] { "Save as pdf on Ne01:", "Microsoft XPS Document Writer on Ne02:", "Blocked Printer on Ne03:" })
                     {
@@ -136,14 +133,13 @@ namespace Security.Tests
         [Fact]
         public void ClipboardIsClearedWhenTheProtectedCopyDeactivatesAfterACopyAndWhenItCloses()
         {
-            string content;
-            string path = NewProtectedWorkbook(out content);
+            string path = BehindLicence.NewProtectedWorkbook("secret", "127.0.0.1:1");
             string plain = Path.Combine(Path.GetDirectoryName(path), "plain.xlsx");
             TestDocuments.CreateWorkbook(plain, "plain");
             Clipboard.SetText("before");
             using (BehindLicence excel = new BehindLicence())
             {
-                IDocumentModel document = excel.Open(path, BehindLicence.License(Key));
+                IDocumentModel document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
                 Clipboard.SetText("secret");
                 excel.Office.Open(plain);
                 Assert.False(Clipboard.ContainsText());
@@ -185,22 +181,11 @@ namespace Security.Tests
                 {
                     IsActive = true,
                     Type = DocumentType.Excel,
-                    License = BehindLicence.License(Key, licence != "read-only", licence != "no print", licence != "no unlock")
+                    License = BehindLicence.License(BehindLicence.Key, licence != "read-only", licence != "no print", licence != "no unlock")
                 });
             }
 
             Assert.Equal(enabled, typeof(DocumentManager).GetMethod(rule).Invoke(manager, new object[] { controlId, DocumentType.Excel }));
-        }
-
-        private static string NewProtectedWorkbook(out string content)
-        {
-            string folder = TestDocuments.NewFolder();
-            string path = Path.Combine(folder, "protected.xlsx");
-            content = Path.Combine(folder, "content.xlsx");
-            TestDocuments.CreateWorkbook(content, "secret");
-            TestDocuments.CreateWorkbook(path, "cover");
-            TestDocuments.Protect(path, File.ReadAllBytes(content), "127.0.0.1:1", BookendServerFixture.OwnerId, Key, Iv);
-            return path;
         }
 
         /// <summary>

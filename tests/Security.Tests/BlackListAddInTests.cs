@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using AddInCoreAPI;
 using AddInCoreAPI.Model;
@@ -21,7 +19,6 @@ namespace Security.Tests
         private const string ExcelAddIn = @"Software\Microsoft\Office\Excel\Addins\ExcelAddin.ExcelAddinRD";
         private const string ExcelPdfMaker = @"Software\Microsoft\Office\Excel\Addins\PDFMaker.OfficeAddin";
         private const string WordAddIn = @"Software\Microsoft\Office\Word\Addins\WordAddin_RD.WordAddinRD";
-        private const string Key = "F0E0D0C0B0A090807060504030201000";
 
         [Fact]
         public void CheckAllBadAddInCountsOnlyTheDocumentTypesAddInsAndCopiesAMachineOnlyOneToTheUserAsActive()
@@ -56,7 +53,7 @@ namespace Security.Tests
         {
             using (BehindLicence excel = new BehindLicence())
             {
-                excel.Open(NewProtectedWorkbook(), BehindLicence.License(Key));
+                excel.Open(BehindLicence.NewProtectedWorkbook("secret", "127.0.0.1:1"), BehindLicence.License(BehindLicence.Key));
                 BehindLicence.WaitUntil(() => !excel.Excel.CellDragAndDrop, "drag and drop to be turned off");
                 Register(Registry.CurrentUser, ExcelAddIn, 3);
 
@@ -73,7 +70,7 @@ namespace Security.Tests
             using (BehindLicence excel = new BehindLicence())
             {
                 Register(Registry.CurrentUser, ExcelAddIn, 3);
-                excel.Open(NewProtectedWorkbook(), BehindLicence.License(Key));
+                excel.Open(BehindLicence.NewProtectedWorkbook("secret", "127.0.0.1:1"), BehindLicence.License(BehindLicence.Key));
 
                 BehindLicence.Click(Prompt(), "No");
 
@@ -103,17 +100,6 @@ namespace Security.Tests
         private static Form Prompt()
         {
             return BehindLicence.WaitForForm(form => BehindLicence.Text(form) == LanguageManager.Instance()["DisableBadAddInMessage"]);
-        }
-
-        private static string NewProtectedWorkbook()
-        {
-            string folder = TestDocuments.NewFolder();
-            string content = Path.Combine(folder, "content.xlsx");
-            string path = Path.Combine(folder, "protected.xlsx");
-            TestDocuments.CreateWorkbook(content, "secret");
-            TestDocuments.CreateWorkbook(path, "cover");
-            TestDocuments.Protect(path, File.ReadAllBytes(content), "127.0.0.1:1", BookendServerFixture.OwnerId, Key, "000102030405060708090A0B0C0D0E0F");
-            return path;
         }
     }
 }
