@@ -83,8 +83,10 @@ namespace Security.Tests
                     {
                         global.SetValue(null, null);
                     }
-                    // So do the black-list checker the add-in attaches to and its shared flags.
+                    // So do the black-list checker and the helper's client (each start of which
+                    // adds a ping loop) the add-in attaches to, and the checker's shared flags.
                     typeof(BlackListAddInChecker).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                    MSOPServiceTests.NewClient();
                     BlackListAddInChecker.isOpenMessageBox = false;
                     BlackListAddInChecker.isRestartApplication = true;
                     EntryPoint addIn = Office.CreateAddIn();
@@ -321,9 +323,10 @@ namespace Security.Tests
 
         /// <summary>
         /// Ends as Office does on quit: waits for a running save, closes the open workbooks
-        /// (unchanged, so without asking), stops the add-in's screenshot check and shuts the
-        /// DocumentManager down as the add-in's shutdown does (CloseBookendDocument, StopWorker,
-        /// Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
+        /// (unchanged, so without asking), stops the add-in's screenshot check, and stops the
+        /// helper (once the add-in's start of it is through, so that its ping loop goes idle) and
+        /// shuts the DocumentManager down as the add-in's shutdown does (StopUpMSOPService,
+        /// CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
         /// kills every EXCEL process there is.
         /// </summary>
         public void Dispose()
@@ -332,10 +335,12 @@ namespace Security.Tests
             {
                 WaitUntil(() => !Manager.IsSavingOrUploadBackground(), "the background save to end");
                 AddIn.isChangeContent = false;
+                WaitUntil(() => typeof(MSOPServiceClient).GetField("PingWorker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(MSOPServiceClient.Instance()) != null, "the add-in's start of the helper to end");
                 Start(office => office.Quit()).Wait(Timeout);
                 OnOfficeThread(() =>
                 {
                     typeof(BrataNix.ThisAddIn).GetField("isStopcheckingInsertScreenShot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(AddIn, true);
+                    MSOPServiceClient.Instance().StopUpMSOPService(DocumentType.Excel);
                     Manager.CloseBookendDocument();
                     Manager.StopWorker();
                     Manager.Shutdown(DocumentType.Excel);

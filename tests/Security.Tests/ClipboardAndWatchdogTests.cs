@@ -80,7 +80,7 @@ namespace Security.Tests
 
         private static MSOPServiceClient StartHelper()
         {
-            MSOPServiceClient client = MSOPServiceClient.Instance();
+            MSOPServiceClient client = MSOPServiceTests.NewClient();
             // The client's ping loop of an earlier start pings once more up to 2 s after its stop,
             // and on no answer writes port 0 over a new start's port.
             Thread.Sleep(3000);

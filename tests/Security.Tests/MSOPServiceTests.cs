@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,7 +26,7 @@ namespace Security.Tests
         [Fact]
         public void ClientStartsTheHelperSendsItsCommandsAndStopsIt()
         {
-            MSOPServiceClient client = MSOPServiceClient.Instance();
+            MSOPServiceClient client = NewClient();
             client.StopUpMSOPService(DocumentType.Excel);
 
             client.StartUpMSOPService(DocumentType.Excel);
@@ -73,6 +74,16 @@ namespace Security.Tests
                     File.WriteAllText(TcpFile, saved);
                 }
             }
+        }
+
+        /// <summary>
+        /// The client as a new add-in process has it. Each start adds a ping loop to its client;
+        /// the loops of earlier clients in this test process stay idle once those are stopped.
+        /// </summary>
+        internal static MSOPServiceClient NewClient()
+        {
+            typeof(MSOPServiceClient).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            return MSOPServiceClient.Instance();
         }
 
         /// <summary>
