@@ -1135,7 +1135,7 @@ namespace BrataNix
                             // meantime, SaveContent is skipped.
                             if (DocManager.isReadyShowMessageBox == true)
                             {
-                                DocManager.SaveContent(wb.FullName, false);
+                                DocManager.SaveContent(wb.FullName, isClosedocumentEvent);
                             }
                         }
                     }).Start();

@@ -884,7 +884,7 @@ namespace HoGoWordAddIn
             try
             {
                 Logging.Instance.Info("ThisAddIn.AfterSaveDocument call DocManager.SaveContent " + doc.FullName);
-                DocManager.SaveContent(doc.FullName, false);
+                DocManager.SaveContent(doc.FullName, isClosedocumentEvent);
                 // The flag is cleared after the content is handed over, so the next close only
                 // asks again if there are new edits.
                 isChangeContent = false;

@@ -1,5 +1,6 @@
-// Starts behind the licence check: the Excel add-in (BrataNix) in this process, loaded into the
-// Office stand-in by OfficeHost's own classes, with a protected document handed to its
+// Starts behind the licence check: an add-in in this process (Excel's BrataNix unless the Office
+// is given, e.g. new BehindLicence(output => new WordOffice(output))), loaded into the Office
+// stand-in by OfficeHost's own classes, with a protected document handed to its
 // DocumentManager where RegisterUserAndLicense would have handed it (licence and key set, document
 // tracked and queued for opening); no stored licence, setting or server answer is involved.
 //
@@ -12,9 +13,10 @@
 //       BehindLicence.Click(excel.Dialog("_saveConfirmingDialog"), "SaveBtn");
 //       save.Wait();
 //   }
-// Members: Office (the host's ExcelOffice: Open, Activate, Edit, Save, Print, Close), Start(command)
-// (an Office command on its own task), ClickRibbon(id) (a ribbon click), OnOfficeThread(call) (a
-// call on Office's main thread), Excel (the stand-in Application), AddIn (the add-in,
+// Members: Office (the host's ExcelOffice, WordOffice or PowerPointOffice: Open, Activate, Edit,
+// Save, Print, Close), Start(command) (an Office command on its own task), ClickRibbon(id) (a
+// ribbon click), OnOfficeThread(call) (a call on Office's main thread), Excel (the stand-in
+// Application, for Excel), AddIn (the add-in,
 // DocumentManager's OfficeInstance), Manager (its DocumentManager), Output (what the host printed),
 // Enabled(id) (a ribbon control's state as Office asks it), Field<T>(name) / SetField(name, value)
 // (DocumentManager's private fields), Dialog(field) (that DocumentManager form, once shown),
@@ -36,6 +38,7 @@ using AddInCoreAPI.EncryptService;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Model;
 using AddInCoreAPI.Utility;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Tools;
@@ -63,10 +66,11 @@ namespace Security.Tests
         private volatile bool _isEnded;
 
         /// <summary>
-        /// Excel with the add-in loaded as OfficeHost loads it (constructor, Initialize, data
-        /// bindings, Startup, ribbon and its onLoad), on an Office main thread of its own.
+        /// The Office (Excel unless given) with its add-in loaded as OfficeHost loads it
+        /// (constructor, Initialize, data bindings, Startup, ribbon and its onLoad), on an Office
+        /// main thread of its own.
         /// </summary>
-        public BehindLicence()
+        public BehindLicence(Func<TextWriter, HostedOffice> newOffice = null)
         {
             Exception failure = null;
             ManualResetEventSlim ready = new ManualResetEventSlim();
@@ -76,12 +80,15 @@ namespace Security.Tests
                 {
                     _mainThread = new Control();
                     _mainThread.CreateControl();
-                    Office = new ExcelOffice(_output);
+                    Office = newOffice != null ? newOffice(_output) : new ExcelOffice(_output);
                     // Office loads each add-in into an AppDomain of its own; here they share one,
                     // so the add-in's VSTO Globals (set once per AppDomain) start empty again.
-                    foreach (FieldInfo global in typeof(BrataNix.ThisAddIn).Assembly.GetType("BrataNix.Globals").GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                    foreach (Type addInType in new[] { typeof(BrataNix.ThisAddIn), typeof(HoGoWordAddIn.ThisAddIn), typeof(FenveNor.ThisAddIn) })
                     {
-                        global.SetValue(null, null);
+                        foreach (FieldInfo global in addInType.Assembly.GetType(addInType.Namespace + ".Globals").GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                        {
+                            global.SetValue(null, null);
+                        }
                     }
                     // So do the black-list checker and the helper's client (each start of which
                     // adds a ping loop) the add-in attaches to, and the checker's shared flags.
@@ -93,9 +100,9 @@ namespace Security.Tests
                     addIn.Initialize(Office);
                     addIn.InitializeDataBindings();
                     addIn.FinishInitialization();
-                    AddIn = (BrataNix.ThisAddIn)addIn;
+                    AddIn = (IBookEndOffice)addIn;
                     Ribbon = new Ribbon(addIn, Office.RibbonId, _output);
-                    Manager = (DocumentManager)AddIn.DocManager;
+                    Manager = (DocumentManager)addIn.GetType().GetProperty("DocManager").GetValue(addIn);
                 }
                 catch (Exception ex)
                 {
@@ -119,14 +126,14 @@ namespace Security.Tests
             }
         }
 
-        public ExcelOffice Office { get; private set; }
+        public HostedOffice Office { get; private set; }
 
         public Excel.Application Excel
         {
             get { return (Excel.Application)Office.Application; }
         }
 
-        public BrataNix.ThisAddIn AddIn { get; private set; }
+        public IBookEndOffice AddIn { get; private set; }
 
         public DocumentManager Manager { get; private set; }
 
@@ -172,7 +179,7 @@ namespace Security.Tests
                 FullPath = path,
                 IsActive = true,
                 Status = StatusDocument.Waiting,
-                Type = DocumentType.Excel,
+                Type = AddIn.GetDocumentType(),
                 MetaData = metaData,
                 License = license
             };
@@ -194,7 +201,7 @@ namespace Security.Tests
         /// Runs an Office command as the user does it; the stand-in carries it to Office's main
         /// thread. The task ends when the command has returned.
         /// </summary>
-        public Task Start(Action<ExcelOffice> command)
+        public Task Start(Action<HostedOffice> command)
         {
             return Task.Factory.StartNew(() => command(Office), TaskCreationOptions.LongRunning);
         }
@@ -300,9 +307,9 @@ namespace Security.Tests
         /// </summary>
         public static DocumentMetaData ReadMetaData(string path)
         {
-            using (SpreadsheetDocument file = SpreadsheetDocument.Open(path, false))
+            using (OpenXmlPackage file = TestDocuments.Open(path, false))
             {
-                string id = file.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>().First(p => p.Name == "BookendMetadataID").InnerText;
+                string id = file.GetPartsOfType<CustomFilePropertiesPart>().First().Properties.Elements<CustomDocumentProperty>().First(p => p.Name == "BookendMetadataID").InnerText;
                 return new DocumentMetaData(ReadPart(file, id)) { MetaDataId = id };
             }
         }
@@ -314,7 +321,7 @@ namespace Security.Tests
         {
             DocumentMetaData metaData = ReadMetaData(path);
             metaData.AESKeyForDecrypt = keyBase16;
-            using (SpreadsheetDocument file = SpreadsheetDocument.Open(path, false))
+            using (OpenXmlPackage file = TestDocuments.Open(path, false))
             {
                 AESEncryptor encryptor = new AESEncryptor { KeyInByte = metaData.AESKeyInBytesForDecrypt, InitialVectorInByte = metaData.AESIVInBytesForDecrypt };
                 return encryptor.Decrypt(Convert.FromBase64String(ReadPart(file, metaData.DataId)));
@@ -322,9 +329,9 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Ends as Office does on quit: waits for a running save, closes the open workbooks
-        /// (unchanged, so without asking), stops the add-in's screenshot check, and stops the
-        /// helper (once the add-in's start of it is through, so that its ping loop goes idle) and
+        /// Ends as Office does on quit: waits for a running save, closes the open documents
+        /// (unchanged, so without asking, or answering Don't Save where the add-in asks), stops the add-in's screenshot check, and stops the
+        /// helper (once Excel's add-in has started it, so that its ping loop goes idle) and
         /// shuts the DocumentManager down as the add-in's shutdown does (StopUpMSOPService,
         /// CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
         /// kills every EXCEL process there is.
@@ -335,15 +342,29 @@ namespace Security.Tests
             {
                 WaitUntil(() => !Manager.IsSavingOrUploadBackground(), "the background save to end");
                 AddIn.isChangeContent = false;
-                WaitUntil(() => typeof(MSOPServiceClient).GetField("PingWorker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(MSOPServiceClient.Instance()) != null, "the add-in's start of the helper to end");
-                Start(office => office.Quit()).Wait(Timeout);
+                WaitUntil(() => AddIn.GetDocumentType() != DocumentType.Excel || typeof(MSOPServiceClient).GetField("PingWorker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(MSOPServiceClient.Instance()) != null, "the add-in's start of the helper to end");
+                Task quit = Start(office => office.Quit());
+                Form dontSave = Field<Form>("_dontSaveConfirmingDialog");
+                DateTime end = DateTime.UtcNow + Timeout;
+                while (!quit.Wait(20) && DateTime.UtcNow < end)
+                {
+                    // PowerPoint's add-in asks at each close of an editable copy, changed or not.
+                    if (dontSave.Visible && dontSave.IsHandleCreated)
+                    {
+                        Click(dontSave, "DontSaveBtn");
+                    }
+                }
                 OnOfficeThread(() =>
                 {
-                    typeof(BrataNix.ThisAddIn).GetField("isStopcheckingInsertScreenShot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(AddIn, true);
-                    MSOPServiceClient.Instance().StopUpMSOPService(DocumentType.Excel);
+                    FieldInfo isStopcheckingInsertScreenShot = AddIn.GetType().GetField("isStopcheckingInsertScreenShot", BindingFlags.Instance | BindingFlags.NonPublic);
+                    if (isStopcheckingInsertScreenShot != null)
+                    {
+                        isStopcheckingInsertScreenShot.SetValue(AddIn, true);
+                    }
+                    MSOPServiceClient.Instance().StopUpMSOPService(AddIn.GetDocumentType());
                     Manager.CloseBookendDocument();
                     Manager.StopWorker();
-                    Manager.Shutdown(DocumentType.Excel);
+                    Manager.Shutdown(AddIn.GetDocumentType());
                     return true;
                 }).Wait(Timeout);
             }
@@ -360,18 +381,27 @@ namespace Security.Tests
         /// </summary>
         public static string NewProtectedWorkbook(string text, string serverHost, string name = "protected.xlsx")
         {
+            return NewProtected(name, text, serverHost, TestDocuments.CreateWorkbook);
+        }
+
+        /// <summary>
+        /// A protected document (its cover made by create(path, "cover")) in a new folder, beside
+        /// its plain content made by create(content, text), encrypted with Key.
+        /// </summary>
+        public static string NewProtected(string name, string text, string serverHost, Action<string, string> create)
+        {
             string folder = TestDocuments.NewFolder();
-            string content = Path.Combine(folder, "content.xlsx");
+            string content = Path.Combine(folder, "content" + Path.GetExtension(name));
             string path = Path.Combine(folder, name);
-            TestDocuments.CreateWorkbook(content, text);
-            TestDocuments.CreateWorkbook(path, "cover");
+            create(content, text);
+            create(path, "cover");
             TestDocuments.Protect(path, File.ReadAllBytes(content), serverHost, BookendServerFixture.OwnerId, Key, Iv);
             return path;
         }
 
-        private static string ReadPart(SpreadsheetDocument file, string id)
+        private static string ReadPart(OpenXmlPackage file, string id)
         {
-            CustomXmlPart part = file.WorkbookPart.CustomXmlParts.First(p => p.CustomXmlPropertiesPart.DataStoreItem.ItemId == id);
+            CustomXmlPart part = file.GetAllParts().OfType<CustomXmlPart>().First(p => p.CustomXmlPropertiesPart.DataStoreItem.ItemId == id);
             using (Stream stream = part.GetStream())
             {
                 return XDocument.Load(stream).Root.Element("data").Value;

@@ -6,6 +6,7 @@ using AddInCoreAPI;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Utility;
 using DocumentFormat.OpenXml.Packaging;
+using OfficeHost;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -13,7 +14,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// Behind the licence check, through the Excel add-in: decrypt and open, save for private,
-    /// save and share, close.
+    /// save and share, close; and through each add-in, the close dialog's save.
     /// </summary>
     [Collection(BehindLicence.Collection)]
     public class BehindLicenceOpenSaveTests : IClassFixture<BookendServerFixture>
@@ -165,6 +166,64 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void CloseDialogSaveInWordWritesIntoTheClosingDocumentsOwnOriginal()
+        {
+            string host = new Uri(_server.Host).Authority;
+            string alpha = BehindLicence.NewProtected("alpha.docx", "alpha", host, TestDocuments.CreateDocument);
+            string echo = BehindLicence.NewProtected("echo.docx", "echo", host, TestDocuments.CreateDocument);
+            SaveOneAndCloseTheOtherWithSave(output => new WordOffice(output), alpha, echo);
+
+            Assert.Equal("alphaA1 alpha edit", BodyText(BehindLicence.Decrypt(alpha, BehindLicence.Key)));
+            Assert.Equal("echoA1 echo edit", BodyText(BehindLicence.Decrypt(echo, BehindLicence.Key)));
+        }
+
+        [Fact]
+        public void CloseDialogSaveInExcelWritesIntoTheClosingWorkbooksOwnOriginal()
+        {
+            string host = new Uri(_server.Host).Authority;
+            string alpha = BehindLicence.NewProtectedWorkbook("alpha", host, "alpha.xlsx");
+            string echo = BehindLicence.NewProtectedWorkbook("echo", host, "echo.xlsx");
+            SaveOneAndCloseTheOtherWithSave(output => new ExcelOffice(output), alpha, echo);
+
+            Assert.Equal("alpha edit", CellA1(BehindLicence.Decrypt(alpha, BehindLicence.Key)));
+            Assert.Equal("echo edit", CellA1(BehindLicence.Decrypt(echo, BehindLicence.Key)));
+        }
+
+        [Fact]
+        public void CloseDialogSaveInPowerPointWritesIntoTheClosingPresentationsOwnOriginal()
+        {
+            string host = new Uri(_server.Host).Authority;
+            Action<string, string> create = (file, slides) => TestDocuments.CreatePresentation(file, slides == "cover" ? 1 : int.Parse(slides));
+            string alpha = BehindLicence.NewProtected("alpha.pptx", "6", host, create);
+            string echo = BehindLicence.NewProtected("echo.pptx", "3", host, create);
+            string echoMetaDataId = BehindLicence.ReadMetaData(echo).MetaDataId;
+            SaveOneAndCloseTheOtherWithSave(output => new PowerPointOffice(output), alpha, echo);
+
+            Assert.Equal(6, Slides(BehindLicence.Decrypt(alpha, BehindLicence.Key)));
+            Assert.Equal(3, Slides(BehindLicence.Decrypt(echo, BehindLicence.Key)));
+            Assert.NotEqual(echoMetaDataId, BehindLicence.ReadMetaData(echo).MetaDataId);
+        }
+
+        /// <summary>
+        /// Opens both behind the licence, edits and saves the first for private, then edits the
+        /// second, closes it and answers the close dialog with Save, which closes it once saved.
+        /// </summary>
+        private static void SaveOneAndCloseTheOtherWithSave(Func<TextWriter, HostedOffice> newOffice, string first, string second)
+        {
+            using (BehindLicence office = new BehindLicence(newOffice))
+            {
+                IDocumentModel saved = office.Open(first, BehindLicence.License(BehindLicence.Key));
+                IDocumentModel closed = office.Open(second, BehindLicence.License(BehindLicence.Key));
+                office.Start(host => host.Activate(saved.ContentPath)).Wait();
+                Save(office, saved, "alpha edit", "SaveBtn");
+                office.Start(host => host.Activate(closed.ContentPath)).Wait();
+                office.Start(host => host.Edit("A1", "echo edit")).Wait();
+                Close(office, "SaveBtn");
+                BehindLicence.WaitUntil(() => office.Manager.GetDocumentByPath(closed.ContentPath) == null, "the close's save to end");
+            }
+        }
+
         /// <summary>
         /// Closes the copy in Office and answers the add-in's close dialog with the button.
         /// </summary>
@@ -188,6 +247,22 @@ namespace Security.Tests
             save.Wait();
             BehindLicence.WaitUntil(() => document.MetaData.MetaDataId != metaDataId && document.Status == StatusDocument.Opening
                 && !excel.Manager.IsSavingOrUploadBackground(), "the save to end");
+        }
+
+        private static string BodyText(byte[] document)
+        {
+            using (WordprocessingDocument word = WordprocessingDocument.Open(new MemoryStream(document), false))
+            {
+                return word.MainDocumentPart.Document.Body.InnerText;
+            }
+        }
+
+        private static int Slides(byte[] presentation)
+        {
+            using (PresentationDocument powerPoint = PresentationDocument.Open(new MemoryStream(presentation), false))
+            {
+                return powerPoint.PresentationPart.SlideParts.Count();
+            }
         }
 
         private static string CellA1(byte[] workbook)

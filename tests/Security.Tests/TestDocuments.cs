@@ -114,16 +114,16 @@ namespace Security.Tests
             return "{" + Guid.NewGuid().ToString().ToUpper() + "}";
         }
 
-        private static OpenXmlPackage Open(string path)
+        public static OpenXmlPackage Open(string path, bool isEditable = true)
         {
             switch (Path.GetExtension(path))
             {
                 case ".docx":
-                    return WordprocessingDocument.Open(path, true);
+                    return WordprocessingDocument.Open(path, isEditable);
                 case ".pptx":
-                    return PresentationDocument.Open(path, true);
+                    return PresentationDocument.Open(path, isEditable);
                 default:
-                    return SpreadsheetDocument.Open(path, true);
+                    return SpreadsheetDocument.Open(path, isEditable);
             }
         }
 

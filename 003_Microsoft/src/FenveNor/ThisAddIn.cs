@@ -994,7 +994,7 @@ namespace FenveNor {
 
         private void AfterSaveDocument(string fullName) {
             if (fullName != null) {
-                this.DocManager.SaveContent(fullName, false);
+                this.DocManager.SaveContent(fullName, this.isClosedocumentEvent);
             }
         }
 
