@@ -4,8 +4,9 @@
  * It exports only the functions the code imports: windows are the display's top-level X
  * windows, a window's title is _NET_WM_NAME (or WM_NAME), its process is the X client's pid
  * (X-Resource extension), the foreground window is the one holding the input focus (else the
- * topmost shown window), SC_CLOSE sends WM_DELETE_WINDOW. The keyboard hook is accepted and
- * held; no key ever arrives. Strings are UTF-8 (Mono marshals the imports' ANSI strings so).
+ * topmost shown window), SC_CLOSE sends WM_DELETE_WINDOW. The keyboard and mouse hooks are
+ * accepted and held; no key or mouse message ever arrives. Strings are UTF-8 (Mono marshals the
+ * imports' ANSI strings so).
  */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
@@ -332,7 +333,7 @@ int GetClassName(void *hwnd, char *buffer, int size)
     return copy_text(cls, buffer, size);
 }
 
-/* Hooks are held, never called: the stand-in receives no keys. */
+/* Hooks are held, never called: the stand-in receives no keys or mouse messages. */
 #define MAX_HOOKS 16
 static void *hooks[MAX_HOOKS];
 

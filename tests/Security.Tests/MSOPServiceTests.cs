@@ -76,6 +76,21 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void DragAndDropDialogSwallowsTheRightButtonOnlyWhileRightClickIsDisabled()
+        {
+            MethodInfo callback = typeof(MSOPService.DragAndDropDialog).GetMethod("HookCallback", BindingFlags.Static | BindingFlags.NonPublic);
+            Func<int, IntPtr> hook = message => (IntPtr)callback.Invoke(null, new object[] { 0, (IntPtr)message, IntPtr.Zero });
+            const int WM_LBUTTONDOWN = 0x0201, WM_RBUTTONDOWN = 0x0204;
+
+            MSOPService.DragAndDropDialog.isDisableRightClick = true;
+            Assert.Equal((IntPtr)1, hook(WM_RBUTTONDOWN));
+            Assert.Equal(IntPtr.Zero, hook(WM_LBUTTONDOWN));
+            MSOPService.DragAndDropDialog.isDisableRightClick = false;
+            Assert.Equal(IntPtr.Zero, hook(WM_RBUTTONDOWN));
+            Assert.Equal(IntPtr.Zero, hook(WM_LBUTTONDOWN));
+        }
+
         /// <summary>
         /// The client as a new add-in process has it. Each start adds a ping loop to its client;
         /// the loops of earlier clients in this test process stay idle once those are stopped.
