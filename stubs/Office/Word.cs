@@ -46,6 +46,8 @@ namespace Microsoft.Office.Interop.Word
     {
         private readonly OfficeMainWindow _mainWindow;
         private Document _activeDocument;
+        private bool _isQuitting;
+        private bool _isQuitAfterClose;
 
         public Application()
         {
@@ -128,29 +130,51 @@ namespace Microsoft.Office.Interop.Word
 
         /// <summary>
         /// Closes every document (one that stays open stops the quit) and leaves; SaveChanges as in
-        /// Document.Close.
+        /// Document.Close. Asked for again while it is under way, the quit goes on as it is; asked
+        /// for while a document is closing (from its DocumentBeforeClose), it closes the others and
+        /// leaves once that close is through.
         /// </summary>
         public void Quit(object SaveChanges = null, object OriginalFormat = null, object RouteDocument = null)
         {
             Call(() =>
             {
-                if (HasQuit)
+                if (HasQuit || _isQuitting)
                 {
                     return;
                 }
+                _isQuitting = true;
                 foreach (Document doc in Documents.Items.ToList())
                 {
                     doc.Close(SaveChanges);
                 }
-                if (Documents.Count == 0)
-                {
-                    HasQuit = true;
-                    if (Quitted != null)
-                    {
-                        Quitted(this, EventArgs.Empty);
-                    }
-                }
+                _isQuitting = false;
+                _isQuitAfterClose = Documents.Items.Any(doc => doc.IsClosing);
+                QuitIfNoneOpen();
             });
+        }
+
+        /// <summary>
+        /// A document's close is through (or cancelled): ends a quit that waited for it.
+        /// </summary>
+        internal void OnDocumentClosed()
+        {
+            if (_isQuitAfterClose && !Documents.Items.Any(doc => doc.IsClosing))
+            {
+                _isQuitAfterClose = false;
+                QuitIfNoneOpen();
+            }
+        }
+
+        private void QuitIfNoneOpen()
+        {
+            if (Documents.Count == 0)
+            {
+                HasQuit = true;
+                if (Quitted != null)
+                {
+                    Quitted(this, EventArgs.Empty);
+                }
+            }
         }
 
         internal void Call(Action action)
@@ -382,27 +406,40 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>
+        /// Stand-in only: true while DocumentBeforeClose runs for the document.
+        /// </summary>
+        internal bool IsClosing { get; private set; }
+
+        /// <summary>
         /// Raises DocumentBeforeClose; unless a handler cancels, saves when SaveChanges is true
         /// (changes are dropped otherwise, as when the user answers Don't Save), closes the window
-        /// and activates the next document.
+        /// and activates the next document. A close asked for while the document is already
+        /// closing (from a DocumentBeforeClose handler) is the same close.
         /// </summary>
         public void Close(object SaveChanges = null, object OriginalFormat = null, object RouteDocument = null)
         {
             _application.Call(() =>
             {
-                if (!_application.Documents.Items.Contains(this) || _application.OnDocumentBeforeClose(this))
+                if (!_application.Documents.Items.Contains(this) || IsClosing)
                 {
                     return;
                 }
-                if (SaveChanges is bool && (bool)SaveChanges && !Saved)
+                IsClosing = true;
+                bool isCancelled = _application.OnDocumentBeforeClose(this);
+                IsClosing = false;
+                if (!isCancelled)
                 {
-                    WriteFile(FullName);
+                    if (SaveChanges is bool && (bool)SaveChanges && !Saved)
+                    {
+                        WriteFile(FullName);
+                    }
+                    _application.Documents.Items.Remove(this);
+                    if (_application.ActiveDocumentOrNull == this)
+                    {
+                        _application.Activate(_application.Documents.Items.LastOrDefault());
+                    }
                 }
-                _application.Documents.Items.Remove(this);
-                if (_application.ActiveDocumentOrNull == this)
-                {
-                    _application.Activate(_application.Documents.Items.LastOrDefault());
-                }
+                _application.OnDocumentClosed();
             });
         }
 

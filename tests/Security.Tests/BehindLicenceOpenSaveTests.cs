@@ -205,6 +205,24 @@ namespace Security.Tests
             Assert.NotEqual(echoMetaDataId, BehindLicence.ReadMetaData(echo).MetaDataId);
         }
 
+        [Fact]
+        public void CloseDialogSaveOfTheLastWordCopyQuitsWordOnce()
+        {
+            string path = BehindLicence.NewProtected("alpha.docx", "alpha", new Uri(_server.Host).Authority, TestDocuments.CreateDocument);
+            using (BehindLicence word = new BehindLicence(output => new WordOffice(output)))
+            {
+                int quits = 0;
+                word.Office.Quitted += (sender, e) => quits++;
+                word.Open(path, BehindLicence.License(BehindLicence.Key));
+                word.Start(host => host.Edit("A1", "alpha edit")).Wait();
+                Close(word, "SaveBtn");
+
+                BehindLicence.WaitUntil(() => word.Office.HasQuit, "Word to quit");
+                Assert.Equal(1, quits);
+            }
+            Assert.Equal("alphaA1 alpha edit", BodyText(BehindLicence.Decrypt(path, BehindLicence.Key)));
+        }
+
         /// <summary>
         /// Opens both behind the licence, edits and saves the first for private, then edits the
         /// second, closes it and answers the close dialog with Save, which closes it once saved.
