@@ -330,8 +330,9 @@ namespace Security.Tests
 
         /// <summary>
         /// Ends as Office does on quit: waits for a running save, closes the open documents
-        /// (unchanged, so without asking, or answering Don't Save where the add-in asks), stops the add-in's screenshot check, and stops the
-        /// helper (once Excel's add-in has started it, so that its ping loop goes idle) and
+        /// (unchanged, so without asking, or answering Don't Save where the add-in asks), stops
+        /// the add-in's screenshot check, and stops the helper (once Excel's add-in has started
+        /// it, so that its ping loop goes idle) and
         /// shuts the DocumentManager down as the add-in's shutdown does (StopUpMSOPService,
         /// CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
         /// kills every EXCEL process there is.
