@@ -58,7 +58,7 @@ namespace AddInCoreAPI
         /// display text. Renaming a value breaks that lookup.
         /// </summary>
         public const string KeyArgumentException = "KeyArgumentException";
-        public const string InitialVectorArgumentException = "Key can not null.";
+        public const string InitialVectorArgumentException = "InitialVectorArgumentException";
         public const string MessageThreadWorkerBusyException = "MessageThreadWorkerBusyException";
         public const string EmailArgumentException = "EmailArgumentException";
         public const string ContentIdArgumentException = "ContentIdArgumentException";
@@ -390,7 +390,7 @@ namespace AddInCoreAPI
         public const string OfflineParameter = "Offline";
         public const string EditatbleParameter = "Editable";
         public const string PrintableParameter = "Printable";
-        public const string FormatDateTime = "yyyy-mm-dd hh:mm:ss";
+        public const string FormatDateTime = "yyyy-MM-dd HH:mm:ss";
 
         //Value
         public const string OSDefaultValue = "win";

@@ -58,7 +58,8 @@ namespace AddInCoreAPI
                 currentLanguageID = DetectLanguage();
                 Utility.Logging.Instance.Info("Detect Language delegate:" + currentLanguageID);
                 // Raised only when a detector is attached, and before the empty-id default below
-                // is applied.
+                // is applied; the tables are built first, so the handlers can read texts.
+                languageManagement.ReLoadResource();
                 if (UpdateTextControl != null)
                 {
                     UpdateTextControl();

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using AddInCoreAPI;
 using AddInCoreAPI.ICoreAPI;
 using AddInCoreAPI.Utility;
@@ -89,6 +93,99 @@ namespace Security.Tests
                 Assert.Equal(document.MetaData.ContentId, BehindLicence.ReadMetaData(file).ContentId);
                 Assert.Equal("shared edit", CellA1(BehindLicence.Decrypt(file, document.MetaData.AESKeyForDecrypt)));
             }
+        }
+
+        [Fact]
+        public void SharedSaveWhoseReadFailsStillLetsTheRecoveryAndLaterSavesWriteTheOriginal()
+        {
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            Directory.CreateDirectory(Path.Combine(_server.DataFolder, "contents", BehindLicence.ReadMetaData(path).ContentId));
+            IDocumentModel document;
+            using (BehindLicence excel = new BehindLicence())
+            {
+                document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
+                // Moved away by another program: the open original is still written, but the
+                // shared save's read of the path fails until it is moved back.
+                Move(path, path + ".moved");
+                excel.Start(office => office.Edit("A1", "shared edit")).Wait();
+                Task save = excel.Start(office => office.Save());
+                BehindLicence.Click(excel.Dialog("_saveConfirmingDialog"), "SaveForShareBtn");
+                save.Wait();
+                Form readFailed = BehindLicence.WaitForForm(form => BehindLicence.Text(form).StartsWith(LanguageManager.Instance()["ReadFileException"]));
+                Move(path + ".moved", path);
+                BehindLicence.Click(readFailed, "OK");
+                BehindLicence.WaitUntil(() => document.Status == StatusDocument.Opening && !excel.Manager.IsSavingOrUploadBackground(), "the recovery to end");
+
+                Save(excel, document, "later edit", "SaveBtn");
+            }
+            Assert.Equal("later edit", CellA1(BehindLicence.Decrypt(path, document.MetaData.AESKeyForDecrypt)));
+        }
+
+        [Fact]
+        public void SaveThatKeepsFailingIsReportedForTheSaveAndItsRecoveryAndThenEnds()
+        {
+            string path = BehindLicence.NewProtectedWorkbook("secret", new Uri(_server.Host).Authority);
+            using (BehindLicence excel = new BehindLicence())
+            {
+                IDocumentModel document = excel.Open(path, BehindLicence.License(BehindLicence.Key));
+                // Every write into the original fails from now on, as on a locked file.
+                LockedOriginal locked = new LockedOriginal { FullPath = document.FullPath };
+                excel.Field<List<IDocumentProcessing>>("_originalDocumentProcessings")[0] = locked;
+                excel.Start(office => office.Edit("A1", "unsaved")).Wait();
+                Task save = excel.Start(office => office.Save());
+                BehindLicence.Click(excel.Dialog("_saveConfirmingDialog"), "SaveBtn");
+                save.Wait();
+                int messages = 0;
+                for (Form box; (box = SaveFailedMessage()) != null; messages++)
+                {
+                    Assert.True(messages < 2, "the save is reported again and again");
+                    BehindLicence.Click(box, "OK");
+                    BehindLicence.WaitUntil(() => !box.Visible, "the message to close");
+                }
+                Assert.Equal(2, messages);
+                Assert.Equal(2, locked.Writes);
+                BehindLicence.WaitUntil(() => !excel.Manager.IsSavingOrUploadBackground(), "the failed save to end");
+            }
+        }
+
+        /// <summary>
+        /// An original whose every write fails.
+        /// </summary>
+        private class LockedOriginal : IDocumentProcessing
+        {
+            public int Writes;
+            public string FullPath { get; set; }
+            public object GetCustomProperty(string propertyName, DocumentPropertyType type) { return null; }
+            public void UpdateCustomProperty(string propertyName, string value, DocumentPropertyType type) { }
+            public string GetValueCustomXMLPart(string idOfCustomXML) { return null; }
+            public string AddOrUpdateCustomXMLPart(string idOfCustomXML, string value) { Writes++; throw new IOException("locked"); }
+            public Stream GetStream() { return null; }
+            public void SaveDocument() { }
+            public void CloseDocument() { }
+            public bool CopyDocument(string newPath) { return false; }
+            public void Dispose() { }
+        }
+
+        private static void Move(string from, string to)
+        {
+            Process.Start("mv", "\"" + from + "\" \"" + to + "\"").WaitForExit();
+        }
+
+        /// <summary>
+        /// The core's "error while saving" message, once shown, or null when none shows in 5 s.
+        /// </summary>
+        private static Form SaveFailedMessage()
+        {
+            for (DateTime end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(20))
+            {
+                Form box = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(form => form.Visible && form.IsHandleCreated
+                    && BehindLicence.Text(form).StartsWith(LanguageManager.Instance()["SaveFileException"]));
+                if (box != null)
+                {
+                    return box;
+                }
+            }
+            return null;
         }
 
         [Fact]

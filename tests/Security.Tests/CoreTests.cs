@@ -47,12 +47,15 @@ namespace Security.Tests
         {
             var japanese = new LanguageManager();
             japanese.DetectLanguage += () => "ja-jp";
+            string shown = null;
+            japanese.UpdateTextControl += () => shown = japanese["btnSave"];
             japanese.Initializelanguage();
             var unknown = new LanguageManager();
             unknown.DetectLanguage += () => "fr-fr";
             unknown.Initializelanguage();
 
             Assert.Equal("保存", japanese["btnSave"]);
+            Assert.Equal("保存", shown);
             Assert.Equal("Save", unknown["btnSave"]);
             Assert.False(unknown.ChangeLanguage("ja-JP"));
             Assert.True(unknown.ChangeLanguage("ja-jp"));

@@ -1436,12 +1436,12 @@ namespace AddInCoreAPI.BusinessLogic
                 }
                 Logging.Instance.Info("***** Save local document Success ***********");
 
-                // Reset only on success. On an exception, _isSavingBackground stays true, and
-                // SaveDocumentDowork skips every queued save while it is set.
                 _isSavingBackground = false;
             }
             catch (Exception ex)
             {
+                // Reset on failure too, else SaveDocumentDowork skips every later queued save.
+                _isSavingBackground = false;
                 result = false;
                 ShowWaitingDialog(false);
                 MessageBox.Show(LanguageManager.Instance()["SaveFileException"] + "\n" + ex.Message,
@@ -1450,8 +1450,8 @@ namespace AddInCoreAPI.BusinessLogic
                 Logging.Instance.Info("Memory usage byte:" + Process.GetCurrentProcess().WorkingSet64);
             }
 
-            //if result is false recover MetaData
-            if (result == false)
+            //if result is false recover MetaData, unless this save is that recovery itself
+            if (result == false && document.Status != StatusDocument.RecoverMetaData)
             {
                 RecoverDocumentMetaData(document);
             }
@@ -1471,7 +1471,7 @@ namespace AddInCoreAPI.BusinessLogic
             bool readResult = false;
             bool result = false;
             // The processing object is closed and disposed so the original file is released before
-            // it is read. A new processing object is created only when the read succeeds.
+            // it is read. A new processing object is created after the read, whether it succeeded or not.
             IDocumentProcessing orgDocumentProcessing = GetDocumentProcessing(document.FullPath);
             if (orgDocumentProcessing != null)
             {
@@ -1545,6 +1545,7 @@ namespace AddInCoreAPI.BusinessLogic
             }
             else
             {
+                _originalDocumentProcessings.Add(CreateDocumentProcessing(document.FullPath, document.Type));
                 RecoverDocumentMetaData(document);
             }
             Logging.Instance.Info("DocumentManager_SaveForShare End");
@@ -2184,7 +2185,7 @@ namespace AddInCoreAPI.BusinessLogic
             };
 
             //Convert memoryStream to Image and set image to picturebox
-            img = (Bitmap)Image.FromStream(ms);
+            img = new Bitmap(Image.FromStream(ms));
 
             ms.Close();
             return img;
@@ -2277,8 +2278,9 @@ namespace AddInCoreAPI.BusinessLogic
 
         /// <summary>
         /// Showing starts ShowDialog on a thread pool task, so this call does not block. Hiding
-        /// marshals to the dialog's thread with Invoke, and only once its handle exists. IsVisible
-        /// guards against showing the dialog twice.
+        /// marshals to the dialog's thread with Invoke once its handle exists, and before that
+        /// clears IsVisible so the task does not show it. IsVisible guards against showing the
+        /// dialog twice.
         /// </summary>
         public void ShowWaitingDialog(bool isVisible)
         {
@@ -2294,11 +2296,14 @@ namespace AddInCoreAPI.BusinessLogic
 						Task.Factory.StartNew(() =>
 					    {
 							// ShowDialog blocks inside this lock until the dialog is hidden. The
-							// next show task waits here until then.
+							// next show task waits here until then. A hide that came first is kept.
 							lock (_lockWaitingDialog)
 							{
 							    Logging.Instance.Info("****** Debug DocumentManager_ShowWaitingDialog ShowDialog();***** ");
-								_waitingDialog.ShowDialog();
+								if (_waitingDialog.IsVisible)
+								{
+									_waitingDialog.ShowDialog();
+								}
 						    }
 						});
                     }
@@ -2327,6 +2332,11 @@ namespace AddInCoreAPI.BusinessLogic
 							});
                     }
 					}
+                    else
+                    {
+                        // Hidden before the show task made its handle: that task does not show it.
+                        _waitingDialog.IsVisible = false;
+                    }
                 }
             }
             catch (Exception ex)
@@ -3316,8 +3326,7 @@ namespace AddInCoreAPI.BusinessLogic
 
             if (document.Type == DocumentType.PowerPoint && directoryInfo.Extension != ".pptx")
             {
-                // PowerPoint uses the Excel extension message text.
-                MessageBox.Show(LanguageManager.Instance()["MessageExtentionExcel"],
+                MessageBox.Show(LanguageManager.Instance()["MessageExtentionPPTX"],
                     LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                 return;
             }

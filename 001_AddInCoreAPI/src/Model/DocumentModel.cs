@@ -74,8 +74,11 @@ namespace AddInCoreAPI.Model
 
         public string GeneratePassword()
         {
-            return HashPassword(Name);
+            return HashPassword(Name + _passwordSalt);
         }
+
+        // Random for each document, so the password cannot be worked out from the name alone.
+        private readonly string _passwordSalt = Guid.NewGuid().ToString("N");
 
         public bool IsUnlock { get; set; }
         public byte[] UnlockedData { get; set; }
