@@ -53,6 +53,74 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void StoppingThePresentationBlockKeepsTheWorkbookBlockClearing()
+        {
+            AssertClipboardClearedFromExcelToWord(() =>
+            {
+                WaitUntil(() => Call(service => service.StartClipboardBlock("pptx")), "StartClipboardBlock pptx");
+                WaitUntil(() => Call(service => service.StopClipboardBlock("pptx")), "StopClipboardBlock pptx");
+            });
+        }
+
+        [Fact]
+        public void ClipboardBlockGoesOnAfterAWindowWhoseProcessHasEnded()
+        {
+            AssertClipboardClearedFromExcelToWord(() =>
+            {
+                // The window's process ends once it is shown; a child it started keeps the window.
+                string program = Path.Combine(TestDocuments.NewFolder(), "orphan");
+                File.WriteAllText(program + ".c", "#include <X11/Xlib.h>\n#include <stdio.h>\n#include <unistd.h>\n"
+                    + "int main(void) { Display *d = XOpenDisplay(NULL); Window w = XCreateSimpleWindow(d, DefaultRootWindow(d), 0, 0, 200, 100, 0, 0, 0);\n"
+                    + "XStoreName(d, w, \"Orphan\"); XMapRaised(d, w); XSync(d, False);\n"
+                    + "if (fork() != 0) _exit(0); printf(\"%d\\n\", getpid()); fflush(stdout); sleep(60); return 0; }\n");
+                Process gcc = Process.Start(new ProcessStartInfo("gcc", "-o \"" + program + "\" \"" + program + ".c\" -lX11") { UseShellExecute = false });
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+                Process orphan = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardOutput = true });
+                Process child = Process.GetProcessById(int.Parse(orphan.StandardOutput.ReadLine()));
+                try
+                {
+                    WaitUntil(() => Util.FindWindow(null, "Orphan") != 0, "the window Orphan");
+                    Thread.Sleep(4000);
+                }
+                finally
+                {
+                    child.Kill();
+                }
+            });
+        }
+
+        /// <summary>
+        /// Starts the helper and its workbook block, runs the case's steps, then shows a protected
+        /// workbook's window and a Word window, which clears the clipboard.
+        /// </summary>
+        private static void AssertClipboardClearedFromExcelToWord(Action steps)
+        {
+            MSOPServiceClient client = StartHelper();
+            try
+            {
+                WaitUntil(() => Call(service => service.StartClipboardBlock("xlsx")), "StartClipboardBlock xlsx");
+                steps();
+                RunOnSta(() => Clipboard.SetText("protected cells"));
+                using (OfficeWindow("EXCEL", "Content_KRMSOP_1.xlsx - Excel"))
+                {
+                    // The first samples come every 3 s until a window has been seen.
+                    Thread.Sleep(3500);
+                    Assert.Equal("protected cells", ClipboardText());
+                    using (OfficeWindow("WINWORD", "Document1 - Word"))
+                    {
+                        WaitUntil(() => ClipboardText() == "", "the clipboard to be cleared");
+                    }
+                }
+            }
+            finally
+            {
+                Call(service => service.StopClipboardBlock("xlsx"));
+                client.StopUpMSOPService(DocumentType.Excel);
+            }
+        }
+
+        [Fact]
         public void WatchdogKeepsTheHelperWhileTheDragAndDropDialogIsOpenAndStopsItWhenItCloses()
         {
             MSOPServiceClient client = StartHelper();

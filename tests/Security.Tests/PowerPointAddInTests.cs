@@ -94,6 +94,41 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void HelpButtonStartsAnHtmlProgramRegisteredWithoutQuotes()
+        {
+            string path = CreateProtectedPresentation();
+            // A machine registry of the add-in's own whose HTML command names the browser stand-in
+            // unquoted.
+            string registry = TestDocuments.NewFolder();
+            string command = Path.Combine(registry, "ClassesRoot", "htmlfile", "shell", "open", "command");
+            string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Shell", "browser"));
+            Directory.CreateDirectory(command);
+            File.WriteAllText(Path.Combine(command, "values.xml"), "<values>\n<value name=\"\"\ntype=\"string\">" + browser + " %1</value>\n</values>\n");
+            string machineRegistry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            OfficeHostProcess started;
+            try
+            {
+                started = new OfficeHostProcess("powerpoint", "en_US.UTF-8", path);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", machineRegistry);
+            }
+
+            using (OfficeHostProcess office = started)
+            {
+                office.WaitFor("dialog shown: RegisterForm");
+                office.Send("press Cancel");
+                office.WaitFor("opened protected.pptx");
+                office.Send("click btnHelp");
+                office.WaitFor("stand-in browser: open " + BookendServerFixture.HelpUrl);
+                office.Send("quit");
+                Assert.Equal(0, office.WaitForExit());
+            }
+        }
+
+        [Fact]
         public void PrinterListLeavesOutPdfPrinters()
         {
             string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -180,9 +180,24 @@ namespace FenveNor
             string URLKey = "htmlfile\\shell\\open\\command";
             RegistryKey UrlKeyPath = Microsoft.Win32.Registry.ClassesRoot;
             RegistryKey Key = UrlKeyPath.OpenSubKey(URLKey, false);
+            string command = Key == null ? null : (string)Key.GetValue(null, null);
+            if (Key != null)
+            {
+                Key.Close();
+            }
+            if (command == null)
+            {
+                // No program is registered for HTML files: the shell opens the URL in its default
+                // browser.
+                if (url != null)
+                {
+                    Process.Start(url);
+                }
+                return;
+            }
             // Takes the text between the first pair of quotes in the registered command, which is
-            // the executable path.
-            string UrlPath = ((string)Key.GetValue(null, null)).Split('"')[1];
+            // the executable path; an unquoted command's path ends at its first space.
+            string UrlPath = command.StartsWith("\"") ? command.Split('"')[1] : command.Split(' ')[0];
             ProcessStartInfo pro = new ProcessStartInfo();
             pro.FileName = UrlPath;
             // Wrapping the URL in quotes keeps it one argument; embedded quotes become %22 so they
@@ -200,6 +215,7 @@ namespace FenveNor
             // association.
             NetworkSet.StartInfo.UseShellExecute = true;
             NetworkSet.Start();
+            NetworkSet.Dispose();
 
         }
 

@@ -483,6 +483,7 @@ namespace FenveNor {
                             "Pure Black And White"
                         };
                     this._printerForm.ShowDialog();
+                    this._printerForm.Dispose();
                 }
             } catch (Exception ex) {
                 Logging.Instance.Error(ex);
@@ -795,7 +796,7 @@ namespace FenveNor {
                                         // For Save, the content is written on a worker thread and
                                         // the close is still cancelled below.
                                         this.DocManager.isReadyShowMessageBox = true;
-                                        new Thread(() => this.AfterSaveDocument(pres.FullName)).Start();
+                                        new Thread(() => this.AfterSaveDocument(fullName)).Start();
                                     }
                                 }
 
@@ -993,8 +994,12 @@ namespace FenveNor {
         }
 
         private void AfterSaveDocument(string fullName) {
-            if (fullName != null) {
-                this.DocManager.SaveContent(fullName, this.isClosedocumentEvent);
+            try {
+                if (fullName != null) {
+                    this.DocManager.SaveContent(fullName, this.isClosedocumentEvent);
+                }
+            } catch (Exception ex) {
+                Logging.Instance.Error(ex);
             }
         }
 

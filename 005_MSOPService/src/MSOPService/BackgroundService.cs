@@ -64,7 +64,7 @@ namespace MSOPService
         }
 
         /// <summary>
-        /// Stops the polling thread even when the other document type is still flagged.
+        /// Stops the polling thread only when no document type is still flagged.
         /// </summary>
         public void StopClipboardBlock(String type)
         {
@@ -78,7 +78,10 @@ namespace MSOPService
                 ClipboardBlock.Instance().IsRunEXCEL = false;
             }
 
-            ClipboardBlock.Instance().StopMonitoringClipboard();
+            if (!ClipboardBlock.Instance().IsRunPPTX && !ClipboardBlock.Instance().IsRunEXCEL)
+            {
+                ClipboardBlock.Instance().StopMonitoringClipboard();
+            }
         }
     }
 }

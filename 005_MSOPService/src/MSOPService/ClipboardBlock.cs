@@ -116,7 +116,18 @@ namespace MSOPService
                         uint id = 0;
                         GetWindowThreadProcessId(hwnd, out id);
                         if (id == 0) continue; // no window holds the focus; pid 0 names no process under Mono
-                        System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById((int)id);
+                        System.Diagnostics.Process proc;
+                        try
+                        {
+                            // The window's process can end before it is looked up or its name is
+                            // read; the name, once read, is kept for the rest of the pass.
+                            proc = System.Diagnostics.Process.GetProcessById((int)id);
+                            string processName = proc.ProcessName;
+                        }
+                        catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException)
+                        {
+                            continue;
+                        }
 
                         // Contains with an empty lastProcessName is always true, so the first pass
                         // only records the current process.
@@ -191,10 +202,18 @@ namespace MSOPService
                 // not one, so the clear runs on its own thread.
                 Thread thClipboard = new Thread(delegate()
                     {
-                        Clipboard.Clear();
+                        try
+                        {
+                            Clipboard.Clear();
+                            Logging.Instance.Info("MSOP Service Clipboard.Clear success");
+                        }
+                        catch (Exception ex)
+                        {
+                            // Another program can hold the clipboard open; this clear is given up.
+                            Logging.Instance.Error("ClearClipboard error ", ex);
+                        }
                         synchonizeEvent.Set();
                         isCallClearClipboard = false;
-                        Logging.Instance.Info("MSOP Service Clipboard.Clear success");
                     }
                 );
 
@@ -202,8 +221,7 @@ namespace MSOPService
                 thClipboard.Name = "_ThreadClipboardMonitoring";
                 thClipboard.Start();
 
-                // If Clipboard.Clear throws on the inner thread, Set is never reached and this
-                // wait does not return.
+                // Set is reached whether or not Clipboard.Clear succeeds.
                 synchonizeEvent.WaitOne();
             }
             catch (Exception ex)
