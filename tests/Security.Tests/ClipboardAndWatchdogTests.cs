@@ -81,6 +81,7 @@ namespace Security.Tests
                 try
                 {
                     WaitUntil(() => Util.FindWindow(null, "Orphan") != 0, "the window Orphan");
+                    // Long enough for a sample, which comes every 3 s until a window has been seen.
                     Thread.Sleep(4000);
                 }
                 finally

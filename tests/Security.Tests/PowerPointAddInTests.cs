@@ -97,8 +97,8 @@ namespace Security.Tests
         public void HelpButtonStartsAnHtmlProgramRegisteredWithoutQuotes()
         {
             string path = CreateProtectedPresentation();
-            // A machine registry of the add-in's own whose HTML command names the browser stand-in
-            // unquoted.
+            // A machine registry whose HTML command names the browser stand-in unquoted, set for
+            // this OfficeHost alone: the variable is restored once its process has started.
             string registry = TestDocuments.NewFolder();
             string command = Path.Combine(registry, "ClassesRoot", "htmlfile", "shell", "open", "command");
             string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Shell", "browser"));
