@@ -32,6 +32,11 @@ namespace AddInCoreAPI.Model
 
         private void Disconnect()
         {
+            // Dispose, unlike Close, does nothing once CloseDocument has closed the package.
+            if (_presentationProcessDocument != null)
+            {
+                _presentationProcessDocument.Dispose();
+            }
         }
 
         public void Dispose() //C# even call Dispose with using
@@ -48,8 +53,7 @@ namespace AddInCoreAPI.Model
             // Only dispose of the resources once.
             if (!_disposed)
             {
-                // Disconnect does nothing, and Dispose never closes the package. CloseDocument
-                // must be called to release the file.
+                // Disconnect releases the package and its file when CloseDocument has not.
                 if (disposing)
                 {
                     Disconnect();
@@ -123,9 +127,8 @@ namespace AddInCoreAPI.Model
                 CustomDocumentProperty customProperty = GetCustomDocumentProperty(propertyName);
                 if (customProperty != null)
                 {
-                    // This returns the VTBool or VTLPSTR element, not a .NET bool or string. It is
-                    // null when the property holds no element of the requested kind. Unrecognised
-                    // types are read as strings.
+                    // BoolType returns the VTBool element, null when the property holds none. Other
+                    // types, unrecognised ones too, return the property's text.
                     switch (type)
                     {
                         case DocumentPropertyType.BoolType:
@@ -133,7 +136,7 @@ namespace AddInCoreAPI.Model
                             break;
                         case DocumentPropertyType.StringType:
                         default:
-                            value = customProperty.VTLPSTR;
+                            value = customProperty.InnerText;
                             break;
                     }
                 }
@@ -208,9 +211,9 @@ namespace AddInCoreAPI.Model
             }
             if (idOfCustomXML != null && value != null)
             {
-                // The value is placed verbatim inside <data>. GetValueCustomXMLPart reads the text
-                // of this same element back.
-                string data = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", value);
+                // The value is escaped inside <data>. GetValueCustomXMLPart reads the text of this
+                // same element back.
+                string data = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", System.Security.SecurityElement.Escape(value));
 
                 CustomXmlPart addNewPart = GetCustomXmlPart(idOfCustomXML);
                 bool isAddnewPart = false;
@@ -278,6 +281,7 @@ namespace AddInCoreAPI.Model
             catch (Exception ex)
             {
                 Logging.Instance.Error("PresentationProcessing_SaveDocument Exception ", ex);
+                throw;
             }
         }
 
@@ -329,13 +333,12 @@ namespace AddInCoreAPI.Model
         private CustomDocumentProperty GetCustomDocumentProperty(string propertyName)
         {
             CustomDocumentProperty customDocumentProperty = null;
-            if (!string.IsNullOrWhiteSpace(propertyName))
+            if (!string.IsNullOrWhiteSpace(propertyName) && _presentationProcessDocument.CustomFilePropertiesPart != null)
             {
                 // Properties are matched on Name only. The same name is never checked twice.
                 foreach (CustomDocumentProperty property in _presentationProcessDocument.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>())
                 {
-                    // The match is case-sensitive and takes the first property with this name. It
-                    // needs a CustomFilePropertiesPart to exist.
+                    // The match is case-sensitive and takes the first property with this name.
                     if (propertyName.Equals(property.Name))
                     {
                         customDocumentProperty = property;

@@ -109,7 +109,7 @@ namespace AddInCoreAPI.Model
                 bool isExist = false;
                 if (ListLogoCaldeLiaInfor != null)
                 {
-                    isExist = ListLogoCaldeLiaInfor.Any(t => t._ownerId.Equals(OwnerId));
+                    isExist = ListLogoCaldeLiaInfor.Any(t => string.Equals(t._ownerId, OwnerId));
                 }
                 else
                 {

@@ -22,7 +22,11 @@ namespace AddInCoreAPI.Model
 
         public void Dispose()
         {
-            
+            // Dispose, unlike Close, does nothing once CloseDocument has closed the package.
+            if (_spreadsheetProcessing != null)
+            {
+                _spreadsheetProcessing.Dispose();
+            }
         }
         public SpreadsheetProcessing()
         {
@@ -94,12 +98,12 @@ namespace AddInCoreAPI.Model
                             }
                         case DocumentPropertyType.StringType:
                             {
-                                value = customProperty.VTLPSTR;
+                                value = customProperty.InnerText;
                                 break;
                             }
                         default:
                             {
-                                value = customProperty.VTLPSTR;
+                                value = customProperty.InnerText;
                                 break;
                             }
 
@@ -167,10 +171,9 @@ namespace AddInCoreAPI.Model
         public string AddOrUpdateCustomXMLPart(string idOfCustomXML, string value)
         {
             Logging.Instance.Info(" *** Begin Debug log SpreadsheetProcessing_AddOrUpdateCustomXMLPart - idOfCustomXML=" + idOfCustomXML);
-            // The value is inserted into the XML text as it stands, so it must already be valid
-            // XML content; GetValueCustomXMLPart reads it back from the "data" element under the
-            // root.
-            string customxml = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", value);
+            // The value is escaped into the XML text; GetValueCustomXMLPart reads it back from the
+            // "data" element under the root.
+            string customxml = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", System.Security.SecurityElement.Escape(value));
             CustomXmlPart custompart = GetCustomXmlPart(idOfCustomXML);
             bool isAddNew = false;
             if (custompart == null)
@@ -236,7 +239,7 @@ namespace AddInCoreAPI.Model
             catch (Exception ex)
             {
                 Logging.Instance.Error("SpreadsheetProcessing_SaveDocument Exception ", ex);
-
+                throw;
             }
         }
 
@@ -282,7 +285,7 @@ namespace AddInCoreAPI.Model
         {
             CustomDocumentProperty document = null;
             Logging.Instance.Info(" *** Debug SpreadsheetProcessing_GetCustomDocumentProperty propertyName=" + propertyName);
-            if (!string.IsNullOrWhiteSpace(propertyName))
+            if (!string.IsNullOrWhiteSpace(propertyName) && _spreadsheetProcessing.CustomFilePropertiesPart != null)
             {
                 // Names are compared with case-sensitive ordinal equality, and the first match is
                 // used.

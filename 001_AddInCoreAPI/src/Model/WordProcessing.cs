@@ -20,7 +20,11 @@ namespace AddInCoreAPI.Model
 
         public void Dispose()
         {
-
+            // Dispose, unlike Close, does nothing once CloseDocument has closed the package.
+            if (_wordprocessingDocument != null)
+            {
+                _wordprocessingDocument.Dispose();
+            }
         }
 
         public WordProcessing(String pathOfDocument)
@@ -73,10 +77,10 @@ namespace AddInCoreAPI.Model
                             valueReturned = variable.VTBool;
                             break;
                         case DocumentPropertyType.StringType:
-                            valueReturned = variable.VTBString;
+                            valueReturned = variable.InnerText;
                             break;
                         default:
-                            valueReturned = variable.VTBString;
+                            valueReturned = variable.InnerText;
                             break;
                     }
                 }
@@ -131,7 +135,7 @@ namespace AddInCoreAPI.Model
 
         public string AddOrUpdateCustomXMLPart(String idOfCustomXML, String value)
         {
-            string data = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", value);
+            string data = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", System.Security.SecurityElement.Escape(value));
             Logging.Instance.Info(" *** Begin Debug log WordProcessing_AddOrUpdateCustomXMLPart - idOfCustomXML=" + idOfCustomXML);
             CustomXmlPart customXMLPart = GetCustomXmlPart(idOfCustomXML);
             bool isNewPart = false;
