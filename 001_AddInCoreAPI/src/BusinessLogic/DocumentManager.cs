@@ -1828,6 +1828,7 @@ namespace AddInCoreAPI.BusinessLogic
                             catch (Exception ex)
                             {
                                 Logging.Instance.Error("EncryptDocumentManager_SavingNextDocument Exception ", ex);
+                                plainData = null;
                                 ShowWaitingDialog(false);
                             }
                             #endregion

@@ -14,7 +14,7 @@ namespace AddInCoreAPI.BusinessLogic
     {
         public FileHandler(String path, FileMode fileMode, FileAccess fileAccess)
         {
-            String directoryPath = Path.GetDirectoryName(path);
+            String directoryPath = Path.GetDirectoryName(Path.GetFullPath(path));
             // Creates any missing folders on the path, so a new file can be opened in a folder
             // that does not exist yet; an existing folder is left as is.
             Directory.CreateDirectory(directoryPath);
@@ -40,14 +40,18 @@ namespace AddInCoreAPI.BusinessLogic
         public void Read(byte[] plainData, int offset, int count)
         {
             // Starts an asynchronous read and then blocks until it ends, so the call returns only
-            // once the read is done; the byte count read is not returned.
-            Stream.BeginRead(plainData,offset,count,null,null).AsyncWaitHandle.WaitOne();
+            // once the read is done; a read error, or an end of file before count bytes, throws.
+            int read = Stream.EndRead(Stream.BeginRead(plainData,offset,count,null,null));
+            if (read < count)
+            {
+                throw new EndOfStreamException();
+            }
         }
 
         public void Write(byte[] data, int offset, int count)
         {
-            // Blocks the caller until the asynchronous write has finished.
-            Stream.BeginWrite(data,offset,count,null,null).AsyncWaitHandle.WaitOne();
+            // Blocks the caller until the asynchronous write has finished; a write error throws.
+            Stream.EndWrite(Stream.BeginWrite(data,offset,count,null,null));
         }
 
         #endregion

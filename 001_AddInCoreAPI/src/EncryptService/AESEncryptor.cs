@@ -147,8 +147,7 @@ namespace AddInCoreAPI.EncryptService
                 
                 // The decryptor is created from the key and IV just copied into AesManaged, so
                 // later changes to this instance do not affect a run in progress.
-                ICryptoTransform decryptor = aesManaged.CreateDecryptor(aesManaged.Key, aesManaged.IV);
-
+                using (ICryptoTransform decryptor = aesManaged.CreateDecryptor(aesManaged.Key, aesManaged.IV))
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream decryptionStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write))

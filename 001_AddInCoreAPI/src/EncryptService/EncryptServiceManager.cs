@@ -80,7 +80,7 @@ namespace AddInCoreAPI.EncryptService
         {
             Logging.Instance.Info("AddDocumentDecrypt isUnlock=" + document.IsUnlock + "| document.Status" + document.Status);
             // If the worker is busy, the document is not queued. WorkerDecryptCompleted is called
-            // on the calling thread with an Error and no Result, so no listener is told.
+            // on the calling thread with an Error and no Result, and listeners are told with null.
             _workerDecrypt.RunAsyncWorker(document);
         }
 
@@ -129,7 +129,8 @@ namespace AddInCoreAPI.EncryptService
                     if (DecryptCompleted != null)
                     {
                         IDocumentModel document = (IDocumentModel)eventArg.Result;
-                        if (document != null)
+                        // A failed or refused run has no Result; listeners get null for it.
+                        if (document != null || eventArg.Error != null)
                         {
                             DecryptCompleted(document);
                         }
@@ -184,7 +185,8 @@ namespace AddInCoreAPI.EncryptService
                     if (EncryptCompleted != null)
                     {
                         IDocumentModel document = (IDocumentModel)eventArg.Result;
-                        if (document != null)
+                        // A failed or refused run has no Result; listeners get null for it.
+                        if (document != null || eventArg.Error != null)
                         {
                             // Called under _lock, so a listener that waits on another completion
                             // in this manager will block.

@@ -144,12 +144,19 @@ namespace AddInCoreAPI.EncryptService
                         {                            
                             // WorkerCompleted is raised before the busy flag is cleared, so a
                             // listener that calls AvailableService still sees the worker as busy.
-                            WorkerCompleted(this, completeEventArgument);
+                            try
+                            {
+                                WorkerCompleted(this, completeEventArgument);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logging.Instance.Error("ThreadWorker_RunWorker WorkerCompleted Exception ", ex);
+                            }
                         }
 
                         Logging.Instance.Info("WorkerCompleted - set worker _isBusy=false");
-                        // The flag is cleared last. If a WorkerCompleted handler throws, this line
-                        // is skipped and the worker stays busy for good.
+                        // The flag is cleared last. A WorkerCompleted handler that throws is
+                        // logged above, so the worker is freed all the same.
                         _isBusy = false;
                     });
             }

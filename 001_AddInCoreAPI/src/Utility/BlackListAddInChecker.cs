@@ -134,7 +134,7 @@ namespace AddInCoreAPI.Utility
                 // Either registration key under Wow6432Node is taken to mean 32-bit Office on a
                 // 64-bit system. Only then does DoWork also check the HKEY_LOCAL_MACHINE view.
                 string wordPath = ReadLocalRegistryValue(@"WordName" ,@"SOFTWARE\Wow6432Node\Microsoft\Office\14.0\Registration\{90140000-0011-0000-0000-0000000FF1CE}");
-                string wordPath2 = ReadLocalRegistryValue(@"WordName", @"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Registration\{90140000-0011-0000-0000-0000000FF1CE}");
+                string wordPath2 = ReadLocalRegistryValue(@"WordName", @"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Registration\{90150000-0011-0000-0000-0000000FF1CE}");
                 if (wordPath != null || wordPath2 != null)
                     isOffice32inWin64 = true;
                 else
@@ -329,13 +329,17 @@ namespace AddInCoreAPI.Utility
             try
             {
                 // When the value is missing, GetValue returns null and ToString throws. The catch
-                // turns that into a null result. The opened key is never closed.
+                // turns that into a null result. The opened key is closed either way.
                 return key.GetValue(KeyName).ToString();
             }
             catch (Exception ex)
             {
                 Logging.Instance.Error("BlackListAddInChecker_ReadRegistryValue Exception ", ex);
                 return null;
+            }
+            finally
+            {
+                key.Close();
             }
         }
 
@@ -353,6 +357,10 @@ namespace AddInCoreAPI.Utility
                 Logging.Instance.Error("BlackListAddInChecker_ReadRegistryValue Exception ", ex);
                 return null;
             }
+            finally
+            {
+                key.Close();
+            }
         }
 
         /// <summary>
@@ -363,9 +371,10 @@ namespace AddInCoreAPI.Utility
         {
             try
             {
-                baseRegistryKey
-                    .CreateSubKey(subkey)
-                    .SetValue(KeyName, Value, RegistryValueKind.DWord);
+                using (RegistryKey key = baseRegistryKey.CreateSubKey(subkey))
+                {
+                    key.SetValue(KeyName, Value, RegistryValueKind.DWord);
+                }
                 return true;
             }
             catch (Exception ex)
@@ -379,9 +388,10 @@ namespace AddInCoreAPI.Utility
         {
             try
             {
-                baseLocalRegistryKey
-                    .CreateSubKey(subkey)
-                    .SetValue(KeyName, Value, RegistryValueKind.DWord);
+                using (RegistryKey key = baseLocalRegistryKey.CreateSubKey(subkey))
+                {
+                    key.SetValue(KeyName, Value, RegistryValueKind.DWord);
+                }
                 return true;
             }
             catch (Exception)
@@ -462,7 +472,7 @@ namespace AddInCoreAPI.Utility
             {
                 if (badAddInSubkey.Contains(DocType.ToString()))
                 {
-                    // Both keys are opened read-only and never closed.
+                    // Both keys are opened read-only, and closed once compared.
                     RegistryKey UserkeyValue = Registry.CurrentUser.OpenSubKey(badAddInSubkey);
                     RegistryKey LocalkeyValue = Registry.LocalMachine.OpenSubKey(badAddInSubkey);
                     if (UserkeyValue == null && LocalkeyValue!= null)
@@ -477,6 +487,14 @@ namespace AddInCoreAPI.Utility
                     else if(UserkeyValue != null && LocalkeyValue == null)
                     {
                         goodAddIn = true;
+                    }
+                    if (UserkeyValue != null)
+                    {
+                        UserkeyValue.Close();
+                    }
+                    if (LocalkeyValue != null)
+                    {
+                        LocalkeyValue.Close();
                     }
                 }
             }

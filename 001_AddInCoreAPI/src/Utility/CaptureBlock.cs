@@ -82,11 +82,13 @@ namespace AddInCoreAPI.Utility
                 Logging.Instance.Info(" DEBUG **: StartBlockCapture");
                 if (!isStartCaptureBlock)
                 {
-                    // The native return code is ignored, so the flag and the reported status are
-                    // set even if the start fails.
-                    StartBlock();
-                    isStartCaptureBlock = true;
-                    TCPPortInfo.Instance().SetCaptureBlockStatus(true);
+                    // The native start returns 0 when it fails; the flag and the reported status
+                    // are then left unset, so the next call tries again.
+                    if (StartBlock() != 0)
+                    {
+                        isStartCaptureBlock = true;
+                        TCPPortInfo.Instance().SetCaptureBlockStatus(true);
+                    }
                 }
 
                 if (DocumentType.PowerPoint == DocType || DocumentType.Excel == DocType)

@@ -151,6 +151,10 @@ namespace AddInCoreAPI.Utility
             {
                 result = true;
             }
+            if (curentImage != null)
+            {
+                curentImage.Dispose();
+            }
             return result;
         }
 

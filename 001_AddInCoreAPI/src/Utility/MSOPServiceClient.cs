@@ -184,6 +184,11 @@ namespace AddInCoreAPI.Utility
 
         public void Ping()
         {
+            // One loop serves every start: it idles while the service is stopped.
+            if (PingWorker != null)
+            {
+                return;
+            }
             PingWorker = new System.Threading.Thread(_Ping);
             PingWorker.IsBackground = true;
             PingWorker.Start();
@@ -610,20 +615,27 @@ namespace AddInCoreAPI.Utility
             if (PortInUse(tcpPort))
             {
                 serviceEndpoint = serviceEndpointFormat.Replace("{1}", tcpPort.ToString());
+                ChannelFactory<IBackgroundService> factory = null;
                 try
                 {
                     NetTcpBinding tcpBinding = new NetTcpBinding();
                     tcpBinding.Security.Mode = SecurityMode.None;
                     tcpBinding.SendTimeout = new TimeSpan(0, 15, 0);
                     EndpointAddress endpointAddress = new EndpointAddress(serviceEndpoint);
-                    ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(tcpBinding, endpointAddress);
+                    factory = new ChannelFactory<IBackgroundService>(tcpBinding, endpointAddress);
                     IBackgroundService channelService = factory.CreateChannel();
                     result = channelService.Ping();
                     ((ICommunicationObject)channelService).Close();
+                    factory.Close();
                 }
                 catch (Exception ex)
                 {
                     Logging.Instance.Error("MSOPServiceClient_PingService Exception", ex);
+                    // Aborting the factory also aborts a channel that a failed call left open.
+                    if (factory != null)
+                    {
+                        factory.Abort();
+                    }
                 }
             }
             return result;
