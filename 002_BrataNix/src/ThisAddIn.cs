@@ -269,11 +269,11 @@ namespace BrataNix
             try
             {
                 Excel.Workbook wb = GetWorkbook(fullPath);
-                // Personal information is kept in the saved file.
-                wb.RemovePersonalInformation = false;
 
                 if (wb != null)
                 {
+                    // Personal information is kept in the saved file.
+                    wb.RemovePersonalInformation = false;
                     wb.Save();
                 }
 
@@ -314,9 +314,11 @@ namespace BrataNix
                 var validator = new OpenXmlValidator();
                 // The package is opened for editing. The method returns true only when validation
                 // finds zero errors, and any exception gives false.
-                var doc = SpreadsheetDocument.Open(streamDocument, true);
-                var count = validator.Validate(doc).Count();
-                return count == 0;
+                using (var doc = SpreadsheetDocument.Open(streamDocument, true))
+                {
+                    var count = validator.Validate(doc).Count();
+                    return count == 0;
+                }
             }
             catch (Exception ex)
             {
@@ -494,7 +496,7 @@ namespace BrataNix
                 {
                     string fileName = Path.GetFileName(fullPathOriginal);
                     string unlockFileName = "unlock_" + fileName;
-                    string unlockFile = fullPathOriginal.Replace(fileName, unlockFileName);
+                    string unlockFile = Path.Combine(Path.GetDirectoryName(fullPathOriginal), unlockFileName);
 
                     UnlockType unlockType = DocManager.ShowUnlockComfirmingDialog(ref unlockFile);
                     if (unlockType == UnlockType.Cancel)
@@ -886,6 +888,9 @@ namespace BrataNix
                             else if (selectSave == SaveType.Cancel)
                             {
                                 cancel = true;
+                                // The workbook stays open, so capture blocking and F12 stay as
+                                // they are.
+                                return;
                             }
                             else
                             {
@@ -898,8 +903,15 @@ namespace BrataNix
                             }
 
                         }
-                        // On every path through status 1 that is not DontSave, the close is
-                        // cancelled, including when no confirmation is needed.
+                        else
+                        {
+                            // With nothing to confirm the close is cancelled and the workbook
+                            // stays open, protected as it is.
+                            cancel = true;
+                            return;
+                        }
+                        // Only Save reaches here: the close is cancelled, and the save closes the
+                        // workbook once it is written.
                         cancel = true;
                         DocManager.StopBlockCapture();
                         EnableF12();
@@ -1192,7 +1204,7 @@ namespace BrataNix
                 this.DocManager.StopBlockCapture();
                 this.DocManager.Shutdown(DocumentType.Excel);
                 BlackListAddInChecker.Instance().CleanDocumentRecoveryRegistry(this.Application.Version.ToString());
-                // This runs last because it quits Excel and kills EXCEL processes.
+                // This runs last because it quits Excel and kills its EXCEL process.
                 CloseAllExcelProcess();
                 Logging.Instance.Info("ThisAddIn_Shutdown complete");                
             }
@@ -1222,6 +1234,10 @@ namespace BrataNix
                         }
                     }
                     catch (IOException ex)
+                    {
+                        Logging.Instance.Error("Delete file Exception ", ex);
+                    }
+                    catch (UnauthorizedAccessException ex)
                     {
                         Logging.Instance.Error("Delete file Exception ", ex);
                     }
@@ -1317,6 +1333,7 @@ namespace BrataNix
                             }
                             else
                             {
+                                BlackListAddInChecker.isOpenMessageBox = false;
                                 BlackListAddInChecker.isRestartApplication = false;
                                 DocManager.CloseDocument(fullPathBlackList);
                                 CloseDocument(fullPathBlackList);
@@ -1523,6 +1540,8 @@ namespace BrataNix
                 {
                     Logging.Instance.Info("Start thread Run - Close & kill Excel process");
                     Process[] workers = Process.GetProcessesByName("EXCEL");
+                    // Only this Excel's own process; other Excel instances keep running.
+                    workers = workers.Where(c => c.Id == Process.GetCurrentProcess().Id).ToArray();
                     if (workers != null && workers.Length > 0)
                     {
                         // Sorting uses only the millisecond part of each start time, so the kill
@@ -1536,8 +1555,7 @@ namespace BrataNix
                     }
                 });
                 thread.Start();
-                // Shutdown waits here until every kill has been issued. The list holds every
-                // process named EXCEL, not only the ones this add-in opened.
+                // Shutdown waits here until the kill has been issued.
                 thread.Join(); //wait for the process to complete and then close the thread.
             }
             catch (Exception ex)

@@ -290,11 +290,13 @@ namespace HoGoWordAddIn
             try
             {
                 DocumentFormat.OpenXml.Validation.OpenXmlValidator validator = new DocumentFormat.OpenXml.Validation.OpenXmlValidator();
-                WordprocessingDocument document = WordprocessingDocument.Open(streamDocument, true);
-                // Only markup-compatibility errors count. A document with, say, three errors of
-                // other types still returns true.
-                int numberOfErrors = validator.Validate(document).Where(errorInfo => errorInfo.ErrorType == ValidationErrorType.MarkupCompatibility).Count();
-                return numberOfErrors == 0;
+                using (WordprocessingDocument document = WordprocessingDocument.Open(streamDocument, true))
+                {
+                    // Only markup-compatibility errors count. A document with, say, three errors
+                    // of other types still returns true.
+                    int numberOfErrors = validator.Validate(document).Where(errorInfo => errorInfo.ErrorType == ValidationErrorType.MarkupCompatibility).Count();
+                    return numberOfErrors == 0;
+                }
             }
             catch (Exception ex)
             {
@@ -439,7 +441,7 @@ namespace HoGoWordAddIn
                 {
                     string fileName = Path.GetFileName(fileOriginalPath);
                     string unlockFile = "unlock_" + fileName;
-                    string unlockPath = fileOriginalPath.Replace(fileName, unlockFile);
+                    string unlockPath = Path.Combine(Path.GetDirectoryName(fileOriginalPath), unlockFile);
                     UnlockType unlockType = DocManager.ShowUnlockComfirmingDialog(ref unlockPath);
                     // Cancel leaves the document as it is, without opening an unlocked copy.
                     if (unlockType == UnlockType.Cancel)
@@ -468,8 +470,9 @@ namespace HoGoWordAddIn
                 object writePassword = string.Empty;
                 doc.SaveAs(ref skipFormatFile, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref writePassword, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logging.Instance.Error("ThisAddIn_UnlockProcess Exception ", ex);
             }
             finally
             {
@@ -864,9 +867,9 @@ namespace HoGoWordAddIn
         {
             try
             {
-                // The loop ends as soon as Word reports no background save or the manager is no
+                // The loop ends once Word reports no background save and the manager is no
                 // longer busy. It sleeps only 1 ms and logs on every pass.
-                while (Application.BackgroundSavingStatus > 0 && DocManager.IsSavingOrUploadBackground())
+                while (Application.BackgroundSavingStatus > 0 || DocManager.IsSavingOrUploadBackground())
                 {
                     Thread.Sleep(1);
                     Logging.Instance.Info("WaitForAfterSave" + Application.BackgroundSavingStatus + "|" + DocManager.IsSavingOrUploadBackground());
@@ -1028,9 +1031,9 @@ namespace HoGoWordAddIn
             catch (Exception ex)
             {
                 Logging.Instance.Error("ThisAddIn_Shutdown Disable AddIn Exception ", ex);
-                // If Quit fails, every WINWORD process is killed, including other Word instances
-                // and this one.
-                foreach (var process in Process.GetProcessesByName("WINWORD").OrderBy(c => c.StartTime.Millisecond).ToArray())
+                // If Quit fails, this Word's own WINWORD process is killed; other Word instances
+                // keep running.
+                foreach (var process in Process.GetProcessesByName("WINWORD").Where(c => c.Id == Process.GetCurrentProcess().Id).OrderBy(c => c.StartTime.Millisecond).ToArray())
                 {
                     process.Kill();
                 }
@@ -1048,7 +1051,7 @@ namespace HoGoWordAddIn
         public DialogResult ShowDialog()
         {
             // The flag is set before the dialog so DocumentChangeHandler stays idle while it is
-            // shown. RestartApplication clears it when the user picks Yes.
+            // shown. RestartApplication clears it once the user answers.
             BlackListAddInChecker.isOpenMessageBox = true;
             NativeWindow window = null;
             try
@@ -1096,6 +1099,7 @@ namespace HoGoWordAddIn
                                 Application.Quit(false, Type.Missing, Type.Missing);
                                 return;
                             }
+                            BlackListAddInChecker.isOpenMessageBox = false;
                             BlackListAddInChecker.isRestartApplication = false;
                             // The manager drops the document first, then Word closes it without
                             // saving.

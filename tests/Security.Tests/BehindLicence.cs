@@ -335,7 +335,7 @@ namespace Security.Tests
         /// it, so that its ping loop goes idle) and
         /// shuts the DocumentManager down as the add-in's shutdown does (StopUpMSOPService,
         /// CloseBookendDocument, StopWorker, Shutdown). The rest of the add-in's shutdown is left out: it ends Office's process and
-        /// kills every EXCEL process there is.
+        /// kills its own EXCEL process.
         /// </summary>
         public void Dispose()
         {
