@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -166,10 +166,17 @@ namespace Security.Tests
             public void Dispose() { }
         }
 
+        /// <summary>
+        /// Renames the file as another program would: past Mono's own check of the handles this
+        /// process holds on it.
+        /// </summary>
         private static void Move(string from, string to)
         {
-            Process.Start("mv", "\"" + from + "\" \"" + to + "\"").WaitForExit();
+            Assert.Equal(0, rename(from, to));
         }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int rename(string oldpath, string newpath);
 
         /// <summary>
         /// The core's "error while saving" message, once shown, or null when none shows in 5 s.

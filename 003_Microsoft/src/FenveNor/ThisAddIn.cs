@@ -1074,7 +1074,7 @@ namespace FenveNor {
 
         /// <summary>
         /// Sets the flag that makes window activation return early. It is not reset here;
-        /// RestartApplication resets it on Yes, and shutdown resets it.
+        /// RestartApplication resets it on Yes and on No, and shutdown resets it.
         /// </summary>
         public DialogResult ShowDialog() {
             BlackListAddInChecker.isOpenMessageBox = true;
@@ -1111,7 +1111,7 @@ namespace FenveNor {
                             BlackListAddInChecker.isRestartApplication = false;
                             var result = this.ShowDialog();
                             // Yes updates the registry entry for the add-in, kills MSOPService and
-                            // then all PowerPoint processes. No closes only the blacklisted
+                            // then this PowerPoint's process. No closes only the blacklisted
                             // document, unless it is the last presentation open.
                             if (result == DialogResult.Yes) {
                                 BlackListAddInChecker.isOpenMessageBox = false;
@@ -1122,6 +1122,7 @@ namespace FenveNor {
 
                                 this.ClosePowerPointProcess();
                             } else {
+                                BlackListAddInChecker.isOpenMessageBox = false;
                                 this.DocManager.CloseDocument(fullPathBlackList);
                                 if (this.GetListOpenDocument() == 1) {
                                     foreach (var process in System.Diagnostics.Process.GetProcessesByName("MSOPService")) {
@@ -1188,8 +1189,8 @@ namespace FenveNor {
         }
 
         /// <summary>
-        /// Kills every POWERPNT process, including the one hosting this add-in. The kill runs on an
-        /// STA thread that the caller joins, and then waits on the event.
+        /// Kills the POWERPNT process hosting this add-in; other PowerPoint instances keep running.
+        /// The kill runs on an STA thread that the caller joins, and then waits on the event.
         /// </summary>
         private void ClosePowerPointProcess() {
             try {
@@ -1199,7 +1200,7 @@ namespace FenveNor {
                     // The order uses only the millisecond part of the start time, 0 to 999. For
                     // example, starts at 10:00:05.900 and 10:00:07.100 sort as 900 and 100, so the
                     // later process comes first.
-                    var listPPTApp = System.Diagnostics.Process.GetProcessesByName("POWERPNT").OrderBy(c => c.StartTime.Millisecond).ToArray();
+                    var listPPTApp = System.Diagnostics.Process.GetProcessesByName("POWERPNT").Where(c => c.Id == System.Diagnostics.Process.GetCurrentProcess().Id).OrderBy(c => c.StartTime.Millisecond).ToArray();
                     foreach (var p in listPPTApp) {
                         p.Kill();
                     }
