@@ -1233,11 +1233,7 @@ namespace BrataNix
                             file.Delete();
                         }
                     }
-                    catch (IOException ex)
-                    {
-                        Logging.Instance.Error("Delete file Exception ", ex);
-                    }
-                    catch (UnauthorizedAccessException ex)
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                     {
                         Logging.Instance.Error("Delete file Exception ", ex);
                     }

@@ -23,14 +23,7 @@ namespace Security.Tests
             var decrypted = new ManualResetEventSlim();
             manager.EncryptCompleted += document => encrypted.Set();
             manager.DecryptCompleted += document => decrypted.Set();
-            var metaData = new DocumentMetaData
-            {
-                AESIVForDecrypt = "000102030405060708090A0B0C0D0E0F",
-                AESIVForEncrypt = "000102030405060708090A0B0C0D0E0F",
-                AESKeyForDecrypt = "F0E0D0C0B0A090807060504030201000",
-                AESKeyForEncrypt = "F0E0D0C0B0A090807060504030201000"
-            };
-            var model = new DocumentModel { MetaData = metaData, PlainData = Encoding.UTF8.GetBytes("plain content") };
+            var model = new DocumentModel { MetaData = NewMetaData(), PlainData = Encoding.UTF8.GetBytes("plain content") };
 
             manager.AddDocumentEncrypt(model);
             Assert.True(encrypted.Wait(10000));
@@ -40,6 +33,20 @@ namespace Security.Tests
             Assert.True(decrypted.Wait(10000));
 
             Assert.Equal("plain content", Encoding.UTF8.GetString(model.PlainData));
+        }
+
+        /// <summary>
+        /// Metadata with a content key and IV that AES takes, for and from the encrypt service.
+        /// </summary>
+        internal static DocumentMetaData NewMetaData()
+        {
+            return new DocumentMetaData
+            {
+                AESIVForDecrypt = "000102030405060708090A0B0C0D0E0F",
+                AESIVForEncrypt = "000102030405060708090A0B0C0D0E0F",
+                AESKeyForDecrypt = "F0E0D0C0B0A090807060504030201000",
+                AESKeyForEncrypt = "F0E0D0C0B0A090807060504030201000"
+            };
         }
 
         [Fact]

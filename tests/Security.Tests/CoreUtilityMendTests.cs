@@ -24,13 +24,7 @@ namespace Security.Tests
             var completed = new ManualResetEventSlim();
             manager.DecryptCompleted += document => completed.Set();
             manager.EncryptCompleted += document => completed.Set();
-            var metaData = new DocumentMetaData
-            {
-                AESIVForDecrypt = "000102030405060708090A0B0C0D0E0F",
-                AESIVForEncrypt = "000102030405060708090A0B0C0D0E0F",
-                AESKeyForDecrypt = "F0E0D0C0B0A090807060504030201000",
-                AESKeyForEncrypt = "F0E0D0C0B0A090807060504030201000"
-            };
+            DocumentMetaData metaData = CoreTests.NewMetaData();
 
             if (decrypt)
             {

@@ -2186,7 +2186,10 @@ namespace AddInCoreAPI.BusinessLogic
             };
 
             //Convert memoryStream to Image and set image to picturebox
-            img = new Bitmap(Image.FromStream(ms));
+            using (Image image = Image.FromStream(ms))
+            {
+                img = new Bitmap(image);
+            }
 
             ms.Close();
             return img;
