@@ -12,6 +12,9 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing
 fi
 export MONO_IOMAP=all
+# The tests run several WinForms threads in one process; Mono's X input method support creates
+# its input contexts without the lock its event loop holds, which now and then crashes the run.
+export MONO_WINFORMS_XIM_STYLE=disabled
 dotnet build Security.sln
 # Printers come from CUPS; the help and network buttons reach the programs of stubs/Shell.
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd

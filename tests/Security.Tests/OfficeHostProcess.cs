@@ -31,6 +31,7 @@ namespace Security.Tests
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
             start.EnvironmentVariables["HOME"] = Home;
@@ -46,8 +47,17 @@ namespace Security.Tests
                     _lines.Add(e.Data);
                 }
             };
+            // Mono's own messages (a crash among them) go to standard error; a failure shows them.
+            _process.ErrorDataReceived += (sender, e) =>
+            {
+                if (e.Data != null)
+                {
+                    _lines.Add("stderr: " + e.Data);
+                }
+            };
             _process.Start();
             _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
         }
 
         /// <summary>
@@ -77,7 +87,7 @@ namespace Security.Tests
                     return line;
                 }
             }
-            throw new XunitException("OfficeHost did not print \"" + text + "\"; it printed:\n" + _output);
+            throw new XunitException("OfficeHost did not print \"" + text + "\"" + (_process.HasExited ? " and ended with " + _process.ExitCode : string.Empty) + "; it printed:\n" + _output);
         }
 
         public int WaitForExit()
