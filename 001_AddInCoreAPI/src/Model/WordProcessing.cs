@@ -4,12 +4,10 @@ using System.Xml.Linq;
 using System.IO;
 using AddInCoreAPI.Utility;
 using AddInCoreAPI.ICoreAPI;
-using AddInCoreAPI.ExtensionMethods;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.CustomProperties;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.VariantTypes;
-using DocumentVariable = DocumentFormat.OpenXml.CustomProperties.CustomDocumentProperty;
 
 namespace AddInCoreAPI.Model
 {
@@ -68,19 +66,19 @@ namespace AddInCoreAPI.Model
             object valueReturned = null;
             if (!string.IsNullOrWhiteSpace(propertyName))
             {
-                DocumentVariable variable = GetCustomDocumentProperty(propertyName);
-                if (variable != null)
+                CustomDocumentProperty customProperty = GetCustomDocumentProperty(propertyName);
+                if (customProperty != null)
                 {
                     switch (type)
                     {
                         case DocumentPropertyType.BoolType:
-                            valueReturned = variable.VTBool;
+                            valueReturned = customProperty.VTBool;
                             break;
                         case DocumentPropertyType.StringType:
-                            valueReturned = variable.InnerText;
+                            valueReturned = customProperty.InnerText;
                             break;
                         default:
-                            valueReturned = variable.InnerText;
+                            valueReturned = customProperty.InnerText;
                             break;
                     }
                 }
@@ -93,19 +91,19 @@ namespace AddInCoreAPI.Model
         {
             if (!string.IsNullOrWhiteSpace(propertyName))
             {
-                DocumentVariable variable = GetCustomDocumentProperty(propertyName);
-                if (variable != null)
+                CustomDocumentProperty customProperty = GetCustomDocumentProperty(propertyName);
+                if (customProperty != null)
                 {
                     switch (type)
                     {
                         case DocumentPropertyType.BoolType:
-                            variable.VTBool = new VTBool(value);
+                            customProperty.VTBool = new VTBool(value);
                             break;
                         case DocumentPropertyType.StringType:
-                            variable.VTLPSTR = new VTLPSTR(value);
+                            customProperty.VTLPSTR = new VTLPSTR(value);
                             break;
                         default:
-                            variable.VTLPSTR = new VTLPSTR(value);
+                            customProperty.VTLPSTR = new VTLPSTR(value);
                             break;
                     }
                 }
@@ -218,12 +216,12 @@ namespace AddInCoreAPI.Model
             return null;
         }
 
-        private DocumentVariable GetCustomDocumentProperty(String propertyName)
+        private CustomDocumentProperty GetCustomDocumentProperty(String propertyName)
         {
-            DocumentVariable customProperty = null;
+            CustomDocumentProperty customProperty = null;
             if (!String.IsNullOrWhiteSpace(propertyName) && _wordprocessingDocument.CustomFilePropertiesPart != null)
             {
-                CustomDocumentProperties list = _wordprocessingDocument.CustomFilePropertiesPart.Properties;
+                Properties list = _wordprocessingDocument.CustomFilePropertiesPart.Properties;
                 IEnumerable<CustomDocumentProperty> elements = list.Elements<CustomDocumentProperty>();
                 foreach (CustomDocumentProperty element in elements)
                 {
