@@ -215,24 +215,24 @@ namespace AddInCoreAPI.Model
                 // same element back.
                 string data = string.Format("<?xml version=\"1.0\" encoding=\"utf-8\" ?><BookendDocument><data>{0}</data></BookendDocument>", System.Security.SecurityElement.Escape(value));
 
-                CustomXmlPart addNewPart = GetCustomXmlPart(idOfCustomXML);
-                bool isAddnewPart = false;
-                if (addNewPart == null)
+                CustomXmlPart customXmlPart = GetCustomXmlPart(idOfCustomXML);
+                bool isNewPart = false;
+                if (customXmlPart == null)
                 {
-                    addNewPart = _presentationProcessDocument.PresentationPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
-                    isAddnewPart = true;
+                    customXmlPart = _presentationProcessDocument.PresentationPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
+                    isNewPart = true;
                 }
                 else
                 {
                     // The old part is deleted, not rewritten, so its properties part and ItemId go
                     // with it. The replacement needs the fresh DataStoreItem added below.
-                    _presentationProcessDocument.PresentationPart.DeletePart(addNewPart);
-                    addNewPart = _presentationProcessDocument.PresentationPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
-                    isAddnewPart = true;
+                    _presentationProcessDocument.PresentationPart.DeletePart(customXmlPart);
+                    customXmlPart = _presentationProcessDocument.PresentationPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
+                    isNewPart = true;
                 }
                 try
                 {
-                    using (Stream stream = addNewPart.GetStream(FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                    using (Stream stream = customXmlPart.GetStream(FileMode.OpenOrCreate, FileAccess.ReadWrite))
                     {
                         using (StreamWriter sw = new StreamWriter(stream))
                         {
@@ -249,14 +249,14 @@ namespace AddInCoreAPI.Model
                     Logging.Instance.Error("PowerpointProcessing_AddOrUpdateCustomXMLPart Exception ", ex);
                 }
 
-                if (isAddnewPart)
+                if (isNewPart)
                 {
                     // Every call ends here with a new ID like
                     // "{0F8FAD5B-D9CB-469F-A165-70867728950E}", because an existing part is always
                     // replaced. Callers must store the returned ID, since the old one no longer
                     // matches any part.
                     string newId = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
-                    addNewPart.AddNewPart<CustomXmlPropertiesPart>().DataStoreItem = new DataStoreItem(new SchemaReferences()) { ItemId = newId };
+                    customXmlPart.AddNewPart<CustomXmlPropertiesPart>().DataStoreItem = new DataStoreItem(new SchemaReferences()) { ItemId = newId };
                     idOfCustomXML = newId;
                 }
                 return idOfCustomXML;

@@ -16,16 +16,16 @@ namespace AddInCoreAPI.Model
     [Serializable]
     public class SpreadsheetProcessing : MarshalByRefObject, IDocumentProcessing
     {
-        SpreadsheetDocument _spreadsheetProcessing;
+        SpreadsheetDocument _spreadsheetDocument;
 
         #region IDocumentProcessing Members
 
         public void Dispose()
         {
             // Dispose, unlike Close, does nothing once CloseDocument has closed the package.
-            if (_spreadsheetProcessing != null)
+            if (_spreadsheetDocument != null)
             {
-                _spreadsheetProcessing.Dispose();
+                _spreadsheetDocument.Dispose();
             }
         }
         public SpreadsheetProcessing()
@@ -40,7 +40,7 @@ namespace AddInCoreAPI.Model
         public SpreadsheetProcessing(string pathOfDocument)
         {
             this.FullPath = pathOfDocument;
-            _spreadsheetProcessing = SpreadsheetDocument.Open(pathOfDocument, true);
+            _spreadsheetDocument = SpreadsheetDocument.Open(pathOfDocument, true);
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace AddInCoreAPI.Model
                     // file is opened for writing.
                     Util.SetFullAccessControltoFolderContainFile(pathOfDocument);
                     Util.SetFullAccessControlToPath(pathOfDocument, Constants.CTX1_STORAGE_FOLDER);
-                    _spreadsheetProcessing = SpreadsheetDocument.Open(pathOfDocument, true);
+                    _spreadsheetDocument = SpreadsheetDocument.Open(pathOfDocument, true);
                 }
             }
             catch (Exception ex)
@@ -178,15 +178,15 @@ namespace AddInCoreAPI.Model
             bool isAddNew = false;
             if (custompart == null)
             {
-                custompart = _spreadsheetProcessing.WorkbookPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
+                custompart = _spreadsheetDocument.WorkbookPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
                 isAddNew = true;
             }
             else
             {
                 // An existing part is deleted and re-added rather than rewritten, so every call
                 // ends with a new part and a freshly generated item id.
-                _spreadsheetProcessing.WorkbookPart.DeletePart(custompart);
-                custompart = _spreadsheetProcessing.WorkbookPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
+                _spreadsheetDocument.WorkbookPart.DeletePart(custompart);
+                custompart = _spreadsheetDocument.WorkbookPart.AddCustomXmlPart(CustomXmlPartType.CustomXml);
                 isAddNew = true;
             }
             // If writing the content fails, the error is only logged and the part is still given a
@@ -233,7 +233,7 @@ namespace AddInCoreAPI.Model
                 UpdateCoreProperties();
                 // Only the workbook part is saved here; the changes reach the file when the
                 // document is closed.
-                _spreadsheetProcessing.WorkbookPart.Workbook.Save();
+                _spreadsheetDocument.WorkbookPart.Workbook.Save();
                 Logging.Instance.Info(" *** Debug SpreadsheetProcessing_SaveDocument success ");
             }
             catch (Exception ex)
@@ -249,7 +249,7 @@ namespace AddInCoreAPI.Model
             {
                 // The modified time is local time. Failure is ignored, for example when the
                 // package has no core properties part, so saving still goes ahead.
-                _spreadsheetProcessing.CoreFilePropertiesPart.OpenXmlPackage.PackageProperties.Modified = DateTime.Now;
+                _spreadsheetDocument.CoreFilePropertiesPart.OpenXmlPackage.PackageProperties.Modified = DateTime.Now;
             }
             catch { }
         }
@@ -258,7 +258,7 @@ namespace AddInCoreAPI.Model
         {
             try
             {
-                _spreadsheetProcessing.Close();
+                _spreadsheetDocument.Close();
             }
             catch (Exception ex)
             {
@@ -271,11 +271,11 @@ namespace AddInCoreAPI.Model
         #region Document Properties
         public Stream  GetStream()
         {
-            if (_spreadsheetProcessing != null)
+            if (_spreadsheetDocument != null)
             {
                 // Returns the workbook part's stream, not the stream of the whole package; null
                 // when no document is open.
-                return _spreadsheetProcessing.WorkbookPart.GetStream();
+                return _spreadsheetDocument.WorkbookPart.GetStream();
             }
             return null;
 
@@ -285,13 +285,13 @@ namespace AddInCoreAPI.Model
         {
             CustomDocumentProperty document = null;
             Logging.Instance.Info(" *** Debug SpreadsheetProcessing_GetCustomDocumentProperty propertyName=" + propertyName);
-            if (!string.IsNullOrWhiteSpace(propertyName) && _spreadsheetProcessing.CustomFilePropertiesPart != null)
+            if (!string.IsNullOrWhiteSpace(propertyName) && _spreadsheetDocument.CustomFilePropertiesPart != null)
             {
                 // Names are compared with case-sensitive ordinal equality, and the first match is
                 // used.
-                foreach (CustomDocumentProperty item in _spreadsheetProcessing.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>())
+                foreach (CustomDocumentProperty item in _spreadsheetDocument.CustomFilePropertiesPart.Properties.Elements<CustomDocumentProperty>())
                 {
-                    if (propertyName.Equals((string)item.Name))
+                    if (propertyName.Equals(item.Name))
                     {
                         document = item;
                         break;
@@ -316,7 +316,7 @@ namespace AddInCoreAPI.Model
                 var deleteParts = new List<CustomXmlPart>();
                 if (!string.IsNullOrWhiteSpace(id))
                 {
-                    var workbookPart = _spreadsheetProcessing.WorkbookPart;
+                    var workbookPart = _spreadsheetDocument.WorkbookPart;
                     foreach (CustomXmlPart item in workbookPart.CustomXmlParts)
                     {
                         if (item != null)
@@ -325,7 +325,7 @@ namespace AddInCoreAPI.Model
                             {
                                 if (item.CustomXmlPropertiesPart.DataStoreItem != null)
                                 {
-                                    if (id.Equals((string)item.CustomXmlPropertiesPart.DataStoreItem.ItemId))
+                                    if (id.Equals(item.CustomXmlPropertiesPart.DataStoreItem.ItemId))
                                     {
                                         // There is no break, so the whole list is scanned and, if
                                         // several parts share the id, the last one wins.
@@ -380,7 +380,7 @@ namespace AddInCoreAPI.Model
             try
             {
                 Logging.Instance.Info(" *** begin debug SpreadsheetProcessing_CopyDocument newPath=" + newPath);
-                SpreadsheetDocument savePackage = _spreadsheetProcessing;
+                SpreadsheetDocument savePackage = _spreadsheetDocument;
                 // A null path returns false without creating anything; an existing file at the
                 // path is replaced by Create.
                 if (newPath != null)
