@@ -38,7 +38,7 @@ namespace AddInCoreAPI.EncryptService
         {
             // Defaults are AES-128 in CBC mode with PKCS7 padding; the manager sets the same
             // values again before each run.
-            this.KeySize = 128;
+            this.KeySize = Constant.KeySizeForAES;
             this.Mode = CipherMode.CBC;
             this.PaddingMode = PaddingMode.PKCS7;
         }

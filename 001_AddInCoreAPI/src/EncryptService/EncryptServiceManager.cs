@@ -101,7 +101,7 @@ namespace AddInCoreAPI.EncryptService
             //Init inital vector and key and other parameter
             encryptor.InitialVectorInByte = document.MetaData.AESIVInBytesForDecrypt;
             encryptor.KeyInByte = document.MetaData.AESKeyInBytesForDecrypt;
-            encryptor.KeySize = 128;
+            encryptor.KeySize = Constant.KeySizeForAES;
             encryptor.Mode = CipherMode.CBC;
             encryptor.PaddingMode = PaddingMode.PKCS7;
 
@@ -158,7 +158,7 @@ namespace AddInCoreAPI.EncryptService
             //Init inital vector and key and other parameter
             encryptor.InitialVectorInByte = document.MetaData.AESIVInBytesForEncrypt;
             encryptor.KeyInByte = document.MetaData.AESKeyInBytesForEncrypt;
-            encryptor.KeySize = 128;
+            encryptor.KeySize = Constant.KeySizeForAES;
             encryptor.Mode = CipherMode.CBC;
             encryptor.PaddingMode = PaddingMode.PKCS7;
 

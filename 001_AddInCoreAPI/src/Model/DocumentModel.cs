@@ -90,7 +90,7 @@ namespace AddInCoreAPI.Model
             String ret = string.Empty;
             if (!string.IsNullOrEmpty(hashText))
             {
-                ret = hashText.Substring(0, 15);
+                ret = hashText.Substring(0, Constant.PasswordLength);
             }
 
             return ret;

@@ -316,9 +316,9 @@ namespace AddInCoreAPI.NetworkService
             var request = new RestRequest(url, Method.POST);
 
             if (dataFilesRequest != null && dataFilesRequest.Count > 0)
-                request.Timeout = 2*60*60*1000;
+                request.Timeout = Constant.TimeOutForUploadFileService;
             else
-                request.Timeout = 20000;
+                request.Timeout = Constant.TimeOut;
 
             foreach (KeyValuePair<string, object> keyValuePair in parameterRequest)
             {
@@ -348,9 +348,9 @@ namespace AddInCoreAPI.NetworkService
             var request = new RestRequest(url, Method.POST);
 
             if (dataFilesRequest != null && dataFilesRequest.Count > 0)
-                request.Timeout = 2 * 60 * 60 * 1000;
+                request.Timeout = Constant.TimeOutForUploadFileService;
             else
-                request.Timeout = 20000;
+                request.Timeout = Constant.TimeOut;
 
             foreach (KeyValuePair<string, object> keyValuePair in parameterRequest)
             {
@@ -393,7 +393,7 @@ namespace AddInCoreAPI.NetworkService
         private IRestResponse<T> SimplePostRequest<T>(string host, string url) where T : new()
         {
             var request = new RestRequest(url, Method.POST);
-            request.Timeout = 20000;
+            request.Timeout = Constant.TimeOut;
             return BaseRequest<T>(host, request);
         }
         #endregion
