@@ -361,20 +361,16 @@ namespace AddInCoreAPI.NetworkService
             if (dataFilesRequest != null && dataFilesRequest.Count > 0 && nameFilesRequest != null &&
                 nameFilesRequest.Count > 0)
             {
-                var boundary = string.Format("{0:N}", Guid.NewGuid());
-
-                var contentType = "multipart/form-data; boundary=" + boundary;
-
-                var cTyFile = "";
+                var fileContentType = "";
 
                 if (documentType == DocumentType.Word)
-                    cTyFile = "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
+                    fileContentType = "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
 
                 if (documentType == DocumentType.Excel)
-                    cTyFile = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
+                    fileContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
 
                 if (documentType == DocumentType.PowerPoint)
-                    cTyFile = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
+                    fileContentType = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
 
 
                 foreach (KeyValuePair<string, byte[]> fileData in dataFilesRequest)
@@ -383,7 +379,7 @@ namespace AddInCoreAPI.NetworkService
                     {
                         var nameFile = Path.GetFileName(nameFilesRequest[fileData.Key]);
 
-                        request.AddFile(fileData.Key, fileData.Value, nameFile, cTyFile);
+                        request.AddFile(fileData.Key, fileData.Value, nameFile, fileContentType);
                     }
                 }
             }

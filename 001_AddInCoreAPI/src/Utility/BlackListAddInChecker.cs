@@ -161,8 +161,8 @@ namespace AddInCoreAPI.Utility
                     // CheckAllBadAddIn may create a current-user entry with the active value
                     // before the per-key checks run, so those checks can see a value that was just
                     // written.
-                    bool goodAddIns = CheckAllBadAddIn();
-                    if (goodAddIns)
+                    bool badAddInFound = CheckAllBadAddIn();
+                    if (badAddInFound)
                     {
                         foreach (string badAddInSubkey in UserSubkeys)
                         {
@@ -251,14 +251,14 @@ namespace AddInCoreAPI.Utility
                             // "Software" written exactly that way. For example,
                             // "Software\Microsoft\Office\Word\Addins\X" becomes
                             // "Software\Wow6432Node\Microsoft\Office\Word\Addins\X".
-                            string result2 = item.Replace("Software", "Software\\Wow6432Node");
-                            userSubkeysWOW6432.Add(result2);
+                            string wowSubkey = item.Replace("Software", "Software\\Wow6432Node");
+                            userSubkeysWOW6432.Add(wowSubkey);
                         }
                         var localSubkeysWOW6432 = new List<string>();
                         foreach (string item in LocalSubkeys)
                         {
-                            string result2 = item.Replace("SOFTWARE", "SOFTWARE\\Wow6432Node");
-                            localSubkeysWOW6432.Add(result2);
+                            string wowSubkey = item.Replace("SOFTWARE", "SOFTWARE\\Wow6432Node");
+                            localSubkeysWOW6432.Add(wowSubkey);
                         }
 
                         // The copies are added to the same lists, so each list then holds both
@@ -467,7 +467,7 @@ namespace AddInCoreAPI.Utility
         /// </summary>
         public bool CheckAllBadAddIn()
         {
-            bool goodAddIn = false;
+            bool badAddInFound = false;
             foreach (string badAddInSubkey in UserSubkeys)
             {
                 if (badAddInSubkey.Contains(DocType.ToString()))
@@ -478,15 +478,15 @@ namespace AddInCoreAPI.Utility
                     if (UserkeyValue == null && LocalkeyValue!= null)
                     {
                         WriteRegistry(keyAddIn, activeAddInValue, badAddInSubkey);
-                        goodAddIn = true;
+                        badAddInFound = true;
                     }
                     else if (UserkeyValue != null && LocalkeyValue != null)
                     {
-                        goodAddIn = true;
+                        badAddInFound = true;
                     }
                     else if(UserkeyValue != null && LocalkeyValue == null)
                     {
-                        goodAddIn = true;
+                        badAddInFound = true;
                     }
                     if (UserkeyValue != null)
                     {
@@ -498,7 +498,7 @@ namespace AddInCoreAPI.Utility
                     }
                 }
             }
-            return goodAddIn;
+            return badAddInFound;
         }
 
         /// <summary>

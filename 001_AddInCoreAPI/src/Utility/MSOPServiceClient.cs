@@ -481,8 +481,8 @@ namespace AddInCoreAPI.Utility
             {
                 if (DocumentType.PowerPoint == type)
                 {
-                    Process[] processesxl = Process.GetProcessesByName("EXCEL");
-                    if (processesxl != null && processesxl.Length != 0)
+                    Process[] processes = Process.GetProcessesByName("EXCEL");
+                    if (processes != null && processes.Length != 0)
                     {
                         return false;
                     }
@@ -490,8 +490,8 @@ namespace AddInCoreAPI.Utility
                 }
                 else if (DocumentType.Excel == type)
                 {
-                    Process[] processesxl = Process.GetProcessesByName("POWERPNT");
-                    if (processesxl != null && processesxl.Length != 0)
+                    Process[] processes = Process.GetProcessesByName("POWERPNT");
+                    if (processes != null && processes.Length != 0)
                     {
                         return false;
                     }
@@ -586,8 +586,8 @@ namespace AddInCoreAPI.Utility
             bool inUse = false;
             try
             {
-                IPGlobalProperties ipGlobalOBJ = IPGlobalProperties.GetIPGlobalProperties();
-                IPEndPoint[] endPoints = ipGlobalOBJ.GetActiveTcpListeners();
+                IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
+                IPEndPoint[] endPoints = ipProperties.GetActiveTcpListeners();
                 foreach (IPEndPoint endPoint in endPoints)
                 {
                     if (endPoint.Port == port)
