@@ -160,11 +160,11 @@ namespace AddInCoreAPI.Utility
                             {
                                 process.Kill();
                             }
-                            TCPPort tCPPort = new TCPPort();
+                            TCPPort info = new TCPPort();
                             // Port 0 in the file marks that no service is running. The
                             // capture-block count is reset to 0 with it.
-                            tCPPort.Port = 0;
-                            TCPPortInfo.Instance().WriteInfo(tCPPort);
+                            info.Port = 0;
+                            TCPPortInfo.Instance().WriteInfo(info);
                             Logging.Instance.Info("StopUpMSOPService process OK");
                             synchonizeEvent.Set();
                         }

@@ -309,21 +309,21 @@ namespace AddInCoreAPI.Utility
             lock (_lock)
             {
                 Logging.Instance.Info("MSOP ReadInfo SetCaptureBlockStatus" + status);
-                TCPPort tCPPort = ReadInfo();
+                TCPPort info = ReadInfo();
                 // ReadInfo returns null when the lock is busy, so this retries every 1 ms until
                 // the lock is free or shutdown is requested.
-                while (tCPPort == null && !RequestShutDownApp)
+                while (info == null && !RequestShutDownApp)
                 {
                     Thread.Sleep(1);
                     Logging.Instance.Info("MSOP ReadInfo SetCaptureBlockStatus" + status);
-                    tCPPort = ReadInfo();
+                    info = ReadInfo();
                 }
-                if (tCPPort != null)
+                if (info != null)
                 {
-                    int number = tCPPort.NumberOfStartCaptureBlock;
+                    int number = info.NumberOfStartCaptureBlock;
                     if (status == true)
                     {
-                        tCPPort.NumberOfStartCaptureBlock = number + 1;
+                        info.NumberOfStartCaptureBlock = number + 1;
                     }
                     else
                     {
@@ -331,10 +331,10 @@ namespace AddInCoreAPI.Utility
                         {
                             return true;
                         }
-                        tCPPort.NumberOfStartCaptureBlock = number - 1;
+                        info.NumberOfStartCaptureBlock = number - 1;
                     }
 
-                    bool result = WriteInfo(tCPPort);
+                    bool result = WriteInfo(info);
                     return result;
                 }
                 return false;
@@ -346,16 +346,16 @@ namespace AddInCoreAPI.Utility
             lock (_lock)
             {
                 Logging.Instance.Info("MSOP ReadInfo GetCaptureBlockStatus");
-                TCPPort tCPPort = ReadInfo();
-                while (tCPPort == null && !RequestShutDownApp)
+                TCPPort info = ReadInfo();
+                while (info == null && !RequestShutDownApp)
                 {
                     Thread.Sleep(1);
                     Logging.Instance.Info("MSOP ReadInfo GetCaptureBlockStatus");
-                    tCPPort = ReadInfo();
+                    info = ReadInfo();
                 }
-                if (tCPPort != null)
+                if (info != null)
                 {
-                    return tCPPort.NumberOfStartCaptureBlock;
+                    return info.NumberOfStartCaptureBlock;
                 }
                 return 0;
             }
@@ -370,16 +370,16 @@ namespace AddInCoreAPI.Utility
             lock (_lock)
             {
                 Logging.Instance.Info("MSOP GetTCpPort");
-                TCPPort tCPPort = ReadInfo();
-                while (tCPPort == null && !RequestShutDownApp)
+                TCPPort info = ReadInfo();
+                while (info == null && !RequestShutDownApp)
                 {
                     Thread.Sleep(1);
                     Logging.Instance.Info("MSOP GetTCpPort");
-                    tCPPort = ReadInfo();
+                    info = ReadInfo();
                 }
-                if (tCPPort != null)
+                if (info != null)
                 {
-                    return tCPPort.Port;
+                    return info.Port;
                 }
                 return 0;
             }
