@@ -473,28 +473,28 @@ namespace AddInCoreAPI.Utility
                 if (badAddInSubkey.Contains(DocType.ToString()))
                 {
                     // Both keys are opened read-only, and closed once compared.
-                    RegistryKey UserkeyValue = Registry.CurrentUser.OpenSubKey(badAddInSubkey);
-                    RegistryKey LocalkeyValue = Registry.LocalMachine.OpenSubKey(badAddInSubkey);
-                    if (UserkeyValue == null && LocalkeyValue!= null)
+                    RegistryKey userKey = Registry.CurrentUser.OpenSubKey(badAddInSubkey);
+                    RegistryKey localKey = Registry.LocalMachine.OpenSubKey(badAddInSubkey);
+                    if (userKey == null && localKey!= null)
                     {
                         WriteRegistry(keyAddIn, activeAddInValue, badAddInSubkey);
                         badAddInFound = true;
                     }
-                    else if (UserkeyValue != null && LocalkeyValue != null)
+                    else if (userKey != null && localKey != null)
                     {
                         badAddInFound = true;
                     }
-                    else if(UserkeyValue != null && LocalkeyValue == null)
+                    else if(userKey != null && localKey == null)
                     {
                         badAddInFound = true;
                     }
-                    if (UserkeyValue != null)
+                    if (userKey != null)
                     {
-                        UserkeyValue.Close();
+                        userKey.Close();
                     }
-                    if (LocalkeyValue != null)
+                    if (localKey != null)
                     {
-                        LocalkeyValue.Close();
+                        localKey.Close();
                     }
                 }
             }
@@ -512,8 +512,8 @@ namespace AddInCoreAPI.Utility
             {
                 if (badAddInSubkey.Contains(type.ToString()))
                 {
-                    RegistryKey UserkeyValue = Registry.CurrentUser.OpenSubKey(badAddInSubkey);
-                    if (UserkeyValue != null)
+                    RegistryKey userKey = Registry.CurrentUser.OpenSubKey(badAddInSubkey);
+                    if (userKey != null)
                     {
                         WriteRegistry(keyAddIn, deActiveAddInValue, badAddInSubkey);
                     }
@@ -526,8 +526,8 @@ namespace AddInCoreAPI.Utility
                 {
                     if (badAddInSubkey.Contains(type.ToString()))
                     {
-                        RegistryKey LocalkeyValue = Registry.LocalMachine.OpenSubKey(badAddInSubkey);
-                        if (LocalkeyValue != null)
+                        RegistryKey localKey = Registry.LocalMachine.OpenSubKey(badAddInSubkey);
+                        if (localKey != null)
                         {
                             WriteLocalRegistry(keyAddIn, deActiveAddInValue, badAddInSubkey);
                         }
