@@ -433,7 +433,6 @@ namespace AddInCoreAPI.Model
         {
             try
             {
-                PresentationDocument document = _presentationProcessDocument;
                 // A null path skips the copy and returns false, the same result as a failure.
                 if (newPath != null)
                 {
@@ -441,7 +440,7 @@ namespace AddInCoreAPI.Model
                     Util.SetFullAccessControlToPath(newPath, "");
                     using (PresentationDocument pdNew = PresentationDocument.Create(newPath, PresentationDocumentType.Presentation))
                     {
-                        foreach (IdPartPair pair in document.Parts)
+                        foreach (IdPartPair pair in _presentationProcessDocument.Parts)
                         {
                             // Each top-level part is added under its original relationship ID, so
                             // references inside the copied XML still resolve.

@@ -380,7 +380,6 @@ namespace AddInCoreAPI.Model
             try
             {
                 Logging.Instance.Info(" *** begin debug SpreadsheetProcessing_CopyDocument newPath=" + newPath);
-                SpreadsheetDocument savePackage = _spreadsheetDocument;
                 // A null path returns false without creating anything; an existing file at the
                 // path is replaced by Create.
                 if (newPath != null)
@@ -391,7 +390,7 @@ namespace AddInCoreAPI.Model
                     // original relationship id, so references by id remain valid in the copy.
                     using (SpreadsheetDocument doc = SpreadsheetDocument.Create(newPath, SpreadsheetDocumentType.Workbook))
                    {
-                     foreach (IdPartPair part in savePackage.Parts)
+                     foreach (IdPartPair part in _spreadsheetDocument.Parts)
                         {
                             doc.AddPart(part.OpenXmlPart, part.RelationshipId);
                         }

@@ -305,8 +305,6 @@ namespace AddInCoreAPI.Model
 
             try
             {
-                WordprocessingDocument originalDoc = _wordprocessingDocument;
-
                 if (newPath != null)
                 {
                     // create new package
@@ -314,9 +312,9 @@ namespace AddInCoreAPI.Model
                     Utility.Util.SetFullAccessControlToPath(newPath,"");
                     using (WordprocessingDocument newDoc = WordprocessingDocument.Create(newPath, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
                     {
-                        foreach (DocumentFormat.OpenXml.Packaging.IdPartPair partPair in originalDoc.Parts)
+                        foreach (DocumentFormat.OpenXml.Packaging.IdPartPair partPair in _wordprocessingDocument.Parts)
                         {
-                            newDoc.AddPart<DocumentFormat.OpenXml.Packaging.OpenXmlPart>(partPair.OpenXmlPart, partPair.RelationshipId);
+                            newDoc.AddPart(partPair.OpenXmlPart, partPair.RelationshipId);
                         }
 
                         newDoc.MainDocumentPart.Document.Save();
