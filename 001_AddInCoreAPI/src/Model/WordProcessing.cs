@@ -115,7 +115,7 @@ namespace AddInCoreAPI.Model
         {
             string value = string.Empty;
 
-            if (!(String.IsNullOrWhiteSpace(idOfCustomXML)))
+            if (!String.IsNullOrWhiteSpace(idOfCustomXML))
             {
                 CustomXmlPart customXMLPart = GetCustomXmlPart(idOfCustomXML);
                 if (customXMLPart != null)
@@ -246,7 +246,7 @@ namespace AddInCoreAPI.Model
                 Logging.Instance.Info("FilePath=" + FullPath + " |id=" + id);
                 CustomXmlPart customXmlPartReturned = null;
                 List<CustomXmlPart> customxmlpartNull = new List<CustomXmlPart>();
-                if (!(String.IsNullOrWhiteSpace(id)))
+                if (!String.IsNullOrWhiteSpace(id))
                 {   
                         MainDocumentPart mainPart = _wordprocessingDocument.MainDocumentPart;
                         foreach (CustomXmlPart customXmlPart in mainPart.CustomXmlParts)

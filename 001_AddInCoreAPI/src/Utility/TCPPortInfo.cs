@@ -407,7 +407,7 @@ namespace AddInCoreAPI.Utility
                     String TcpPath = String.Format(@"{0}\HoGoAddIn.2.02\{1}\{2}", AppData, "SettingCaldeliaAddIn", "msoptcp.xml");
                     if (info != null)
                     {
-                        string writeData = Util.Serialize<TCPPort>(info);
+                        string writeData = Util.Serialize(info);
                         System.IO.File.WriteAllText(TcpPath, writeData);
                         fileLock.ReleaseLock();
                         return true;
