@@ -333,32 +333,32 @@ namespace AddInCoreAPI.BusinessLogic
         /// Open a unlocked document
         /// </summary>
         /// <param name="documentModel"></param>
-        /// <param name="unlocktPath"></param>
-        public void OpenUnlockDocument(IDocumentModel documentModel, string fullPath, string unlocktPath)
+        /// <param name="unlockPath"></param>
+        public void OpenUnlockDocument(IDocumentModel documentModel, string fullPath, string unlockPath)
         {
             if (documentModel != null)
             {
-                if (fullPath.Equals(unlocktPath))
+                if (fullPath.Equals(unlockPath))
                 {
                     MessageBox.Show(LanguageManager.Instance()["FileNameOpened"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
-                if (!IsValidFilename(ref unlocktPath))
+                if (!IsValidFilename(ref unlockPath))
                 {
                     MessageBox.Show(LanguageManager.Instance()["WrongFormatPath"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
 
-                DirectoryInfo directoryInfo = new DirectoryInfo(unlocktPath);
+                DirectoryInfo directoryInfo = new DirectoryInfo(unlockPath);
                 if (directoryInfo.Extension == string.Empty)
                 {
                     MessageBox.Show(LanguageManager.Instance()["FileNameBlank"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
-                if (File.Exists(unlocktPath))
+                if (File.Exists(unlockPath))
                 {
                     if (MessageBox.Show(LanguageManager.Instance()["ConifrmSaveFileMessage"],
                             LanguageManager.Instance()["TitleWarning"], MessageBoxButtons.YesNo) == DialogResult.No)
@@ -396,7 +396,7 @@ namespace AddInCoreAPI.BusinessLogic
                     }
                     catch (Exception ex)
                     {
-                        Logging.Instance.Error("****** DocumentManager_OpenUnlockDocument unlocktPath=" + unlocktPath, ex);
+                        Logging.Instance.Error("****** DocumentManager_OpenUnlockDocument unlockPath=" + unlockPath, ex);
                         MessageBox.Show(LanguageManager.Instance()["DontPermissionToCreate"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                         return;
@@ -432,11 +432,11 @@ namespace AddInCoreAPI.BusinessLogic
                     Status = StatusDocument.Waiting,
                     Type = documentModel.Type,
                     MetaData = documentModel.MetaData,
-                    ContentPath = unlocktPath,
+                    ContentPath = unlockPath,
                     IsUnlock = true,
                     UnlockedData = documentModel.UnlockedData
                 };
-				Logging.Instance.Debug("PPTX AddQueueOpenDocument unlock : " + unlocktPath);
+				Logging.Instance.Debug("PPTX AddQueueOpenDocument unlock : " + unlockPath);
                 _openQueue.Enqueue(document);
 				Logging.Instance.Debug("_openQueue.Count : " + _openQueue.Count + "|isUnlock=" + document.IsUnlock);
                
