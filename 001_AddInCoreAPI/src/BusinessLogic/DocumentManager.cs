@@ -192,7 +192,7 @@ namespace AddInCoreAPI.BusinessLogic
         #region Fields
 
         private readonly object _lock = new object();
-        private readonly object _logConfirmSavingType = new object();
+        private readonly object _lockConfirmSavingType = new object();
         private List<IDocumentModel> _openingDocumentList;
         private Queue<IDocumentModel> _openQueue;
         private Queue<IDocumentModel> _saveQueue;
@@ -3082,7 +3082,7 @@ namespace AddInCoreAPI.BusinessLogic
             {
                 Logging.Instance.Info("****** Debug DocumentManager_ConfirmSavingType***** ");
                 IDocumentModel document = _openingDocumentList.Find(doc => fullPath.Equals(doc.ContentPath));
-                lock (_logConfirmSavingType)
+                lock (_lockConfirmSavingType)
                 {
                     if (document != null && document.License.Editable)
                     {
