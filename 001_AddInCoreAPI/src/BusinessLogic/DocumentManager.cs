@@ -2199,11 +2199,11 @@ namespace AddInCoreAPI.BusinessLogic
         {
             try
             {
-                var logoUrl = ReadWriteSettingsXML.Instance._logoBase64Current;
-				if (logoUrl != null)
+                var logoBase64 = ReadWriteSettingsXML.Instance._logoBase64Current;
+				if (logoBase64 != null)
                  {
                      //picture box show logo
-                     Bitmap image = ConvertBase64ToImage(logoUrl);
+                     Bitmap image = ConvertBase64ToImage(logoBase64);
                      _waitingDialog.ptbLogo.Image = image;
                      _waitingDialog.ptbLogo.SizeMode = PictureBoxSizeMode.StretchImage;
 
@@ -2221,11 +2221,11 @@ namespace AddInCoreAPI.BusinessLogic
         {
             try
             {
-                var logoUrl = ReadWriteSettingsXML.Instance._logoBase64Current;
-                if (logoUrl != null)
+                var logoBase64 = ReadWriteSettingsXML.Instance._logoBase64Current;
+                if (logoBase64 != null)
                 {
                     //picture box show logo
-                    Bitmap image = ConvertBase64ToImage(logoUrl);
+                    Bitmap image = ConvertBase64ToImage(logoBase64);
                     _waitingDialog.ptbLogo.Image = image;
 
                     _waitingDialog.ptbLogo.SizeMode = PictureBoxSizeMode.StretchImage;
@@ -2250,16 +2250,14 @@ namespace AddInCoreAPI.BusinessLogic
             try
             {
                 Logging.Instance.Info("****** Begin Debug DocumentManager_WriteLogoBase64InXML ***** ");
-                GetOwnerResourceResponse responseGetOwnerResource = new GetOwnerResourceResponse();
-				
-                responseGetOwnerResource = _webServiceManager.GetOwnerResource(document.MetaData.FullBookendServerHost, document.MetaData.OwnerId);
+                GetOwnerResourceResponse responseGetOwnerResource = _webServiceManager.GetOwnerResource(document.MetaData.FullBookendServerHost, document.MetaData.OwnerId);
                 if (responseGetOwnerResource != null)
                 {
-                    var _logoBase64 = Convert.ToBase64String(responseGetOwnerResource.ArrayLogoBinary);
-                    var _helpUrl = responseGetOwnerResource.GetOwnerResourceModel.HelpURL;
+                    var logoBase64 = Convert.ToBase64String(responseGetOwnerResource.ArrayLogoBinary);
+                    var helpUrl = responseGetOwnerResource.GetOwnerResourceModel.HelpURL;
 
-                    new LogoHoGoInfor(_logoBase64, document.MetaData.OwnerId, _helpUrl);
-                    ReadWriteSettingsXML.Instance.WriteLogoHelpURLSettingXML(_logoBase64,_helpUrl,document.MetaData.OwnerId);
+                    new LogoHoGoInfor(logoBase64, document.MetaData.OwnerId, helpUrl);
+                    ReadWriteSettingsXML.Instance.WriteLogoHelpURLSettingXML(logoBase64,helpUrl,document.MetaData.OwnerId);
 
                     Logging.Instance.Info("****** End Debug DocumentManager_WriteLogoBase64InXML ***** ");
                     return true;
