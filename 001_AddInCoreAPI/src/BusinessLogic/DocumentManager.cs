@@ -2679,10 +2679,10 @@ namespace AddInCoreAPI.BusinessLogic
             // The last path segment is kept as the file name and placed after the chosen folder. A
             // drive root such as "C:\" already ends in a separator, so the extra backslash is
             // dropped there.
-            List<string> txtBrowserFile = _saveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _saveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2704,10 +2704,10 @@ namespace AddInCoreAPI.BusinessLogic
 
         private void BrowserDontBtn_Click(object sender, EventArgs e)
         {
-            List<string> txtBrowserFile = _dontSaveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _dontSaveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2731,10 +2731,10 @@ namespace AddInCoreAPI.BusinessLogic
         #region Handle Form_UnlockConfirming
         private void BrowserUnlockBtn_Click(object sender, EventArgs e)
         {
-            List<string> txtBrowserFile = _unlockConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _unlockConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -3284,8 +3284,8 @@ namespace AddInCoreAPI.BusinessLogic
                 // The folder is found by removing the file name from the full path. Replace
                 // removes every occurrence, so a folder whose name contains the file name text is
                 // cut as well.
-                string unlockFolder = directoryInfo.FullName.Replace(directoryInfo.Name, "");
-                DirectoryInfo dirInfo = new DirectoryInfo(unlockFolder);
+                string saveFolder = directoryInfo.FullName.Replace(directoryInfo.Name, "");
+                DirectoryInfo dirInfo = new DirectoryInfo(saveFolder);
                 if (!dirInfo.Exists)
                 {
                     // Missing folders are created before the write check. A folder created here
@@ -3293,7 +3293,7 @@ namespace AddInCoreAPI.BusinessLogic
                     dirInfo.Create();
                 }
 
-                if (!HasWritePermissionOnDir(unlockFolder))
+                if (!HasWritePermissionOnDir(saveFolder))
                 {
                     MessageBox.Show(LanguageManager.Instance()["DontPermissionToCreate"],
                         LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
