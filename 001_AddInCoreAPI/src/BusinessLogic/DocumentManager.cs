@@ -322,9 +322,9 @@ namespace AddInCoreAPI.BusinessLogic
             return _openingDocumentList.Find(doc => doc.ContentPath.Equals(contentPath));
         }
 
-        private bool CheckOwnerIdDocument(string OwnerId)
+        private bool CheckOwnerIdDocument(string ownerId)
         {
-            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor != null && ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor.Exists(t => t._ownerId.Equals(OwnerId)))
+            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor != null && ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor.Exists(t => t._ownerId.Equals(ownerId)))
             { return true; }
             return false;
         }
@@ -1396,8 +1396,7 @@ namespace AddInCoreAPI.BusinessLogic
 				Logging.Instance.Info("SaveForPrivate start");
                 Logging.Instance.Info("***** DEBUG Start Save local document***********");
                 _isSavingBackground = true;
-                IDocumentProcessing orgDocumentProcessing = null;
-                orgDocumentProcessing = GetDocumentProcessing(document.FullPath);
+                IDocumentProcessing orgDocumentProcessing = GetDocumentProcessing(document.FullPath);
                 if (orgDocumentProcessing != null)
                 {
 					Logging.Instance.Info("SaveForPrivate document.Status=" + document.Status);
@@ -1600,11 +1599,11 @@ namespace AddInCoreAPI.BusinessLogic
                     documentProcessing = excelInstance;
                     break;
                 case DocumentType.PowerPoint:
-                    PresentationProcessing pptyInstance = (PresentationProcessing)appPowerPointDomain.CreateInstanceAndUnwrap(typeof(PresentationProcessing).Assembly.FullName, typeof(PresentationProcessing).FullName);
-                    pptyInstance.init(pathOfDocument);
+                    PresentationProcessing powerPointInstance = (PresentationProcessing)appPowerPointDomain.CreateInstanceAndUnwrap(typeof(PresentationProcessing).Assembly.FullName, typeof(PresentationProcessing).FullName);
+                    powerPointInstance.init(pathOfDocument);
                     
-                    pptyInstance.InitializeLifetimeService();
-                    documentProcessing = pptyInstance;
+                    powerPointInstance.InitializeLifetimeService();
+                    documentProcessing = powerPointInstance;
                     break;
             }
 
@@ -1665,7 +1664,7 @@ namespace AddInCoreAPI.BusinessLogic
         private void SetUpAppDomain()
         {
             AppDomainSetup setup = new AppDomainSetup();
-            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.ToString();
+            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
             setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             setup.LoaderOptimization = LoaderOptimization.MultiDomainHost;
             setup.PrivateBinPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
@@ -2106,17 +2105,17 @@ namespace AddInCoreAPI.BusinessLogic
                 // The waiting dialog is hidden from a separate STA thread, and the caller waits
                 // for it twice: once with Join and once on the event. Join alone already ensures
                 // the hide call has returned before this method logs and returns.
-                var synchonizeEvent = new AutoResetEvent(false);
+                var synchronizeEvent = new AutoResetEvent(false);
                 Thread t = new Thread(
                     () =>
                     {
                         ShowWaitingDialog(false);
-                        synchonizeEvent.Set();
+                        synchronizeEvent.Set();
                     });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join();
-                synchonizeEvent.WaitOne();
+                synchronizeEvent.WaitOne();
             }
             Logging.Instance.Info("Open file path=" + document.ContentPath);
 
@@ -3480,7 +3479,7 @@ namespace AddInCoreAPI.BusinessLogic
         /// <returns></returns>
         public bool CheckOriginalDocument(string fullPath)
         {
-            return _openingDocumentList.Find(doc => fullPath.Equals(doc.FullPath)) != null ? true : false;
+            return _openingDocumentList.Find(doc => fullPath.Equals(doc.FullPath)) != null;
         }
 
         /// <summary>
