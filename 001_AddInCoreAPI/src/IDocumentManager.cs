@@ -79,7 +79,7 @@ namespace AddInCoreAPI.ICoreAPI
         /// </summary>
         IDocumentModel GetDocument(string contentId);
         
-        IDocumentModel GetDocumentByPath(string fullPath);
+        IDocumentModel GetDocumentByPath(string contentPath);
         
         void OpenDocument(IDocumentMetaData documentMetaData, string name, string fullPath, bool isActive, DocumentType type);
 
