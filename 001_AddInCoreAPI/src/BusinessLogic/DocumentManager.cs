@@ -192,7 +192,7 @@ namespace AddInCoreAPI.BusinessLogic
         #region Fields
 
         private readonly object _lock = new object();
-        private readonly object _logConfirmSavingType = new object();
+        private readonly object _lockConfirmSavingType = new object();
         private List<IDocumentModel> _openingDocumentList;
         private Queue<IDocumentModel> _openQueue;
         private Queue<IDocumentModel> _saveQueue;
@@ -322,9 +322,9 @@ namespace AddInCoreAPI.BusinessLogic
             return _openingDocumentList.Find(doc => doc.ContentPath.Equals(contentPath));
         }
 
-        private bool CheckOwnerIdDocument(string OwnerId)
+        private bool CheckOwnerIdDocument(string ownerId)
         {
-            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor != null && ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor.Exists(t => t._ownerId.Equals(OwnerId)))
+            if (ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor != null && ReadWriteSettingsXML.Instance.ListLogoCaldeLiaInfor.Exists(t => t._ownerId.Equals(ownerId)))
             { return true; }
             return false;
         }
@@ -333,32 +333,32 @@ namespace AddInCoreAPI.BusinessLogic
         /// Open a unlocked document
         /// </summary>
         /// <param name="documentModel"></param>
-        /// <param name="unlocktPath"></param>
-        public void OpenUnlockDocument(IDocumentModel documentModel, string fullPath, string unlocktPath)
+        /// <param name="unlockPath"></param>
+        public void OpenUnlockDocument(IDocumentModel documentModel, string fullPath, string unlockPath)
         {
             if (documentModel != null)
             {
-                if (fullPath.Equals(unlocktPath))
+                if (fullPath.Equals(unlockPath))
                 {
                     MessageBox.Show(LanguageManager.Instance()["FileNameOpened"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
-                if (!IsValidFilename(ref unlocktPath))
+                if (!IsValidFilename(ref unlockPath))
                 {
                     MessageBox.Show(LanguageManager.Instance()["WrongFormatPath"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
 
-                DirectoryInfo directoryInfo = new DirectoryInfo(unlocktPath);
+                DirectoryInfo directoryInfo = new DirectoryInfo(unlockPath);
                 if (directoryInfo.Extension == string.Empty)
                 {
                     MessageBox.Show(LanguageManager.Instance()["FileNameBlank"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                     return;
                 }
-                if (File.Exists(unlocktPath))
+                if (File.Exists(unlockPath))
                 {
                     if (MessageBox.Show(LanguageManager.Instance()["ConifrmSaveFileMessage"],
                             LanguageManager.Instance()["TitleWarning"], MessageBoxButtons.YesNo) == DialogResult.No)
@@ -396,7 +396,7 @@ namespace AddInCoreAPI.BusinessLogic
                     }
                     catch (Exception ex)
                     {
-                        Logging.Instance.Error("****** DocumentManager_OpenUnlockDocument unlocktPath=" + unlocktPath, ex);
+                        Logging.Instance.Error("****** DocumentManager_OpenUnlockDocument unlockPath=" + unlockPath, ex);
                         MessageBox.Show(LanguageManager.Instance()["DontPermissionToCreate"],
                             LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
                         return;
@@ -432,11 +432,11 @@ namespace AddInCoreAPI.BusinessLogic
                     Status = StatusDocument.Waiting,
                     Type = documentModel.Type,
                     MetaData = documentModel.MetaData,
-                    ContentPath = unlocktPath,
+                    ContentPath = unlockPath,
                     IsUnlock = true,
                     UnlockedData = documentModel.UnlockedData
                 };
-				Logging.Instance.Debug("PPTX AddQueueOpenDocument unlock : " + unlocktPath);
+				Logging.Instance.Debug("PPTX AddQueueOpenDocument unlock : " + unlockPath);
                 _openQueue.Enqueue(document);
 				Logging.Instance.Debug("_openQueue.Count : " + _openQueue.Count + "|isUnlock=" + document.IsUnlock);
                
@@ -1396,8 +1396,7 @@ namespace AddInCoreAPI.BusinessLogic
 				Logging.Instance.Info("SaveForPrivate start");
                 Logging.Instance.Info("***** DEBUG Start Save local document***********");
                 _isSavingBackground = true;
-                IDocumentProcessing orgDocumentProcessing = null;
-                orgDocumentProcessing = GetDocumentProcessing(document.FullPath);
+                IDocumentProcessing orgDocumentProcessing = GetDocumentProcessing(document.FullPath);
                 if (orgDocumentProcessing != null)
                 {
 					Logging.Instance.Info("SaveForPrivate document.Status=" + document.Status);
@@ -1600,11 +1599,11 @@ namespace AddInCoreAPI.BusinessLogic
                     documentProcessing = excelInstance;
                     break;
                 case DocumentType.PowerPoint:
-                    PresentationProcessing pptyInstance = (PresentationProcessing)appPowerPointDomain.CreateInstanceAndUnwrap(typeof(PresentationProcessing).Assembly.FullName, typeof(PresentationProcessing).FullName);
-                    pptyInstance.init(pathOfDocument);
+                    PresentationProcessing powerPointInstance = (PresentationProcessing)appPowerPointDomain.CreateInstanceAndUnwrap(typeof(PresentationProcessing).Assembly.FullName, typeof(PresentationProcessing).FullName);
+                    powerPointInstance.init(pathOfDocument);
                     
-                    pptyInstance.InitializeLifetimeService();
-                    documentProcessing = pptyInstance;
+                    powerPointInstance.InitializeLifetimeService();
+                    documentProcessing = powerPointInstance;
                     break;
             }
 
@@ -1665,7 +1664,7 @@ namespace AddInCoreAPI.BusinessLogic
         private void SetUpAppDomain()
         {
             AppDomainSetup setup = new AppDomainSetup();
-            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.ToString();
+            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
             setup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             setup.LoaderOptimization = LoaderOptimization.MultiDomainHost;
             setup.PrivateBinPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
@@ -2106,17 +2105,17 @@ namespace AddInCoreAPI.BusinessLogic
                 // The waiting dialog is hidden from a separate STA thread, and the caller waits
                 // for it twice: once with Join and once on the event. Join alone already ensures
                 // the hide call has returned before this method logs and returns.
-                var synchonizeEvent = new AutoResetEvent(false);
+                var synchronizeEvent = new AutoResetEvent(false);
                 Thread t = new Thread(
                     () =>
                     {
                         ShowWaitingDialog(false);
-                        synchonizeEvent.Set();
+                        synchronizeEvent.Set();
                     });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join();
-                synchonizeEvent.WaitOne();
+                synchronizeEvent.WaitOne();
             }
             Logging.Instance.Info("Open file path=" + document.ContentPath);
 
@@ -2199,11 +2198,11 @@ namespace AddInCoreAPI.BusinessLogic
         {
             try
             {
-                var logoUrl = ReadWriteSettingsXML.Instance._logoBase64Current;
-				if (logoUrl != null)
+                var logoBase64 = ReadWriteSettingsXML.Instance._logoBase64Current;
+				if (logoBase64 != null)
                  {
                      //picture box show logo
-                     Bitmap image = ConvertBase64ToImage(logoUrl);
+                     Bitmap image = ConvertBase64ToImage(logoBase64);
                      _waitingDialog.ptbLogo.Image = image;
                      _waitingDialog.ptbLogo.SizeMode = PictureBoxSizeMode.StretchImage;
 
@@ -2221,11 +2220,11 @@ namespace AddInCoreAPI.BusinessLogic
         {
             try
             {
-                var logoUrl = ReadWriteSettingsXML.Instance._logoBase64Current;
-                if (logoUrl != null)
+                var logoBase64 = ReadWriteSettingsXML.Instance._logoBase64Current;
+                if (logoBase64 != null)
                 {
                     //picture box show logo
-                    Bitmap image = ConvertBase64ToImage(logoUrl);
+                    Bitmap image = ConvertBase64ToImage(logoBase64);
                     _waitingDialog.ptbLogo.Image = image;
 
                     _waitingDialog.ptbLogo.SizeMode = PictureBoxSizeMode.StretchImage;
@@ -2250,16 +2249,14 @@ namespace AddInCoreAPI.BusinessLogic
             try
             {
                 Logging.Instance.Info("****** Begin Debug DocumentManager_WriteLogoBase64InXML ***** ");
-                GetOwnerResourceResponse responseGetOwnerResource = new GetOwnerResourceResponse();
-				
-                responseGetOwnerResource = _webServiceManager.GetOwnerResource(document.MetaData.FullBookendServerHost, document.MetaData.OwnerId);
+                GetOwnerResourceResponse responseGetOwnerResource = _webServiceManager.GetOwnerResource(document.MetaData.FullBookendServerHost, document.MetaData.OwnerId);
                 if (responseGetOwnerResource != null)
                 {
-                    var _logoBase64 = Convert.ToBase64String(responseGetOwnerResource.ArrayLogoBinary);
-                    var _helpUrl = responseGetOwnerResource.GetOwnerResourceModel.HelpURL;
+                    var logoBase64 = Convert.ToBase64String(responseGetOwnerResource.ArrayLogoBinary);
+                    var helpUrl = responseGetOwnerResource.GetOwnerResourceModel.HelpURL;
 
-                    new LogoHoGoInfor(_logoBase64, document.MetaData.OwnerId, _helpUrl);
-                    ReadWriteSettingsXML.Instance.WriteLogoHelpURLSettingXML(_logoBase64,_helpUrl,document.MetaData.OwnerId);
+                    new LogoHoGoInfor(logoBase64, document.MetaData.OwnerId, helpUrl);
+                    ReadWriteSettingsXML.Instance.WriteLogoHelpURLSettingXML(logoBase64,helpUrl,document.MetaData.OwnerId);
 
                     Logging.Instance.Info("****** End Debug DocumentManager_WriteLogoBase64InXML ***** ");
                     return true;
@@ -2681,10 +2678,10 @@ namespace AddInCoreAPI.BusinessLogic
             // The last path segment is kept as the file name and placed after the chosen folder. A
             // drive root such as "C:\" already ends in a separator, so the extra backslash is
             // dropped there.
-            List<string> txtBrowserFile = _saveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _saveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2706,10 +2703,10 @@ namespace AddInCoreAPI.BusinessLogic
 
         private void BrowserDontBtn_Click(object sender, EventArgs e)
         {
-            List<string> txtBrowserFile = _dontSaveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _dontSaveConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -2733,10 +2730,10 @@ namespace AddInCoreAPI.BusinessLogic
         #region Handle Form_UnlockConfirming
         private void BrowserUnlockBtn_Click(object sender, EventArgs e)
         {
-            List<string> txtBrowserFile = _unlockConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
-            if (txtBrowserFile.Count > 0)
+            List<string> pathParts = _unlockConfirmingDialog.txtBrowserFile.Text.Split(Path.DirectorySeparatorChar).ToList();
+            if (pathParts.Count > 0)
             {
-                var fileName = Path.DirectorySeparatorChar + txtBrowserFile[txtBrowserFile.Count - 1];
+                var fileName = Path.DirectorySeparatorChar + pathParts[pathParts.Count - 1];
                 FolderBrowserDialog dlg = new FolderBrowserDialog();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
@@ -3082,7 +3079,7 @@ namespace AddInCoreAPI.BusinessLogic
             {
                 Logging.Instance.Info("****** Debug DocumentManager_ConfirmSavingType***** ");
                 IDocumentModel document = _openingDocumentList.Find(doc => fullPath.Equals(doc.ContentPath));
-                lock (_logConfirmSavingType)
+                lock (_lockConfirmSavingType)
                 {
                     if (document != null && document.License.Editable)
                     {
@@ -3286,8 +3283,8 @@ namespace AddInCoreAPI.BusinessLogic
                 // The folder is found by removing the file name from the full path. Replace
                 // removes every occurrence, so a folder whose name contains the file name text is
                 // cut as well.
-                string unlockFolder = directoryInfo.FullName.Replace(directoryInfo.Name, "");
-                DirectoryInfo dirInfo = new DirectoryInfo(unlockFolder);
+                string saveFolder = directoryInfo.FullName.Replace(directoryInfo.Name, "");
+                DirectoryInfo dirInfo = new DirectoryInfo(saveFolder);
                 if (!dirInfo.Exists)
                 {
                     // Missing folders are created before the write check. A folder created here
@@ -3295,7 +3292,7 @@ namespace AddInCoreAPI.BusinessLogic
                     dirInfo.Create();
                 }
 
-                if (!HasWritePermissionOnDir(unlockFolder))
+                if (!HasWritePermissionOnDir(saveFolder))
                 {
                     MessageBox.Show(LanguageManager.Instance()["DontPermissionToCreate"],
                         LanguageManager.Instance()["TitleError"], MessageBoxButtons.OK);
@@ -3482,7 +3479,7 @@ namespace AddInCoreAPI.BusinessLogic
         /// <returns></returns>
         public bool CheckOriginalDocument(string fullPath)
         {
-            return _openingDocumentList.Find(doc => fullPath.Equals(doc.FullPath)) != null ? true : false;
+            return _openingDocumentList.Find(doc => fullPath.Equals(doc.FullPath)) != null;
         }
 
         /// <summary>
