@@ -16,7 +16,7 @@ namespace BrataNix
         {
             Office2007Version = "12.0";
             _lockSaveContent = new object();
-            _lockResatrtApp = new object();
+            _lockRestartApp = new object();
             missing = System.Type.Missing;
             Globals.Factory = factory;
         }

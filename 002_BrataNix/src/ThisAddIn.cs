@@ -33,7 +33,7 @@ namespace BrataNix
         private BookendRibbon _caldeliaControls;
         private string Office2007Version;
         private object _lockSaveContent;
-        private object _lockResatrtApp;
+        private object _lockRestartApp;
         private bool isStartcheckingInsertScreenShot;
         private bool isStopcheckingInsertScreenShot;
         private bool isCheckingInsertScreenShot;
@@ -925,7 +925,7 @@ namespace BrataNix
                 {
                     int numberOfDocumentOpening = GetListOpenDocument();
                     string tempPath = Util.GetTempFolderPath();
-                    // This must match the folder that clearnupTempFile empties,
+                    // This must match the folder that CleanupTempFile empties,
                     // "{temp}\HoGoAddIn.2.02\Excel".
                     string tempOfAddIn = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel");
                     // When the last open window is a file from the add-in's temp folder, Excel
@@ -1189,7 +1189,7 @@ namespace BrataNix
             try
             {
                 // Temp files are removed first, before any step below that could throw.
-                clearnupTempFile();
+                CleanupTempFile();
 
                 // The stop flag ends the screenshot polling thread on its next one-second pass.
                 isStopcheckingInsertScreenShot = true;
@@ -1214,7 +1214,7 @@ namespace BrataNix
             }
         }
 
-        private void clearnupTempFile()
+        private void CleanupTempFile()
         {
             string tempPath = Util.GetTempFolderPath();
             DirectoryInfo dir = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel"));
@@ -1316,7 +1316,7 @@ namespace BrataNix
                 // lets only one prompt act per request.
                 new Thread(() =>
                 {
-                    lock (_lockResatrtApp)
+                    lock (_lockRestartApp)
                     {
                         if (BlackListAddInChecker.isRestartApplication == true)
                         {
