@@ -290,9 +290,9 @@ namespace BrataNix
         {
             try
             {
-                string s = this.Application.Version.ToString();
+                string version = this.Application.Version.ToString();
                 // Under Office 2007 nothing is opened.
-                if (s.Contains(Office2007Version))
+                if (version.Contains(Office2007Version))
                 {
                     return;
                 }
@@ -504,8 +504,8 @@ namespace BrataNix
                         return;
                     }
 
-                    IDocumentModel wordDocModel = DocManager.GetDocumentByPath(fullPath);
-                    DocManager.OpenUnlockDocument(wordDocModel, fullPathOriginal, unlockFile);
+                    IDocumentModel documentModel = DocManager.GetDocumentByPath(fullPath);
+                    DocManager.OpenUnlockDocument(documentModel, fullPathOriginal, unlockFile);
                 }
             }
             catch (Exception ex)
@@ -568,23 +568,23 @@ namespace BrataNix
 
         public int GetListOpenDocument()
         {
-            int listOpenDoc = 0;
+            int openDocumentCount = 0;
             try
             {
                 // Protected View windows are counted only outside Office 2007, since that version
                 // has no Protected View. On error this returns 0.
                 if (!_caldeliaControls.isVersion2007)
                 {
-                    listOpenDoc = Application.ProtectedViewWindows.Count;
+                    openDocumentCount = Application.ProtectedViewWindows.Count;
                 }
-                listOpenDoc = listOpenDoc + Application.Workbooks.Count;
+                openDocumentCount = openDocumentCount + Application.Workbooks.Count;
             }
             catch (Exception ex)
             {
                 Logging.Instance.Error("ThisAddIn_GetListOpenDocument Exception ", ex);
                 return 0;
             }
-            return listOpenDoc;
+            return openDocumentCount;
         }
 
         protected override Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject()
@@ -749,11 +749,11 @@ namespace BrataNix
                     // the whole handler.
                     if ((bool)GetValueProperty("BookendDocument", fullPath) == true)
                     {
-                        string s = this.Application.Version.ToString();
+                        string version = this.Application.Version.ToString();
                         Logging.Instance.Info("WorkbookActivateHandler fullPath: " + fullPath);
                         // Under Office 2007 a message is shown and the handler returns before
                         // capture blocking starts and before the ribbon delegates are set.
-                        if (s.Contains(Office2007Version))
+                        if (version.Contains(Office2007Version))
                         {
                             System.Windows.Forms.MessageBox.Show(AddInCoreAPI.LanguageManager.Instance()["PPTX_Notsupport"]);
                             return;
@@ -1244,18 +1244,18 @@ namespace BrataNix
         
         private int GetNumberOfDocumentOpening(string fullPath)
         {
-            int numberfo = 0;
+            int count = 0;
             try
             {
                 // Counts workbooks whose full path matches exactly. Returns 0 for a null or empty
                 // path.
                 if(!string.IsNullOrEmpty(fullPath))
                 {
-                    foreach (Excel.Workbook s in Application.Workbooks)
+                    foreach (Excel.Workbook workbook in Application.Workbooks)
                     {
-                        if (fullPath.Equals(s.FullName))
+                        if (fullPath.Equals(workbook.FullName))
                         {
-                            numberfo++;
+                            count++;
                         }
                     }
                 }
@@ -1264,7 +1264,7 @@ namespace BrataNix
             {
                 Logging.Instance.Error(ex);
             }
-            return numberfo;
+            return count;
         }
 
         #endregion
@@ -1380,9 +1380,9 @@ namespace BrataNix
         {
             try
             {
-                String s = this.Application.Version.ToString();
+                String version = this.Application.Version.ToString();
                 // Under Office 2007 the ribbon labels are not bound.
-                if (!s.Contains(Office2007Version))
+                if (!version.Contains(Office2007Version))
                 {
                     _caldeliaControls.SetGetLabelTabDelegate(new GetLabelTabControlDelegate(this.GetLabelTab));
                     _caldeliaControls.SetGetLabelHelpDelegate(new GetLabelHelpControlDelegate(this.GetLabelHelp));
