@@ -789,7 +789,7 @@ namespace BrataNix
                                 // registered. Only a message is shown.
                                 System.Windows.Forms.MessageBox.Show(AddInCoreAPI.LanguageManager.Instance()["ExistedDocumentMessage"]);
                             }
-                        };
+                        }
                     }
 
                     // This runs whenever the property exists, even if its value is false.
