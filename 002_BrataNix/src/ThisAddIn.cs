@@ -33,7 +33,7 @@ namespace BrataNix
         private BookendRibbon _caldeliaControls;
         private string Office2007Version;
         private object _lockSaveContent;
-        private object _lockResatrtApp;
+        private object _lockRestartApp;
         private bool isStartcheckingInsertScreenShot;
         private bool isStopcheckingInsertScreenShot;
         private bool isCheckingInsertScreenShot;
@@ -290,9 +290,9 @@ namespace BrataNix
         {
             try
             {
-                string s = this.Application.Version.ToString();
+                string version = this.Application.Version.ToString();
                 // Under Office 2007 nothing is opened.
-                if (s.Contains(Office2007Version))
+                if (version.Contains(Office2007Version))
                 {
                     return;
                 }
@@ -504,8 +504,8 @@ namespace BrataNix
                         return;
                     }
 
-                    IDocumentModel wordDocModel = DocManager.GetDocumentByPath(fullPath);
-                    DocManager.OpenUnlockDocument(wordDocModel, fullPathOriginal, unlockFile);
+                    IDocumentModel documentModel = DocManager.GetDocumentByPath(fullPath);
+                    DocManager.OpenUnlockDocument(documentModel, fullPathOriginal, unlockFile);
                 }
             }
             catch (Exception ex)
@@ -568,23 +568,23 @@ namespace BrataNix
 
         public int GetListOpenDocument()
         {
-            int listOpenDoc = 0;
+            int openDocumentCount = 0;
             try
             {
                 // Protected View windows are counted only outside Office 2007, since that version
                 // has no Protected View. On error this returns 0.
                 if (!_caldeliaControls.isVersion2007)
                 {
-                    listOpenDoc = Application.ProtectedViewWindows.Count;
+                    openDocumentCount = Application.ProtectedViewWindows.Count;
                 }
-                listOpenDoc = listOpenDoc + Application.Workbooks.Count;
+                openDocumentCount = openDocumentCount + Application.Workbooks.Count;
             }
             catch (Exception ex)
             {
                 Logging.Instance.Error("ThisAddIn_GetListOpenDocument Exception ", ex);
                 return 0;
             }
-            return listOpenDoc;
+            return openDocumentCount;
         }
 
         protected override Microsoft.Office.Core.IRibbonExtensibility CreateRibbonExtensibilityObject()
@@ -749,11 +749,11 @@ namespace BrataNix
                     // the whole handler.
                     if ((bool)GetValueProperty("BookendDocument", fullPath) == true)
                     {
-                        string s = this.Application.Version.ToString();
+                        string version = this.Application.Version.ToString();
                         Logging.Instance.Info("WorkbookActivateHandler fullPath: " + fullPath);
                         // Under Office 2007 a message is shown and the handler returns before
                         // capture blocking starts and before the ribbon delegates are set.
-                        if (s.Contains(Office2007Version))
+                        if (version.Contains(Office2007Version))
                         {
                             System.Windows.Forms.MessageBox.Show(AddInCoreAPI.LanguageManager.Instance()["PPTX_Notsupport"]);
                             return;
@@ -789,7 +789,7 @@ namespace BrataNix
                                 // registered. Only a message is shown.
                                 System.Windows.Forms.MessageBox.Show(AddInCoreAPI.LanguageManager.Instance()["ExistedDocumentMessage"]);
                             }
-                        };
+                        }
                     }
 
                     // This runs whenever the property exists, even if its value is false.
@@ -925,7 +925,7 @@ namespace BrataNix
                 {
                     int numberOfDocumentOpening = GetListOpenDocument();
                     string tempPath = Util.GetTempFolderPath();
-                    // This must match the folder that clearnupTempFile empties,
+                    // This must match the folder that CleanupTempFile empties,
                     // "{temp}\HoGoAddIn.2.02\Excel".
                     string tempOfAddIn = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel");
                     // When the last open window is a file from the add-in's temp folder, Excel
@@ -1189,7 +1189,7 @@ namespace BrataNix
             try
             {
                 // Temp files are removed first, before any step below that could throw.
-                clearnupTempFile();
+                CleanupTempFile();
 
                 // The stop flag ends the screenshot polling thread on its next one-second pass.
                 isStopcheckingInsertScreenShot = true;
@@ -1214,7 +1214,7 @@ namespace BrataNix
             }
         }
 
-        private void clearnupTempFile()
+        private void CleanupTempFile()
         {
             string tempPath = Util.GetTempFolderPath();
             DirectoryInfo dir = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempPath, "Excel"));
@@ -1244,18 +1244,18 @@ namespace BrataNix
         
         private int GetNumberOfDocumentOpening(string fullPath)
         {
-            int numberfo = 0;
+            int count = 0;
             try
             {
                 // Counts workbooks whose full path matches exactly. Returns 0 for a null or empty
                 // path.
                 if(!string.IsNullOrEmpty(fullPath))
                 {
-                    foreach (Excel.Workbook s in Application.Workbooks)
+                    foreach (Excel.Workbook workbook in Application.Workbooks)
                     {
-                        if (fullPath.Equals(s.FullName))
+                        if (fullPath.Equals(workbook.FullName))
                         {
-                            numberfo++;
+                            count++;
                         }
                     }
                 }
@@ -1264,7 +1264,7 @@ namespace BrataNix
             {
                 Logging.Instance.Error(ex);
             }
-            return numberfo;
+            return count;
         }
 
         #endregion
@@ -1316,7 +1316,7 @@ namespace BrataNix
                 // lets only one prompt act per request.
                 new Thread(() =>
                 {
-                    lock (_lockResatrtApp)
+                    lock (_lockRestartApp)
                     {
                         if (BlackListAddInChecker.isRestartApplication == true)
                         {
@@ -1380,9 +1380,9 @@ namespace BrataNix
         {
             try
             {
-                String s = this.Application.Version.ToString();
+                String version = this.Application.Version.ToString();
                 // Under Office 2007 the ribbon labels are not bound.
-                if (!s.Contains(Office2007Version))
+                if (!version.Contains(Office2007Version))
                 {
                     _caldeliaControls.SetGetLabelTabDelegate(new GetLabelTabControlDelegate(this.GetLabelTab));
                     _caldeliaControls.SetGetLabelHelpDelegate(new GetLabelHelpControlDelegate(this.GetLabelHelp));
