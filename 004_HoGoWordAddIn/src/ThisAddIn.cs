@@ -66,10 +66,10 @@ namespace HoGoWordAddIn
                     // Names are compared exactly and case-sensitively, and the first match wins.
                     foreach (dynamic docProperty in document.CustomDocumentProperties)
                     {
-                        Office.DocumentProperty doc = (Office.DocumentProperty)docProperty;
-                        if (doc.Name.Equals(propertyName))
+                        Office.DocumentProperty property = (Office.DocumentProperty)docProperty;
+                        if (property.Name.Equals(propertyName))
                         {
-                            result = doc.Value;
+                            result = property.Value;
                             break;
                         }
                     }
@@ -118,10 +118,10 @@ namespace HoGoWordAddIn
                         // The part must have a root element; data is looked up with no namespace.
                         // A missing part or element gives an empty string.
                         XElement xRoot = XDocument.Parse(customXml.XML).Root;
-                        var xElement = xRoot.Element("data");
-                        if (xElement != null)
+                        var dataElement = xRoot.Element("data");
+                        if (dataElement != null)
                         {
-                            result = xElement.Value;
+                            result = dataElement.Value;
                         }
                     }
                 }
@@ -466,9 +466,9 @@ namespace HoGoWordAddIn
                 // The open password is cleared and an empty write password is passed, so the
                 // unlocked copy opens without either.
                 doc.Password = string.Empty;
-                object skipFormatFile = unlockFile;
+                object fileName = unlockFile;
                 object writePassword = string.Empty;
-                doc.SaveAs(ref skipFormatFile, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref writePassword, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue);
+                doc.SaveAs(ref fileName, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref writePassword, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue);
             }
             catch (Exception ex)
             {
@@ -841,8 +841,8 @@ namespace HoGoWordAddIn
                     }
                     else //Check HoGo for Original document by Other AddIn
                     {
-                        string tempport = Util.GetTempFolderPath();
-                        string tempWord = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempport, "Word");
+                        string tempFolder = Util.GetTempFolderPath();
+                        string tempWord = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempFolder, "Word");
                         // Word quits only when a file from the add-in's Word temp folder is
                         // closing and it is the last open window.
                         if (fullPath.Contains(tempWord) && this.GetListOpenDocument() == 1)
@@ -902,9 +902,9 @@ namespace HoGoWordAddIn
         {
             try
             {
-                string txtPaths = DocManager.GetOriginalDocumentPath(doc.FullName);
-                Logging.Instance.Info("Application_WindowDeactivate path=" + txtPaths);
-                if (!string.IsNullOrEmpty(txtPaths))
+                string originalPath = DocManager.GetOriginalDocumentPath(doc.FullName);
+                Logging.Instance.Info("Application_WindowDeactivate path=" + originalPath);
+                if (!string.IsNullOrEmpty(originalPath))
                 {
                     Logging.Instance.Info("Application_WindowDeactivate ClearClipBoard()");
                     DocManager.ClearClipBoard();
@@ -1003,8 +1003,8 @@ namespace HoGoWordAddIn
                 DocManager.CloseBookendDocument();
                 DocManager.Shutdown(DocumentType.Word);
                 BlackListAddInChecker.Instance().Shutdown();
-                string tempport = Util.GetTempFolderPath();
-                var di = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempport, "Word"));
+                string tempFolder = Util.GetTempFolderPath();
+                var di = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempFolder, "Word"));
                 if (di.Exists)
                 {
                     foreach (var file in di.GetFiles())
@@ -1123,17 +1123,17 @@ namespace HoGoWordAddIn
             {
                 // For example, "en-GB" gives "en-us", and "ja" or "ja-JP" gives "ja-jp". Any other
                 // UI language gives an empty string.
-                var tt = new CultureInfo(Application.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]).Name;
-                Logging.Instance.Info("ThisAddIn_DetectLanguageOffice Language=" + tt);
-                if (tt.Contains("en-"))
+                var uiLanguage = new CultureInfo(Application.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]).Name;
+                Logging.Instance.Info("ThisAddIn_DetectLanguageOffice Language=" + uiLanguage);
+                if (uiLanguage.Contains("en-"))
                 {
                     return "en-us";
                 }
-                if (tt.Equals("ja"))
+                if (uiLanguage.Equals("ja"))
                 {
                     return "ja-jp";
                 }
-                if (tt.Contains("ja-"))
+                if (uiLanguage.Contains("ja-"))
                 {
                     return "ja-jp";
                 }
@@ -1205,10 +1205,10 @@ namespace HoGoWordAddIn
                         // The status is polled once a second until ThisAddIn_Shutdown sets the
                         // stop flag.
                         Thread.Sleep(1000);
-                        int time = TCPPortInfo.Instance().GetCaptureBlockStatus();
+                        int captureBlockStatus = TCPPortInfo.Instance().GetCaptureBlockStatus();
                         // The gallery is disabled once, the first time the capture-block status is
                         // above 0. Nothing here enables it again.
-                        if (time > 0 && !isCheckingInsertScreenShot)
+                        if (captureBlockStatus > 0 && !isCheckingInsertScreenShot)
                         {
                             this.DisableInsertScreenShot();
                             isCheckingInsertScreenShot = true;
