@@ -30,7 +30,7 @@ namespace HoGoWordAddIn
         private bool isStopcheckingInsertScreenShot;
         private bool isCheckingInsertScreenShot;
         private string Office2007Version = "12.0";
-        private object _lockResatrtApp = new object();
+        private object _lockRestartApp = new object();
 
         #region ICoreAPI.IBookEndOffice
         public ICoreAPI.IDocumentManager DocManager
@@ -1086,7 +1086,7 @@ namespace HoGoWordAddIn
                 // nothing.
                 new Thread(() =>
                 {
-                    lock (_lockResatrtApp)
+                    lock (_lockRestartApp)
                     {
                         if (BlackListAddInChecker.isRestartApplication)
                         {
