@@ -270,7 +270,7 @@ namespace HoGoWordAddIn
             {
                 // On Word 2007 nothing is opened. DocumentChangeHandler rejects protected
                 // documents on that version too.
-                if (this.Application.Version.ToString().Contains(Office2007Version))
+                if (this.Application.Version.Contains(Office2007Version))
                 {
                     return;
                 }
@@ -289,7 +289,7 @@ namespace HoGoWordAddIn
         {
             try
             {
-                DocumentFormat.OpenXml.Validation.OpenXmlValidator validator = new DocumentFormat.OpenXml.Validation.OpenXmlValidator();
+                OpenXmlValidator validator = new OpenXmlValidator();
                 using (WordprocessingDocument document = WordprocessingDocument.Open(streamDocument, true))
                 {
                     // Only markup-compatibility errors count. A document with, say, three errors
@@ -691,7 +691,7 @@ namespace HoGoWordAddIn
                         GetDocumentWindow(fullPath);
                         if (GetValueProperty("BookendDocument", fullPath))
                         {
-                            if (this.Application.Version.ToString().Contains(Office2007Version))
+                            if (this.Application.Version.Contains(Office2007Version))
                             {
                                 MessageBox.Show(LanguageManager.Instance()["PPTX_Notsupport"]);
                                 return;
@@ -780,7 +780,7 @@ namespace HoGoWordAddIn
                 {
                     string fullPath = doc.FullName;
 
-                    if (CheckHoGoOffice(fullPath) == true)
+                    if (CheckHoGoOffice(fullPath))
                     {
                         ClipBoardManagement.Instance.ClearClipboard();
                         if (!DocManager.CheckOriginalDocument(fullPath))
@@ -790,7 +790,7 @@ namespace HoGoWordAddIn
                             // With a result of 0 or no edits since the last save, the document
                             // closes without asking. Saved = true stops Word from showing its own
                             // save prompt.
-                            if (result == 0 || isChangeContent == false)
+                            if (result == 0 || !isChangeContent)
                             {
                                 doc.Saved = true;
                                 DocManager.CloseDocument(fullPath);
@@ -1150,7 +1150,7 @@ namespace HoGoWordAddIn
             try
             {
                 // On Word 2007 the ribbon labels are left unset.
-                if (!this.Application.Version.ToString().Contains(Office2007Version))
+                if (!this.Application.Version.Contains(Office2007Version))
                 {
                     _hogoControls.SetGetLabelTabDelegate(GetLabelTab);
                     _hogoControls.SetGetLabelHelpDelegate(GetLabelHelp);
