@@ -30,7 +30,7 @@ namespace HoGoWordAddIn
         private bool isStopcheckingInsertScreenShot;
         private bool isCheckingInsertScreenShot;
         private string Office2007Version = "12.0";
-        private object _lockResatrtApp = new object();
+        private object _lockRestartApp = new object();
 
         #region ICoreAPI.IBookEndOffice
         public ICoreAPI.IDocumentManager DocManager
@@ -66,10 +66,10 @@ namespace HoGoWordAddIn
                     // Names are compared exactly and case-sensitively, and the first match wins.
                     foreach (dynamic docProperty in document.CustomDocumentProperties)
                     {
-                        Office.DocumentProperty doc = (Office.DocumentProperty)docProperty;
-                        if (doc.Name.Equals(propertyName))
+                        Office.DocumentProperty property = (Office.DocumentProperty)docProperty;
+                        if (property.Name.Equals(propertyName))
                         {
-                            result = doc.Value;
+                            result = property.Value;
                             break;
                         }
                     }
@@ -118,10 +118,10 @@ namespace HoGoWordAddIn
                         // The part must have a root element; data is looked up with no namespace.
                         // A missing part or element gives an empty string.
                         XElement xRoot = XDocument.Parse(customXml.XML).Root;
-                        var xElement = xRoot.Element("data");
-                        if (xElement != null)
+                        var dataElement = xRoot.Element("data");
+                        if (dataElement != null)
                         {
-                            result = xElement.Value;
+                            result = dataElement.Value;
                         }
                     }
                 }
@@ -270,7 +270,7 @@ namespace HoGoWordAddIn
             {
                 // On Word 2007 nothing is opened. DocumentChangeHandler rejects protected
                 // documents on that version too.
-                if (this.Application.Version.ToString().Contains(Office2007Version))
+                if (this.Application.Version.Contains(Office2007Version))
                 {
                     return;
                 }
@@ -289,7 +289,7 @@ namespace HoGoWordAddIn
         {
             try
             {
-                DocumentFormat.OpenXml.Validation.OpenXmlValidator validator = new DocumentFormat.OpenXml.Validation.OpenXmlValidator();
+                OpenXmlValidator validator = new OpenXmlValidator();
                 using (WordprocessingDocument document = WordprocessingDocument.Open(streamDocument, true))
                 {
                     // Only markup-compatibility errors count. A document with, say, three errors
@@ -466,9 +466,9 @@ namespace HoGoWordAddIn
                 // The open password is cleared and an empty write password is passed, so the
                 // unlocked copy opens without either.
                 doc.Password = string.Empty;
-                object skipFormatFile = unlockFile;
+                object fileName = unlockFile;
                 object writePassword = string.Empty;
-                doc.SaveAs(ref skipFormatFile, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref writePassword, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue);
+                doc.SaveAs(ref fileName, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref writePassword, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue, ref MissingValue);
             }
             catch (Exception ex)
             {
@@ -691,7 +691,7 @@ namespace HoGoWordAddIn
                         GetDocumentWindow(fullPath);
                         if (GetValueProperty("BookendDocument", fullPath))
                         {
-                            if (this.Application.Version.ToString().Contains(Office2007Version))
+                            if (this.Application.Version.Contains(Office2007Version))
                             {
                                 MessageBox.Show(LanguageManager.Instance()["PPTX_Notsupport"]);
                                 return;
@@ -780,7 +780,7 @@ namespace HoGoWordAddIn
                 {
                     string fullPath = doc.FullName;
 
-                    if (CheckHoGoOffice(fullPath) == true)
+                    if (CheckHoGoOffice(fullPath))
                     {
                         ClipBoardManagement.Instance.ClearClipboard();
                         if (!DocManager.CheckOriginalDocument(fullPath))
@@ -790,7 +790,7 @@ namespace HoGoWordAddIn
                             // With a result of 0 or no edits since the last save, the document
                             // closes without asking. Saved = true stops Word from showing its own
                             // save prompt.
-                            if (result == 0 || isChangeContent == false)
+                            if (result == 0 || !isChangeContent)
                             {
                                 doc.Saved = true;
                                 DocManager.CloseDocument(fullPath);
@@ -841,8 +841,8 @@ namespace HoGoWordAddIn
                     }
                     else //Check HoGo for Original document by Other AddIn
                     {
-                        string tempport = Util.GetTempFolderPath();
-                        string tempWord = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempport, "Word");
+                        string tempFolder = Util.GetTempFolderPath();
+                        string tempWord = string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempFolder, "Word");
                         // Word quits only when a file from the add-in's Word temp folder is
                         // closing and it is the last open window.
                         if (fullPath.Contains(tempWord) && this.GetListOpenDocument() == 1)
@@ -902,9 +902,9 @@ namespace HoGoWordAddIn
         {
             try
             {
-                string txtPaths = DocManager.GetOriginalDocumentPath(doc.FullName);
-                Logging.Instance.Info("Application_WindowDeactivate path=" + txtPaths);
-                if (!string.IsNullOrEmpty(txtPaths))
+                string originalPath = DocManager.GetOriginalDocumentPath(doc.FullName);
+                Logging.Instance.Info("Application_WindowDeactivate path=" + originalPath);
+                if (!string.IsNullOrEmpty(originalPath))
                 {
                     Logging.Instance.Info("Application_WindowDeactivate ClearClipBoard()");
                     DocManager.ClearClipBoard();
@@ -1003,8 +1003,8 @@ namespace HoGoWordAddIn
                 DocManager.CloseBookendDocument();
                 DocManager.Shutdown(DocumentType.Word);
                 BlackListAddInChecker.Instance().Shutdown();
-                string tempport = Util.GetTempFolderPath();
-                var di = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempport, "Word"));
+                string tempFolder = Util.GetTempFolderPath();
+                var di = new DirectoryInfo(string.Format("{0}\\HoGoAddIn.2.02\\{1}", tempFolder, "Word"));
                 if (di.Exists)
                 {
                     foreach (var file in di.GetFiles())
@@ -1086,7 +1086,7 @@ namespace HoGoWordAddIn
                 // nothing.
                 new Thread(() =>
                 {
-                    lock (_lockResatrtApp)
+                    lock (_lockRestartApp)
                     {
                         if (BlackListAddInChecker.isRestartApplication)
                         {
@@ -1123,17 +1123,17 @@ namespace HoGoWordAddIn
             {
                 // For example, "en-GB" gives "en-us", and "ja" or "ja-JP" gives "ja-jp". Any other
                 // UI language gives an empty string.
-                var tt = new CultureInfo(Application.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]).Name;
-                Logging.Instance.Info("ThisAddIn_DetectLanguageOffice Language=" + tt);
-                if (tt.Contains("en-"))
+                var uiLanguage = new CultureInfo(Application.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]).Name;
+                Logging.Instance.Info("ThisAddIn_DetectLanguageOffice Language=" + uiLanguage);
+                if (uiLanguage.Contains("en-"))
                 {
                     return "en-us";
                 }
-                if (tt.Equals("ja"))
+                if (uiLanguage.Equals("ja"))
                 {
                     return "ja-jp";
                 }
-                if (tt.Contains("ja-"))
+                if (uiLanguage.Contains("ja-"))
                 {
                     return "ja-jp";
                 }
@@ -1150,7 +1150,7 @@ namespace HoGoWordAddIn
             try
             {
                 // On Word 2007 the ribbon labels are left unset.
-                if (!this.Application.Version.ToString().Contains(Office2007Version))
+                if (!this.Application.Version.Contains(Office2007Version))
                 {
                     _hogoControls.SetGetLabelTabDelegate(GetLabelTab);
                     _hogoControls.SetGetLabelHelpDelegate(GetLabelHelp);
@@ -1205,10 +1205,10 @@ namespace HoGoWordAddIn
                         // The status is polled once a second until ThisAddIn_Shutdown sets the
                         // stop flag.
                         Thread.Sleep(1000);
-                        int time = TCPPortInfo.Instance().GetCaptureBlockStatus();
+                        int captureBlockStatus = TCPPortInfo.Instance().GetCaptureBlockStatus();
                         // The gallery is disabled once, the first time the capture-block status is
                         // above 0. Nothing here enables it again.
-                        if (time > 0 && !isCheckingInsertScreenShot)
+                        if (captureBlockStatus > 0 && !isCheckingInsertScreenShot)
                         {
                             this.DisableInsertScreenShot();
                             isCheckingInsertScreenShot = true;
