@@ -33,17 +33,17 @@ namespace FenveNor
             scope.Connect();
             SelectQuery query = new SelectQuery("SELECT * FROM Win32_Printer");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-            foreach (ManagementObject obj2 in searcher.Get())
+            foreach (ManagementObject printer in searcher.Get())
             {
-                string namePrinter = obj2["Name"].ToString();
+                string namePrinter = printer["Name"].ToString();
                 // Local printers are left out when their name contains any blocklist entry,
                 // compared without regard to case.
-                if ((Convert.ToBoolean(obj2["Local"]) && !BlackListAddInChecker.Instance().BlackListPrinter.Any<string>(s => namePrinter.ToLower().Contains(s.ToLower()))))
+                if (Convert.ToBoolean(printer["Local"]) && !BlackListAddInChecker.Instance().BlackListPrinter.Any(s => namePrinter.ToLower().Contains(s.ToLower())))
                 {
                     list.Add(namePrinter);
                 }
                 // Network printers use a separate blocklist and a substring match that keeps case.
-                if ((Convert.ToBoolean(obj2["Network"]) && !CaptureBlock.GetPrinterBlackList().Any<string>(s => namePrinter.Contains(s))))
+                if (Convert.ToBoolean(printer["Network"]) && !CaptureBlock.GetPrinterBlackList().Any(s => namePrinter.Contains(s)))
                 {
                     list.Add(namePrinter);
                 }
@@ -148,15 +148,12 @@ namespace FenveNor
             this.grbSetting.TabStop = false;
             this.grbSetting.Text = "Settings";
             this.nudNumberOfCopies.Location = new Point(0x1da, 30);
-            int[] bits = new int[] { 0x186a0, 0, 0, 0 };
-            this.nudNumberOfCopies.Maximum = new decimal(bits);
-            int[] numArray2 = new int[] { 1, 0, 0, 0 };
-            this.nudNumberOfCopies.Minimum = new decimal(numArray2);
+            this.nudNumberOfCopies.Maximum = new decimal(new int[] { 0x186a0, 0, 0, 0 });
+            this.nudNumberOfCopies.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
             this.nudNumberOfCopies.Name = "nudNumberOfCopies";
             this.nudNumberOfCopies.Size = new Size(60, 20);
             this.nudNumberOfCopies.TabIndex = 5;
-            int[] numArray3 = new int[] { 1, 0, 0, 0 };
-            this.nudNumberOfCopies.Value = new decimal(numArray3);
+            this.nudNumberOfCopies.Value = new decimal(new int[] { 1, 0, 0, 0 });
             this.rdbOrderVertical.AutoSize = true;
             this.rdbOrderVertical.Location = new Point(0x1db, 0x7c);
             this.rdbOrderVertical.Name = "rdbOrderVertical";
