@@ -415,12 +415,12 @@ namespace FenveNor {
             try {
                 var currentFile = this.Application.ActivePresentation.FullName;
 
-                var getFullCopyPath = this.DocManager.GetOriginalDocumentPath(currentFile);
+                var originalPath = this.DocManager.GetOriginalDocumentPath(currentFile);
 
-                if (getFullCopyPath != string.Empty) {
-                    var filename = Path.GetFileName(getFullCopyPath);
+                if (originalPath != string.Empty) {
+                    var filename = Path.GetFileName(originalPath);
                     var unlockName = "unlock_" + filename;
-                    var newPathUnlockDocument = getFullCopyPath.Replace(filename, unlockName);
+                    var newPathUnlockDocument = originalPath.Replace(filename, unlockName);
 
                     var type = this.DocManager.ShowUnlockComfirmingDialog(ref newPathUnlockDocument);
                     if (type == UnlockType.Cancel) {
@@ -431,7 +431,7 @@ namespace FenveNor {
 
                     var docModel = this.DocManager.GetDocumentByPath(currentFile);
 
-                    this.DocManager.OpenUnlockDocument(docModel, getFullCopyPath, newPathUnlockDocument);
+                    this.DocManager.OpenUnlockDocument(docModel, originalPath, newPathUnlockDocument);
                 }
             } catch (Exception ex) {
                 Logging.Instance.Error(ex);
@@ -445,8 +445,8 @@ namespace FenveNor {
         public void OnPrinterDocument(string control) {
             try {
                 var currentFile = this.Application.ActivePresentation.FullName;
-                var getFullCopyPath = this.DocManager.GetOriginalDocumentPath(currentFile);
-                if (getFullCopyPath != string.Empty) {
+                var originalPath = this.DocManager.GetOriginalDocumentPath(currentFile);
+                if (originalPath != string.Empty) {
                     this._printerForm = new PrinterForm();
 
                     this._printerForm.btnOk.Click += this.Printer_btnOK_Click;
@@ -665,11 +665,11 @@ namespace FenveNor {
         /// A null path throws inside the loop, which is logged, and the result is null.
         /// </summary>
         private ProtectedViewWindow GetPresentationProtectWindow(string fullPath) {
-            ProtectedViewWindow pre = null;
+            ProtectedViewWindow protectedWindow = null;
             try {
                 foreach (ProtectedViewWindow pro in this.Application.ProtectedViewWindows) {
                     if (fullPath.Equals(pro.Presentation.FullName)) {
-                        pre = pro;
+                        protectedWindow = pro;
                         break;
                     }
                 }
@@ -677,7 +677,7 @@ namespace FenveNor {
                 Logging.Instance.Error(ex);
             }
 
-            return pre;
+            return protectedWindow;
         }
 
         /// <summary>
@@ -920,9 +920,9 @@ namespace FenveNor {
                         // This check runs after the copy branch too, so a mapped copy outside the
                         // temp folder ends up with the default ribbon enabling and a stopped
                         // checker.
-                        var localTempPptPath = Util.GetTempFolderPath();
-                        var localTempFolder = string.Format(@"{0}\HoGoAddIn.2.02\{1}", localTempPptPath, "PowerPoint");
-                        if (!fullPath.Contains(localTempFolder)) {
+                        var tempFolderPath = Util.GetTempFolderPath();
+                        var localTempPPTPath = string.Format(@"{0}\HoGoAddIn.2.02\{1}", tempFolderPath, "PowerPoint");
+                        if (!fullPath.Contains(localTempPPTPath)) {
                             BlackListAddInChecker.Instance().Stop();
                             this._caldeliaControls.SetEnableDelegate(this.GetEnabledDefault);
                             this._caldeliaControls.SetUnlockDelegate(this.OnUnlockDocument);
