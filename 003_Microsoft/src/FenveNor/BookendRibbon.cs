@@ -178,8 +178,8 @@ namespace FenveNor
         private void OpenURL(string url)
         {
             string URLKey = "htmlfile\\shell\\open\\command";
-            RegistryKey UrlKeyPath = Microsoft.Win32.Registry.ClassesRoot;
-            RegistryKey Key = UrlKeyPath.OpenSubKey(URLKey, false);
+            RegistryKey classesRoot = Microsoft.Win32.Registry.ClassesRoot;
+            RegistryKey Key = classesRoot.OpenSubKey(URLKey, false);
             string command = Key == null ? null : (string)Key.GetValue(null, null);
             if (Key != null)
             {
@@ -197,13 +197,13 @@ namespace FenveNor
             }
             // Takes the text between the first pair of quotes in the registered command, which is
             // the executable path; an unquoted command's path ends at its first space.
-            string UrlPath = command.StartsWith("\"") ? command.Split('"')[1] : command.Split(' ')[0];
-            ProcessStartInfo pro = new ProcessStartInfo();
-            pro.FileName = UrlPath;
+            string browserPath = command.StartsWith("\"") ? command.Split('"')[1] : command.Split(' ')[0];
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.FileName = browserPath;
             // Wrapping the URL in quotes keeps it one argument; embedded quotes become %22 so they
             // cannot end it early, e.g. a"b becomes "a%22b". A null URL leaves Arguments null.
-            pro.Arguments = url == null ? url : "\"" + url.Replace("\"", "%22") + "\"";
-            Process.Start(pro);
+            startInfo.Arguments = url == null ? url : "\"" + url.Replace("\"", "%22") + "\"";
+            Process.Start(startInfo);
         }
 
         public void OnSettingNetwork(IRibbonControl control)
