@@ -265,7 +265,7 @@ namespace FenveNor {
                 if (string.IsNullOrEmpty(password)) {
                     this.Application.Presentations.Open(path, MsoTriState.msoFalse, MsoTriState.msoFalse, visible ? MsoTriState.msoTrue : MsoTriState.msoFalse);
                 } else {
-                    if (this.Application.Version.ToString().Contains(this.Office2007Version)) {
+                    if (this.Application.Version.Contains(this.Office2007Version)) {
                         return;
                     }
 
@@ -857,7 +857,7 @@ namespace FenveNor {
                         // The property value is cast to bool. A value of another type throws and
                         // is logged at the bottom.
                         if ((bool)this.GetValueProperty("BookendDocument", fullPath)) {
-                            if (this.Application.Version.ToString().Contains(this.Office2007Version)) {
+                            if (this.Application.Version.Contains(this.Office2007Version)) {
                                 System.Windows.Forms.MessageBox.Show(LanguageManager.Instance()["PPTX_Notsupport"]);
                                 return;
                             }
@@ -1171,7 +1171,7 @@ namespace FenveNor {
         /// </summary>
         public void UpdateTextControlLanguage() {
             try {
-                if (!this.Application.Version.ToString().Contains(this.Office2007Version)) {
+                if (!this.Application.Version.Contains(this.Office2007Version)) {
                     this._caldeliaControls.SetGetLabelTabDelegate(this.GetLabelTab);
                     this._caldeliaControls.SetGetLabelHelpDelegate(this.GetLabelHelp);
                     this._caldeliaControls.SetGetLabelNetworkDelegate(this.GetLabelNetwork);
