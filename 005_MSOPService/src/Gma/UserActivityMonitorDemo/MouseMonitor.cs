@@ -47,7 +47,7 @@ namespace Gma.UserActivityMonitorDemo
         public static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
 
         [DllImport("USER32.DLL", EntryPoint = "GetWindowRect")]
-        public static extern bool GetWindowRect(IntPtr hWnd, ref MouseMonitor.RECT lpRect);
+        public static extern bool GetWindowRect(IntPtr hWnd, ref RECT lpRect);
 
         [DllImport("USER32.DLL")]
         public static extern IntPtr GetWindowDC(IntPtr hWnd);
@@ -111,10 +111,10 @@ namespace Gma.UserActivityMonitorDemo
         /// <returns></returns>
         public static String GetActiveWindow()
         {
-            StringBuilder _calssName = new StringBuilder(256);
-            IntPtr _activeForm = GetForegroundWindow();
-            if (GetWindowText(_activeForm, _calssName, 256) > 0)
-                return _calssName.ToString();
+            StringBuilder title = new StringBuilder(256);
+            IntPtr foregroundWindow = GetForegroundWindow();
+            if (GetWindowText(foregroundWindow, title, 256) > 0)
+                return title.ToString();
             return null;
         }
 
