@@ -152,7 +152,7 @@ namespace MSOPService
                         {
                             if (IsRunPPTX)
                             {
-                                if ((proc.ProcessName.Contains("WINWORD") || proc.ProcessName.Contains("EXCEL")))
+                                if (proc.ProcessName.Contains("WINWORD") || proc.ProcessName.Contains("EXCEL"))
                                 {
                                     // Skips a new clear while one is still running.
                                     if (!isCallClearClipboard)
@@ -165,7 +165,7 @@ namespace MSOPService
 
                             if (IsRunEXCEL)
                             {
-                                if ((proc.ProcessName.Contains("WINWORD") || proc.ProcessName.Contains("POWERPNT")))
+                                if (proc.ProcessName.Contains("WINWORD") || proc.ProcessName.Contains("POWERPNT"))
                                 {
                                     if (!isCallClearClipboard)
                                     {

@@ -20,7 +20,7 @@ namespace MSOPService
             {
                 // The viewer passes the WCF port as the first argument. A missing or non-numeric
                 // argument throws here.
-                int port = int.Parse(args[0].ToString());
+                int port = int.Parse(args[0]);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 
