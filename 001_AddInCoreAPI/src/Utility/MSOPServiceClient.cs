@@ -150,7 +150,7 @@ namespace AddInCoreAPI.Utility
                     }
 
                     // Set after the kill, but nothing in this class waits on it.
-                    AutoResetEvent synchonizeEvent = new AutoResetEvent(false);
+                    AutoResetEvent synchronizeEvent = new AutoResetEvent(false);
                     Thread thread = new Thread(() =>
                     {
                         if (CheckSingleMSOPIsRunning(type))
@@ -166,7 +166,7 @@ namespace AddInCoreAPI.Utility
                             info.Port = 0;
                             TCPPortInfo.Instance().WriteInfo(info);
                             Logging.Instance.Info("StopUpMSOPService process OK");
-                            synchonizeEvent.Set();
+                            synchronizeEvent.Set();
                         }
                         // Cleared even when the process is left running, so the ping loops go idle
                         // and a later StartUpMSOPService can launch or reattach.

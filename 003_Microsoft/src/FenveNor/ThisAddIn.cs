@@ -1097,7 +1097,7 @@ namespace FenveNor {
 
         private readonly object _lockSaveContent = new object();
         private readonly object _lockSaveCloseContent = new object();
-        private readonly object _lockResatrtApp = new object();
+        private readonly object _lockRestartApp = new object();
 
         /// <summary>
         /// Runs on a new thread. The lock and the flag reset let only the first pending request
@@ -1106,7 +1106,7 @@ namespace FenveNor {
         public void RestartApplication(string fullPathBlackList) {
             try {
                 new Thread(() => {
-                    lock (this._lockResatrtApp) {
+                    lock (this._lockRestartApp) {
                         if (BlackListAddInChecker.isRestartApplication) {
                             BlackListAddInChecker.isRestartApplication = false;
                             var result = this.ShowDialog();
@@ -1194,7 +1194,7 @@ namespace FenveNor {
         /// </summary>
         private void ClosePowerPointProcess() {
             try {
-                AutoResetEvent synchonizeEvent = new AutoResetEvent(false);
+                AutoResetEvent synchronizeEvent = new AutoResetEvent(false);
                 var t = new Thread(() =>
                 {
                     // The order uses only the millisecond part of the start time, 0 to 999. For
@@ -1205,12 +1205,12 @@ namespace FenveNor {
                         p.Kill();
                     }
 
-                    synchonizeEvent.Set();
+                    synchronizeEvent.Set();
                 });
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join(); // Block until the thread is done
-                synchonizeEvent.WaitOne();
+                synchronizeEvent.WaitOne();
             } catch (Exception ex) {
                 Logging.Instance.Error("Application.Quit() error", ex);
             }

@@ -197,7 +197,7 @@ namespace MSOPService
             {
                 isCallClearClipboard = true;
                 Logging.Instance.Info("Call => ClearClipboard");
-                AutoResetEvent synchonizeEvent = new AutoResetEvent(false);
+                AutoResetEvent synchronizeEvent = new AutoResetEvent(false);
                 // Clipboard access in Windows Forms needs an STA thread, and the polling thread is
                 // not one, so the clear runs on its own thread.
                 Thread thClipboard = new Thread(delegate()
@@ -212,7 +212,7 @@ namespace MSOPService
                             // Another program can hold the clipboard open; this clear is given up.
                             Logging.Instance.Error("ClearClipboard error ", ex);
                         }
-                        synchonizeEvent.Set();
+                        synchronizeEvent.Set();
                         isCallClearClipboard = false;
                     }
                 );
@@ -222,7 +222,7 @@ namespace MSOPService
                 thClipboard.Start();
 
                 // Set is reached whether or not Clipboard.Clear succeeds.
-                synchonizeEvent.WaitOne();
+                synchronizeEvent.WaitOne();
             }
             catch (Exception ex)
             {
