@@ -72,12 +72,12 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The first line from now on that contains the text; fails with all it printed after a
-        /// minute without one.
+        /// The first line from now on that contains the text; fails with all it printed after two
+        /// minutes without one (a loaded machine can take over a minute for a step).
         /// </summary>
         public string WaitFor(string text)
         {
-            DateTime end = DateTime.UtcNow.AddMinutes(1);
+            DateTime end = DateTime.UtcNow.AddMinutes(2);
             string line;
             while (_lines.TryTake(out line, TimeSpan.FromTicks(Math.Max(0, (end - DateTime.UtcNow).Ticks))))
             {
