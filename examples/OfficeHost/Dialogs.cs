@@ -104,13 +104,20 @@ namespace OfficeHost
             }
             catch (InvalidOperationException)
             {
-                // The form list changed while it was read; the next round reads it again.
+                // A form's controls changed while they were read; the next round reads them again.
             }
         }
 
         private List<Form> VisibleForms()
         {
-            return System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+            List<Form> forms;
+            // The add-in's threads open and close forms while a command reads them; Mono adds and
+            // removes them under the collection's own lock.
+            lock (System.Windows.Forms.Application.OpenForms)
+            {
+                forms = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
+            }
+            return forms.Where(f => f.Visible).ToList();
         }
 
         private static string Describe(Form form)

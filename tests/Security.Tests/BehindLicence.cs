@@ -267,8 +267,20 @@ namespace Security.Tests
         public static Form WaitForForm(Func<Form, bool> match)
         {
             Form found = null;
-            WaitUntil(() => (found = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Visible && f.IsHandleCreated && match(f))) != null, "a form to show");
+            WaitUntil(() => (found = OpenForms().FirstOrDefault(f => f.Visible && f.IsHandleCreated && match(f))) != null, "a form to show");
             return found;
+        }
+
+        /// <summary>
+        /// The open forms, read under the lock Mono adds and removes them with, as the add-in's
+        /// threads open and close forms meanwhile.
+        /// </summary>
+        public static List<Form> OpenForms()
+        {
+            lock (System.Windows.Forms.Application.OpenForms)
+            {
+                return System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
+            }
         }
 
         /// <summary>
