@@ -150,9 +150,6 @@ namespace Security.Tests
         private static MSOPServiceClient StartHelper()
         {
             MSOPServiceClient client = MSOPServiceTests.NewClient();
-            // The client's ping loop of an earlier start pings once more up to 2 s after its stop,
-            // and on no answer writes port 0 over a new start's port.
-            Thread.Sleep(3000);
             client.StartUpMSOPService(DocumentType.Excel);
             WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
             WaitUntil(() => Call(service => service.Ping()), "the helper to answer");

@@ -209,7 +209,9 @@ namespace AddInCoreAPI.Utility
                     {
                         Thread.Sleep(2000);
                         string pong = PingService();
-                        if (pong == string.Empty)
+                        // A stop during the pause or the ping leaves nothing to stop: going on
+                        // would write port 0 over, and stop, the service a new start launches.
+                        if (pong == string.Empty && IsStartMSOPService)
                         {
                             // The value read here is discarded. The call only goes through the
                             // file lock before the file is overwritten.
