@@ -117,7 +117,10 @@ namespace OfficeHost
             {
                 forms = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
             }
-            return forms.Where(f => f.Visible).ToList();
+            // A form counts once its thread has made its window: Mono shows it, and gives it its
+            // handle, before it notes that thread, and until then Invoke runs the call here,
+            // alongside the form's thread still making its controls.
+            return forms.Where(f => f.Visible && f.InvokeRequired).ToList();
         }
 
         private static string Describe(Form form)

@@ -260,14 +260,24 @@ namespace Security.Tests
         public Form Dialog(string field)
         {
             Form form = Field<Form>(field);
-            WaitUntil(() => form.Visible && form.IsHandleCreated, field + " to show");
+            WaitUntil(() => IsShown(form), field + " to show");
             return form;
+        }
+
+        /// <summary>
+        /// Visible, and its thread has ended making its window. Mono gives the form its handle, and
+        /// shows it, before it notes that thread: until then Invoke runs the call on the caller's
+        /// thread, alongside the form's own thread still making its controls.
+        /// </summary>
+        public static bool IsShown(Form form)
+        {
+            return form.Visible && form.IsHandleCreated && form.InvokeRequired;
         }
 
         public static Form WaitForForm(Func<Form, bool> match)
         {
             Form found = null;
-            WaitUntil(() => (found = OpenForms().FirstOrDefault(f => f.Visible && f.IsHandleCreated && match(f))) != null, "a form to show");
+            WaitUntil(() => (found = OpenForms().FirstOrDefault(f => IsShown(f) && match(f))) != null, "a form to show");
             return found;
         }
 
@@ -362,7 +372,7 @@ namespace Security.Tests
                 while (!quit.Wait(20) && DateTime.UtcNow < end)
                 {
                     // PowerPoint's add-in asks at each close of an editable copy, changed or not.
-                    if (dontSave.Visible && dontSave.IsHandleCreated)
+                    if (IsShown(dontSave))
                     {
                         Click(dontSave, "DontSaveBtn");
                     }
