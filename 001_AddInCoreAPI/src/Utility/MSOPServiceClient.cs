@@ -196,8 +196,9 @@ namespace AddInCoreAPI.Utility
 
         /// <summary>
         /// Pings every 2 s while the service is marked started. An empty reply means the port is
-        /// not listening or the call failed, and that clears the settings file and stops the
-        /// service for DocumentType.None, which CheckSingleMSOPIsRunning always allows.
+        /// not listening or the call failed; while the service is still marked started, that
+        /// clears the settings file and stops the service for DocumentType.None, which
+        /// CheckSingleMSOPIsRunning always allows.
         /// </summary>
         private void _Ping()
         {
