@@ -108,19 +108,31 @@ namespace OfficeHost
             }
         }
 
-        private List<Form> VisibleForms()
+        /// <summary>
+        /// The open forms, read under the lock Mono adds and removes them with, as the add-in's
+        /// threads open and close forms meanwhile.
+        /// </summary>
+        public static List<Form> OpenForms()
         {
-            List<Form> forms;
-            // The add-in's threads open and close forms while a command reads them; Mono adds and
-            // removes them under the collection's own lock.
             lock (System.Windows.Forms.Application.OpenForms)
             {
-                forms = System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
+                return System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
             }
-            // A form counts once its thread has made its window: Mono shows it, and gives it its
-            // handle, before it notes that thread, and until then Invoke runs the call here,
-            // alongside the form's thread still making its controls.
-            return forms.Where(f => f.Visible && f.InvokeRequired).ToList();
+        }
+
+        /// <summary>
+        /// Visible, and its thread has ended making its window. Mono gives the form its handle, and
+        /// shows it, before it notes that thread: until then Invoke runs the call on the caller's
+        /// thread, alongside the form's own thread still making its controls.
+        /// </summary>
+        public static bool IsShown(Form form)
+        {
+            return form.Visible && form.IsHandleCreated && form.InvokeRequired;
+        }
+
+        private List<Form> VisibleForms()
+        {
+            return OpenForms().Where(IsShown).ToList();
         }
 
         private static string Describe(Form form)

@@ -260,37 +260,15 @@ namespace Security.Tests
         public Form Dialog(string field)
         {
             Form form = Field<Form>(field);
-            WaitUntil(() => IsShown(form), field + " to show");
+            WaitUntil(() => Dialogs.IsShown(form), field + " to show");
             return form;
-        }
-
-        /// <summary>
-        /// Visible, and its thread has ended making its window. Mono gives the form its handle, and
-        /// shows it, before it notes that thread: until then Invoke runs the call on the caller's
-        /// thread, alongside the form's own thread still making its controls.
-        /// </summary>
-        public static bool IsShown(Form form)
-        {
-            return form.Visible && form.IsHandleCreated && form.InvokeRequired;
         }
 
         public static Form WaitForForm(Func<Form, bool> match)
         {
             Form found = null;
-            WaitUntil(() => (found = OpenForms().FirstOrDefault(f => IsShown(f) && match(f))) != null, "a form to show");
+            WaitUntil(() => (found = Dialogs.OpenForms().FirstOrDefault(f => Dialogs.IsShown(f) && match(f))) != null, "a form to show");
             return found;
-        }
-
-        /// <summary>
-        /// The open forms, read under the lock Mono adds and removes them with, as the add-in's
-        /// threads open and close forms meanwhile.
-        /// </summary>
-        public static List<Form> OpenForms()
-        {
-            lock (System.Windows.Forms.Application.OpenForms)
-            {
-                return System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList();
-            }
         }
 
         /// <summary>
@@ -372,7 +350,7 @@ namespace Security.Tests
                 while (!quit.Wait(20) && DateTime.UtcNow < end)
                 {
                     // PowerPoint's add-in asks at each close of an editable copy, changed or not.
-                    if (IsShown(dontSave))
+                    if (Dialogs.IsShown(dontSave))
                     {
                         Click(dontSave, "DontSaveBtn");
                     }

@@ -185,7 +185,7 @@ namespace Security.Tests
         {
             for (DateTime end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(20))
             {
-                Form box = BehindLicence.OpenForms().FirstOrDefault(form => BehindLicence.IsShown(form)
+                Form box = Dialogs.OpenForms().FirstOrDefault(form => Dialogs.IsShown(form)
                     && BehindLicence.Text(form).StartsWith(LanguageManager.Instance()["SaveFileException"]));
                 if (box != null)
                 {
