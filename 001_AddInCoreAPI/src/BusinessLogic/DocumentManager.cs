@@ -2279,9 +2279,9 @@ namespace AddInCoreAPI.BusinessLogic
 
         /// <summary>
         /// Showing starts ShowDialog on a thread pool task, so this call does not block. Hiding
-        /// marshals to the dialog's thread with Invoke once its handle exists, and before that
-        /// clears IsVisible so the task does not show it. IsVisible guards against showing the
-        /// dialog twice.
+        /// marshals to the dialog's thread with Invoke once its handle exists, then waits until
+        /// the show task has left ShowDialog; before that it clears IsVisible so the task does not
+        /// show it. IsVisible guards against showing the dialog twice.
         /// </summary>
         public void ShowWaitingDialog(bool isVisible)
         {
@@ -2318,20 +2318,26 @@ namespace AddInCoreAPI.BusinessLogic
 						{	
 							// A hide right after another finds the dialog hidden already; its
 							// thread is leaving ShowDialog and would never run this Invoke.
-							if (!_waitingDialog.IsVisible)
+							if (_waitingDialog.IsVisible)
 							{
-								return;
-							}
-							_waitingDialog.Invoke((MethodInvoker)delegate
-							{
-								 lock (_lockHideDialog)
+								_waitingDialog.Invoke((MethodInvoker)delegate
 								{
-								_waitingDialog.IsVisible = isVisible;
-								Logging.Instance.Info("****** Debug DocumentManager_ShowWaitingDialog Hide(); ***** ");
-								_waitingDialog.Hide();
+									 lock (_lockHideDialog)
+									{
+									_waitingDialog.IsVisible = isVisible;
+									Logging.Instance.Info("****** Debug DocumentManager_ShowWaitingDialog Hide(); ***** ");
+									_waitingDialog.Hide();
+								}
+								});
 							}
-							});
                     }
+						// After the Hide, the dialog's thread leaves ShowDialog and destroys the
+						// handle, which takes the dialog out of Application.OpenForms. Mono's
+						// ShowDialog walks that list without its lock, so the caller's next dialog
+						// waits here until the show task has left ShowDialog.
+						lock (_lockWaitingDialog)
+						{
+						}
 					}
                     else
                     {
