@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -149,10 +151,13 @@ namespace Security.Tests
 
         private static MSOPServiceClient StartHelper()
         {
-            MSOPServiceClient client = MSOPServiceTests.NewClient();
+            MSOPServiceClient client = MSOPServiceTests.NewClientOnceNoHelperRuns();
             client.StartUpMSOPService(DocumentType.Excel);
             WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
-            WaitUntil(() => Call(service => service.Ping()), "the helper to answer");
+            // Not a call: a helper just started sometimes loses a call made right after another
+            // call has closed, and each test's own first call follows at once.
+            int port = TCPPortInfo.Instance().GetTCpPort();
+            WaitUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port), "the helper to listen");
             return client;
         }
 

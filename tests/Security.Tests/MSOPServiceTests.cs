@@ -26,7 +26,7 @@ namespace Security.Tests
         [Fact]
         public void ClientStartsTheHelperSendsItsCommandsAndStopsIt()
         {
-            MSOPServiceClient client = NewClient();
+            MSOPServiceClient client = NewClientOnceNoHelperRuns();
             client.StopUpMSOPService(DocumentType.Excel);
 
             client.StartUpMSOPService(DocumentType.Excel);
@@ -99,6 +99,16 @@ namespace Security.Tests
         {
             typeof(MSOPServiceClient).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             return MSOPServiceClient.Instance();
+        }
+
+        /// <summary>
+        /// A new client once no helper process is left. Process.Kill does not wait, and a start
+        /// that still finds a stopped helper by name takes it for a running one, with port 0.
+        /// </summary>
+        internal static MSOPServiceClient NewClientOnceNoHelperRuns()
+        {
+            WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the stopped helper's process to end");
+            return NewClient();
         }
 
         /// <summary>
