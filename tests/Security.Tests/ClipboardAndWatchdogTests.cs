@@ -154,8 +154,8 @@ namespace Security.Tests
             MSOPServiceClient client = MSOPServiceTests.NewClientOnceNoHelperRuns();
             client.StartUpMSOPService(DocumentType.Excel);
             WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
-            // Not a call: a helper just started sometimes loses a call made right after another
-            // call has closed, and each test's own first call follows at once.
+            // Not a call, which each test's own first call would follow at once (see
+            // MSOPServiceTests.WaitForClosedCallsToEnd).
             int port = TCPPortInfo.Instance().GetTCpPort();
             WaitUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port), "the helper to listen");
             return client;
@@ -166,8 +166,10 @@ namespace Security.Tests
         /// </summary>
         private static bool Call(Action<IBackgroundService> call)
         {
+            int port = TCPPortInfo.Instance().GetTCpPort();
+            MSOPServiceTests.WaitForClosedCallsToEnd(port);
             ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://127.0.0.1:" + TCPPortInfo.Instance().GetTCpPort() + "/BackgroundService/mex"));
+                new EndpointAddress("net.tcp://127.0.0.1:" + port + "/BackgroundService/mex"));
             try
             {
                 IBackgroundService service = factory.CreateChannel();

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
@@ -35,6 +37,7 @@ namespace Security.Tests
             string pong = null;
             WaitUntil(() => (pong = Ping(port)) != null, "an answer on port " + port);
             Assert.Equal("SERVER - Processing Ping => OK", pong);
+            WaitForClosedCallsToEnd(port);
             client.StartMonitoringClipboard("xlsx");
             WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
             client.StopMonitoringClipboard("xlsx");
@@ -109,6 +112,16 @@ namespace Security.Tests
         {
             WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the stopped helper's process to end");
             return NewClient();
+        }
+
+        /// <summary>
+        /// Waits until the helper has closed its side of each call closed on this side: a helper just
+        /// started sometimes loses a call made while it still closes the one before.
+        /// </summary>
+        internal static void WaitForClosedCallsToEnd(int port)
+        {
+            WaitUntil(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(connection => connection.RemoteEndPoint.Port == port
+                && (connection.State == TcpState.FinWait1 || connection.State == TcpState.FinWait2)), "the helper to close the calls before");
         }
 
         /// <summary>
