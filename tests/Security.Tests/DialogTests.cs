@@ -1,10 +1,17 @@
 using System;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using AddInCoreAPI;
+using AddInCoreAPI.BusinessLogic;
 using HoGoForm;
+using OfficeHost;
 using Xunit;
 
 namespace Security.Tests
 {
+    // With the tests that share LanguageManager's tables, which the waiting dialog's text is read from.
+    [Collection(BehindLicence.Collection)]
     public class DialogTests
     {
         /// <summary>
@@ -47,6 +54,32 @@ namespace Security.Tests
                 Assert.Equal(expected, clicked);
                 Assert.Equal(expected == DialogResult.None ? DialogResult.Cancel : expected, shown);
             }
+        }
+
+        /// <summary>
+        /// The dialog that follows a hide (the e-mail form) walks Application.OpenForms as it is
+        /// shown, so the waiting dialog's thread must have taken it out of that list by then.
+        /// </summary>
+        [Fact]
+        public void HidingTheWaitingDialogReturnsOnceItHasLeftTheOpenForms()
+        {
+            if (!LanguageManager.Instance().isReady)
+            {
+                LanguageManager.Instance().Initializelanguage();
+            }
+            DocumentManager manager = new DocumentManager(null);
+            var dialog = (WaitingDialog)typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+            manager.ShowWaitingDialog(true);
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
+            while (!Dialogs.IsShown(dialog))
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out waiting for the waiting dialog");
+                Thread.Sleep(50);
+            }
+
+            manager.ShowWaitingDialog(false);
+
+            Assert.DoesNotContain(dialog, Dialogs.OpenForms());
         }
     }
 }
