@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using AddInCoreAPI;
 using AddInCoreAPI.BusinessLogic;
@@ -70,12 +69,7 @@ namespace Security.Tests
             DocumentManager manager = new DocumentManager(null);
             var dialog = (WaitingDialog)typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
             manager.ShowWaitingDialog(true);
-            DateTime end = DateTime.UtcNow.AddSeconds(60);
-            while (!Dialogs.IsShown(dialog))
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out waiting for the waiting dialog");
-                Thread.Sleep(50);
-            }
+            BehindLicence.WaitUntil(() => Dialogs.IsShown(dialog), "the waiting dialog to show");
 
             manager.ShowWaitingDialog(false);
 
