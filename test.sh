@@ -19,4 +19,6 @@ dotnet build Security.sln
 # Printers come from CUPS; the help and network buttons reach the programs of stubs/Shell.
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
 bash stubs/Shell/register.sh
-xvfb-run -a dotnet test Security.sln --no-build
+# Xvfb resets when its last client leaves and refuses the clients that connect meanwhile; the
+# tests' programs come and go, so it runs with -noreset (the screen is xvfb-run's own default).
+xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test Security.sln --no-build
