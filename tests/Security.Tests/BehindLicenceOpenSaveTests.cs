@@ -321,7 +321,8 @@ namespace Security.Tests
                 word.Start(host => host.Edit("A1", "alpha edit")).Wait();
                 Close(word, "SaveBtn");
 
-                BehindLicence.WaitUntil(() => word.Office.HasQuit, "Word to quit");
+                // The stand-in sets HasQuit before it raises Quitted, so the wait is for the handler.
+                BehindLicence.WaitUntil(() => quits > 0, "Word to quit");
                 Assert.Equal(1, quits);
             }
             Assert.Equal("alphaA1 alpha edit", BodyText(BehindLicence.Decrypt(path, BehindLicence.Key)));
