@@ -24,6 +24,7 @@ namespace Security.Tests
         public void ClipboardIsClearedWhenTheFocusMovesFromExcelToWordOnly()
         {
             MSOPServiceClient client = StartHelper();
+            MSOPServiceTests.WaitForCallsToEnd();
             client.StartMonitoringClipboard("xlsx");
             WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
             RunOnSta(() => Clipboard.SetText("protected cells"));
@@ -48,6 +49,7 @@ namespace Security.Tests
             }
             finally
             {
+                MSOPServiceTests.WaitForCallsToEnd();
                 client.StopMonitoringClipboard("xlsx");
                 WaitUntil(() => !client.IsStartMonitoringClipboardExcel, "StopClipboardBlock");
                 client.StopUpMSOPService(DocumentType.Excel);
@@ -131,15 +133,17 @@ namespace Security.Tests
             {
                 // The first start holds its call until the dialog closes; the second finds the
                 // dialog open and returns, as each activation of a protected presentation does.
+                MSOPServiceTests.WaitForCallsToEnd();
                 client.StartMonitoringDragAndDrop(false);
                 WaitUntil(() => Util.FindWindow(null, "DragAndDropDialog") != 0, "the dialog");
+                MSOPServiceTests.WaitForCallsToEnd(1);
                 client.StartMonitoringDragAndDrop(false);
                 WaitUntil(() => client.IsStartDragAndDrop, "the second start to return");
                 client.PingDragAndDropForm();
                 Thread.Sleep(3000);
                 Assert.NotEmpty(Process.GetProcessesByName("MSOPService"));
 
-                Assert.True(Call(service => service.StopMonitoringDragAndDrop()));
+                Assert.True(Call(service => service.StopMonitoringDragAndDrop(), 1));
                 WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the watchdog to stop the helper");
             }
             finally
@@ -155,19 +159,20 @@ namespace Security.Tests
             client.StartUpMSOPService(DocumentType.Excel);
             WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
             // Not a call, which each test's own first call would follow at once (see
-            // MSOPServiceTests.WaitForClosedCallsToEnd).
+            // MSOPServiceTests.WaitForCallsToEnd).
             int port = TCPPortInfo.Instance().GetTCpPort();
             WaitUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port), "the helper to listen");
             return client;
         }
 
         /// <summary>
-        /// Calls the helper on the port in msoptcp.xml; false while nothing answers there.
+        /// Calls the helper on the port in msoptcp.xml, beside the calls the test holds open; false
+        /// while nothing answers there.
         /// </summary>
-        private static bool Call(Action<IBackgroundService> call)
+        private static bool Call(Action<IBackgroundService> call, int held = 0)
         {
+            MSOPServiceTests.WaitForCallsToEnd(held);
             int port = TCPPortInfo.Instance().GetTCpPort();
-            MSOPServiceTests.WaitForClosedCallsToEnd(port);
             ChannelFactory<IBackgroundService> factory = new ChannelFactory<IBackgroundService>(new NetTcpBinding(SecurityMode.None),
                 new EndpointAddress("net.tcp://127.0.0.1:" + port + "/BackgroundService/mex"));
             try

@@ -32,17 +32,24 @@ namespace Security.Tests
             client.StopUpMSOPService(DocumentType.Excel);
 
             client.StartUpMSOPService(DocumentType.Excel);
-            WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
-            int port = TCPPortInfo.Instance().GetTCpPort();
-            string pong = null;
-            WaitUntil(() => (pong = Ping(port)) != null, "an answer on port " + port);
-            Assert.Equal("SERVER - Processing Ping => OK", pong);
-            WaitForClosedCallsToEnd(port);
-            client.StartMonitoringClipboard("xlsx");
-            WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
-            client.StopMonitoringClipboard("xlsx");
-            WaitUntil(() => !client.IsStartMonitoringClipboardExcel, "StopClipboardBlock");
-            client.StopUpMSOPService(DocumentType.Excel);
+            try
+            {
+                WaitUntil(() => client.IsStartMSOPService && TCPPortInfo.Instance().GetTCpPort() != 0, "the helper's process and port");
+                int port = TCPPortInfo.Instance().GetTCpPort();
+                string pong = null;
+                WaitUntil(() => (pong = Ping(port)) != null, "an answer on port " + port);
+                Assert.Equal("SERVER - Processing Ping => OK", pong);
+                WaitForCallsToEnd();
+                client.StartMonitoringClipboard("xlsx");
+                WaitUntil(() => client.IsStartMonitoringClipboardExcel, "StartClipboardBlock");
+                WaitForCallsToEnd();
+                client.StopMonitoringClipboard("xlsx");
+                WaitUntil(() => !client.IsStartMonitoringClipboardExcel, "StopClipboardBlock");
+            }
+            finally
+            {
+                client.StopUpMSOPService(DocumentType.Excel);
+            }
 
             WaitUntil(() => Process.GetProcessesByName("MSOPService").Length == 0, "the helper to end");
             Assert.Equal(0, TCPPortInfo.Instance().GetTCpPort());
@@ -115,13 +122,19 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Waits until the helper has closed its side of each call closed on this side: a helper just
-        /// started sometimes loses a call made while it still closes the one before.
+        /// Waits until no call to the helper is under way or closing but the ones the test holds open.
+        /// Mono's net.tcp listener drops a connection that it accepts while it closes the channel of
+        /// a call before (TcpChannelListener.AcceptTcpClient reads the remote end of each accepted
+        /// channel's socket, disposed by then, or walks their list while the close takes one out),
+        /// and that call hangs until the dropped socket is reset. The helper closes a call's channel
+        /// some 50 ms after the call, and the client pings it every 2 s, so this goes before each call
+        /// and command of a test.
         /// </summary>
-        internal static void WaitForClosedCallsToEnd(int port)
+        internal static void WaitForCallsToEnd(int held = 0)
         {
-            WaitUntil(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(connection => connection.RemoteEndPoint.Port == port
-                && (connection.State == TcpState.FinWait1 || connection.State == TcpState.FinWait2)), "the helper to close the calls before");
+            int port = TCPPortInfo.Instance().GetTCpPort();
+            WaitUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(connection => connection.RemoteEndPoint.Port == port
+                && connection.State != TcpState.TimeWait) <= held, "the calls to the helper before to end");
         }
 
         /// <summary>
