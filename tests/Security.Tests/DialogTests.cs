@@ -1,5 +1,7 @@
 using System;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using AddInCoreAPI;
 using AddInCoreAPI.BusinessLogic;
@@ -74,6 +76,43 @@ namespace Security.Tests
             manager.ShowWaitingDialog(false);
 
             Assert.DoesNotContain(dialog, Dialogs.OpenForms());
+        }
+
+        /// <summary>
+        /// A hide that comes while the dialog's thread makes its window, before Mono has recorded
+        /// that thread, must still reach the dialog's thread, or ShowDialog goes on for good.
+        /// </summary>
+        [Fact]
+        public void HidingTheWaitingDialogWhileItsWindowIsMadeEndsItsShowDialog()
+        {
+            if (!LanguageManager.Instance().isReady)
+            {
+                LanguageManager.Instance().Initializelanguage();
+            }
+            DocumentManager manager = new DocumentManager(null);
+            SlowWaitingDialog dialog = new SlowWaitingDialog();
+            typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, dialog);
+            manager.ShowWaitingDialog(true);
+            BehindLicence.WaitUntil(() => dialog.IsHandleCreated, "the waiting dialog's window");
+
+            Assert.True(Task.Run(() => manager.ShowWaitingDialog(false)).Wait(10000), "the hide never returned");
+            Assert.DoesNotContain(dialog, Dialogs.OpenForms());
+        }
+
+        /// <summary>
+        /// Takes its time over WM_CREATE, while its window exists but Mono has not yet recorded the
+        /// thread that makes it.
+        /// </summary>
+        private sealed class SlowWaitingDialog : WaitingDialog
+        {
+            protected override void WndProc(ref Message m)
+            {
+                if (m.Msg == 0x0001)
+                {
+                    Thread.Sleep(1000);
+                }
+                base.WndProc(ref m);
+            }
         }
     }
 }

@@ -2279,9 +2279,9 @@ namespace AddInCoreAPI.BusinessLogic
 
         /// <summary>
         /// Showing starts ShowDialog on a thread pool task, so this call does not block. Hiding
-        /// marshals to the dialog's thread with Invoke once its handle exists, then waits until
-        /// the show task has left ShowDialog; before that it clears IsVisible so the task does not
-        /// show it. IsVisible guards against showing the dialog twice.
+        /// marshals to the dialog's thread with Invoke once that thread has made the handle, then
+        /// waits until the show task has left ShowDialog; before that it clears IsVisible so the
+        /// task does not show it. IsVisible guards against showing the dialog twice.
         /// </summary>
         public void ShowWaitingDialog(bool isVisible)
         {
@@ -2320,6 +2320,9 @@ namespace AddInCoreAPI.BusinessLogic
 							// thread is leaving ShowDialog and would never run this Invoke.
 							if (_waitingDialog.IsVisible)
 							{
+								// Mono makes the window before it records the thread that made it;
+								// until then Invoke would run Hide here, and ShowDialog would go on.
+								SpinWait.SpinUntil(() => _waitingDialog.InvokeRequired);
 								_waitingDialog.Invoke((MethodInvoker)delegate
 								{
 									 lock (_lockHideDialog)
