@@ -64,12 +64,8 @@ namespace Security.Tests
         [Fact]
         public void HidingTheWaitingDialogReturnsOnceItHasLeftTheOpenForms()
         {
-            if (!LanguageManager.Instance().isReady)
-            {
-                LanguageManager.Instance().Initializelanguage();
-            }
-            DocumentManager manager = new DocumentManager(null);
-            var dialog = (WaitingDialog)typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+            DocumentManager manager = NewManager();
+            var dialog = (WaitingDialog)WaitingDialogField.GetValue(manager);
             manager.ShowWaitingDialog(true);
             BehindLicence.WaitUntil(() => Dialogs.IsShown(dialog), "the waiting dialog to show");
 
@@ -85,18 +81,28 @@ namespace Security.Tests
         [Fact]
         public void HidingTheWaitingDialogWhileItsWindowIsMadeEndsItsShowDialog()
         {
-            if (!LanguageManager.Instance().isReady)
-            {
-                LanguageManager.Instance().Initializelanguage();
-            }
-            DocumentManager manager = new DocumentManager(null);
+            DocumentManager manager = NewManager();
             SlowWaitingDialog dialog = new SlowWaitingDialog();
-            typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, dialog);
+            WaitingDialogField.SetValue(manager, dialog);
             manager.ShowWaitingDialog(true);
             BehindLicence.WaitUntil(() => dialog.IsHandleCreated, "the waiting dialog's window");
 
             Assert.True(Task.Run(() => manager.ShowWaitingDialog(false)).Wait(10000), "the hide never returned");
             Assert.DoesNotContain(dialog, Dialogs.OpenForms());
+        }
+
+        private static readonly FieldInfo WaitingDialogField = typeof(DocumentManager).GetField("_waitingDialog", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>
+        /// A DocumentManager made on this thread, with the language tables its waiting dialog reads.
+        /// </summary>
+        private static DocumentManager NewManager()
+        {
+            if (!LanguageManager.Instance().isReady)
+            {
+                LanguageManager.Instance().Initializelanguage();
+            }
+            return new DocumentManager(null);
         }
 
         /// <summary>
